@@ -1,0 +1,77 @@
+using System.Collections.Generic;
+using Godot;
+
+public partial class AchivementRepository : Node
+{
+    public static AchivementRepository Instance { get; private set; }
+    private List<AchivementData> _achivements = new List<AchivementData>();
+
+    /// <summary>
+    /// Achievements are built in code, not read from a file; list position is Id minus 1.
+    /// </summary>
+    public AchivementRepository()
+    {
+        _achivements.Add(new AchivementData
+        {
+            Id = 1,
+            Title = "Finish exp_goal level",
+            Variable = "level_play_count",
+            Goal = "exp_level",
+            CoinsReward = 500,
+            DiamondsReward = 90,
+            EnergyReward = 20
+        });
+        _achivements.Add(new AchivementData
+        {
+            Id = 2,
+            Title = "Kill exp_goal vermines",
+            Variable = "vermines_kill_count",
+            Goal = "exp_level * exp_level * 10",
+            CoinsReward = 1000,
+            DiamondsReward = 90,
+            EnergyReward = 20
+        });
+        _achivements.Add(new AchivementData
+        {
+            Id = 3,
+            Title = "Upgrade weapons exp_goal times",
+            Variable = "upgrade_count",
+            Goal = "exp_level * exp_level",
+            CoinsReward = 1000,
+            DiamondsReward = 90,
+            EnergyReward = 20
+        });
+        _achivements.Add(new AchivementData
+        {
+            Id = 4,
+            Title = "Buy exp_goal weapons from the market",
+            Variable = "weapons_count",
+            Goal = "exp_level",
+            CoinsReward = 1000,
+            DiamondsReward = 90,
+            EnergyReward = 20
+        });
+    }
+
+    public override void _Ready()
+    {
+        // Instance stays null until the node enters the tree, even though the list is filled in
+        // the constructor.
+        Instance = this;
+    }
+
+    /// <summary>
+    /// Indexes the list by position, so Find(1) returns the entry with Id 2, and Find(4) throws
+    /// ArgumentOutOfRangeException.
+    /// </summary>
+    public AchivementData Find(int id)
+    {
+        return _achivements[id];
+    }
+
+    public List<AchivementData> FindAll()
+    {
+        // Returns the live list; callers that modify it change the repository.
+        return _achivements;
+    }
+}

@@ -1,0 +1,10 @@
+namespace ExcelTest.Models;
+
+public class PaymentHistoryResult
+{
+    public PaymentHistory PaymentHistory { get; set; }
+    /// <summary>
+    /// Row errors joined with " , "; an empty string marks the row valid.
+    /// </summary>
+    public string Messages { get; set; }
+}

@@ -1,0 +1,5 @@
+public interface IBoss
+{
+    int GetHealth();
+    bool IsDead();
+}

@@ -1,0 +1,9 @@
+interface IDamageable
+{
+    int BaseDamages
+    {
+        get; set;
+    }
+
+    void MultiplyDamages(int factor);
+}

@@ -1,0 +1,8 @@
+interface ILifeTimeable
+{
+    void MultiplyLifeTime(int factor);
+    float GetLifeTime();
+    float LifeTime {
+        get; set;
+    }
+}

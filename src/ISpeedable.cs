@@ -1,0 +1,10 @@
+interface ISpeedable
+{
+    void MultiplySpeed(int factor);
+    float GetSpeed();
+    float Speed
+    {
+        get;
+        set;
+    }
+}

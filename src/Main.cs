@@ -1,0 +1,5 @@
+using Godot;
+
+public partial class Main : Node2D
+{
+}

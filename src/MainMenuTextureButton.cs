@@ -1,0 +1,12 @@
+using Godot;
+
+public partial class MainMenuTextureButton : TextureButton
+{
+    public void OnPressed()
+    {
+        // Needs a child named Label, or GetNode throws on press.
+        var text = GetNode<Label>("Label");
+        // The override is never removed here, so the label stays white.
+        text.AddThemeColorOverride("font_color", Colors.White);
+    }
+}

@@ -1,0 +1,7 @@
+namespace TestProject
+{
+    public partial class LogoutPage
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form;
+    }
+}

@@ -1,0 +1,9 @@
+namespace TestProject
+{
+    public partial class MainPage
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form;
+
+        protected global::System.Web.UI.WebControls.LoginView loginView;
+    }
+}

@@ -1,0 +1,13 @@
+namespace TestProject
+{
+    public partial class RegisterPage
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form;
+
+        protected global::System.Web.UI.WebControls.TextBox userIDTextBox;
+
+        protected global::System.Web.UI.WebControls.TextBox passwordTextBox;
+
+        protected global::System.Web.UI.WebControls.Button registerButton;
+    }
+}

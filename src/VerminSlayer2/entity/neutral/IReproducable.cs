@@ -1,0 +1,7 @@
+namespace VerminSlayer2.entity.neutral;
+public interface IReproducable
+{
+    bool AbleToReproduce {
+        get; set;
+    }
+}

@@ -1,0 +1,5 @@
+namespace VerminSlayer2.models;
+public enum DifficultyLevel
+{
+    Easy, Normal, Hard, Nightmare
+}
