@@ -146,12 +146,12 @@ public partial class Admin : Node2D
 				
 				// Envoyer les stats batch
 				GameStatManager.Instance.SendGameStats(
-					playtime: 120.5f,
-					level: 1,               // Level 1
-					waveCleared: 10,        // 10 vagues nettoyées
-					waveDead: 8,            // 8 vagues mortes
-					coinsMade: 150,         // 150 pièces gagnées
-					winBoolInt: 1,          // Victoire
+					gameDuration: 120.5f,
+					levelId: 1,             // Level 1
+					totalWaves: 10,         // 10 vagues au total
+					wavesAchieved: 8,       // 8 vagues atteintes
+					enemiesKilled: 150,     // 150 ennemis tués
+					difficultyId: 1,        // Difficulté 1
 					playerUniqueId: playerUniqueId,
 					gameSaveUniqueId: gameSaveUniqueId
 				);

@@ -117,7 +117,7 @@ public partial class AtomicBombe : WeaponBase, IRangeable, IDamageable, IAerialD
         // Cooldown is BaseCooldown minus the natural log of Level, truncated. For example, Level 1
         // gives 30 and Level 10 gives 27.7, stored as 27.
         float computedCooldown = BaseCooldown - Mathf.Log(Level);
-        SetStat(StatIndex.Cooldown, (int)computedCooldown);
+        SetStat(VSConstManager.WeaponStat.Cooldown, (int)computedCooldown);
     }
 
     private void UpdateDamages()
@@ -127,21 +127,21 @@ public partial class AtomicBombe : WeaponBase, IRangeable, IDamageable, IAerialD
         int computedDmg = BaseDamages + (BaseDamages * Quality);
         MinDamage = computedDmg - computedDmg / 8;
         MaxDamage = computedDmg + computedDmg / 8;
-        SetStat(StatIndex.AverageDamage, (MinDamage + MaxDamage) / 2);
+        SetStat(VSConstManager.WeaponStat.Dammages, (MinDamage + MaxDamage) / 2);
     }
 
     private void UpdateAmmo()
     {
         // +1 at creation
         Ammo = Quality + 1;
-        SetStat(StatIndex.Ammo, Ammo);
+        SetStat(VSConstManager.WeaponStat.Ammo, Ammo);
     }
 
     private void UpdatePower()
     {
         // Quality 0 gives a radius of 5, and each quality adds 3 tiles.
         Range = (Quality * 3) + BasePower;
-        SetStat(StatIndex.Power, Range);
+        SetStat(VSConstManager.WeaponStat.Range, Range);
     }
 
     /// <summary>

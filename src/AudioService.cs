@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Game.Util;
-using Game.Data;
 using Godot;
 
 /// <summary>
@@ -134,7 +132,8 @@ public partial class AudioService : Node
     /// </summary>
     /// <param name="musicPath">Path to the music file.</param>
     /// <param name="loop">Whether to loop the music.</param>
-    public void PlayMusic(string musicPath, bool loop = true)
+    /// <param name="fadeIn">When nothing plays, start silent and fade in over CrossfadeDuration.</param>
+    public void PlayMusic(string musicPath, bool loop = true, bool fadeIn = false)
     {
         if (string.IsNullOrEmpty(musicPath))
             throw new ArgumentNullException(nameof(musicPath), "Music path cannot be null or empty");
@@ -145,7 +144,7 @@ public partial class AudioService : Node
         if (stream == null)
             throw new NullReferenceException($"Audio stream not found at path: {musicPath}");
         
-        PlayMusic(stream, loop);
+        PlayMusic(stream, loop, fadeIn);
     }
     
     /// <summary>
@@ -153,7 +152,8 @@ public partial class AudioService : Node
     /// </summary>
     /// <param name="stream">Audio stream to play.</param>
     /// <param name="loop">Whether to loop the music.</param>
-    public void PlayMusic(AudioStream stream, bool loop = true)
+    /// <param name="fadeIn">When nothing plays, start silent and fade in over CrossfadeDuration.</param>
+    public void PlayMusic(AudioStream stream, bool loop = true, bool fadeIn = false)
     {
         if (stream == null)
             throw new ArgumentNullException(nameof(stream), "Audio stream cannot be null");
@@ -170,8 +170,14 @@ public partial class AudioService : Node
             SetStreamLoop(stream, loop);
             _currentMusicPlayer.Stream = stream;
             // Resets the volume, which a previous fade-out may have left at -80 dB.
-            _currentMusicPlayer.VolumeDb = 0;
+            _currentMusicPlayer.VolumeDb = fadeIn ? -80f : 0;
             _currentMusicPlayer.Play();
+            if (fadeIn)
+            {
+                _currentMusicTween?.Kill();
+                _currentMusicTween = CreateTween();
+                _currentMusicTween.TweenProperty(_currentMusicPlayer, "volume_db", 0f, CrossfadeDuration);
+            }
         }
         else
         {

@@ -1,6 +1,6 @@
 using System;
 using Godot;
-using VerminSlayer2.service.DamageManager;
+using static VerminSlayer2.service.DamageManager;
 
 public partial class Bombe : WeaponBase, IRangeable, IDamageable, IAerialDropable
 {
@@ -92,7 +92,7 @@ public partial class Bombe : WeaponBase, IRangeable, IDamageable, IAerialDropabl
 		// Cooldown falls with the natural log of the level and is truncated to int: level 1 gives
 		// 10, level 10 gives 10 - 2.30 = 7.7, stored as 7.
 		var newCooldown = _cooldownStandard - Mathf.Log(Level);
-		SetStat(STAT.Cooldown, (int)newCooldown);
+		SetStat(VSConstManager.WeaponStat.Cooldown, (int)newCooldown);
 	}
 
 	private void UpdateDamages()
@@ -102,19 +102,19 @@ public partial class Bombe : WeaponBase, IRangeable, IDamageable, IAerialDropabl
 		var damages = BaseDamages + BaseDamages * Quality;
 		MinDamage = damages - damages / 5;
 		MaxDamage = damages + damages / 5;
-		SetStat(STAT.Damages, (MinDamage + MaxDamage) / 2);
+		SetStat(VSConstManager.WeaponStat.Dammages, (MinDamage + MaxDamage) / 2);
 	}
 
 	private void UpdateAmmo()
 	{
 		Ammo = 3 + Quality;
-		SetStat(STAT.Ammo, Ammo);
+		SetStat(VSConstManager.WeaponStat.Ammo, Ammo);
 	}
 
 	private void UpdatePower()
 	{
 		Range = Quality + 2;
-		SetStat(STAT.Power, Range);
+		SetStat(VSConstManager.WeaponStat.Range, Range);
 	}
 
 	public override void _Process(double delta)

@@ -1,6 +1,3 @@
-using Game.Util;
-using Game.Data.Weapon;
-
 using Godot;
 
 // Service responsible for cursor management including menu navigation and weapon targeting.

@@ -1,7 +1,7 @@
 using Godot;
 using System;
 using System.Collections.Generic;
-using VerminSlayer2.service.DamageManager;
+using static VerminSlayer2.service.DamageManager;
 
 public partial class LandMine : WeaponBase, IDamageable
 {
@@ -88,7 +88,7 @@ public partial class LandMine : WeaponBase, IDamageable
 		// Natural log: level 1 keeps 10; level 10 gives 10 - 2.30 = 7.7, stored as 7 by the int
 		// cast.
 		float cooldownValue = _cooldownStandard - Mathf.Log(Level);
-		SetStat(StatRow.Cooldown, (int)cooldownValue);
+		SetStat(VSConstManager.WeaponStat.Cooldown, (int)cooldownValue);
 	}
 
 	private void OnLifeTimerTimeout()
@@ -104,14 +104,14 @@ public partial class LandMine : WeaponBase, IDamageable
 
 		MinDamage = baseDamages - baseDamages / 6;
 		MaxDamage = baseDamages + baseDamages / 6;
-		SetStat(StatRow.Damages, (MinDamage + MaxDamage) / 2);
+		SetStat(VSConstManager.WeaponStat.Dammages, (MinDamage + MaxDamage) / 2);
 	}
 
 	private void UpdateAmmo()
 	{
 		// Quality 0 gives 1 ammo, quality 2 gives 3.
 		Ammo = _defaultAmmo * (Quality + 1);
-		SetStat(StatRow.Ammo, Ammo);
+		SetStat(VSConstManager.WeaponStat.Ammo, Ammo);
 	}
 
 	private void HitNearMobs()

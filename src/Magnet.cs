@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Godot;
-using VerminSlayer2.Internal;
 using VerminSlayer2.service;
 
 [ScriptPath("res://entity/weapons/Magnet.cs")]
@@ -115,7 +114,7 @@ public partial class Magnet : WeaponBase, IRangeable, ILifeTimeable
 		float offset = Mathf.Log(Level);
 		float newCooldown = BaseCooldown - offset;
 		// The cooldown is truncated to an int. At level 3, 5 - ln 3 ≈ 3.90 is stored as 3.
-		SetStat((int)stats.Cooldown, (int)newCooldown);
+		SetStat((int)VSConstManager.WeaponStat.Cooldown, (int)newCooldown);
 	}
 
 	private void UpdateLifetime()
@@ -123,13 +122,13 @@ public partial class Magnet : WeaponBase, IRangeable, ILifeTimeable
 		// Lifetime grows with the log of Level. Level 1 adds nothing and level 10 adds about 2.3
 		// seconds.
 		LifeTime = BaseLifeTime + Mathf.Log(Level);
-		SetStat((int)stats.LifeTime, (int)LifeTime);
+		SetStat((int)VSConstManager.WeaponStat.LifeTime, (int)LifeTime);
 	}
 
 	private void UpdateAmmo()
 	{
 		Ammo = 1 + Quality;
-		SetStat((int)stats.Ammo, Ammo);
+		SetStat((int)VSConstManager.WeaponStat.Ammo, Ammo);
 	}
 
 	private void UpdatePower()
@@ -137,7 +136,7 @@ public partial class Magnet : WeaponBase, IRangeable, ILifeTimeable
 		// Range is added to, not recomputed from a base, so each call raises it again by the full
 		// Quality, and MultiplyRange results carry over.
 		Range += Quality;
-		SetStat((int)stats.Speed, Range);
+		SetStat((int)VSConstManager.WeaponStat.Speed, Range);
 	}
 
 

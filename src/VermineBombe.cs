@@ -116,7 +116,7 @@ public partial class VermineBombe : WeaponBase, IRangeable, IDamageable, IAerial
 	private void UpdateCooldown()
 	{
 		// The cast truncates, so a cooldown of 2.7 shows as 2.
-		SetStat(WeaponStatIcons.Icon.Cooldown, (int)Cooldown);
+		SetStat(VSConstManager.WeaponStat.Cooldown, (int)Cooldown);
 	}
 
 	private void UpdateDamages()
@@ -127,14 +127,14 @@ public partial class VermineBombe : WeaponBase, IRangeable, IDamageable, IAerial
 		MinDamage = baseDmg - baseDmg / 8; // 87.5%
 		MaxDamage = baseDmg + baseDmg / 8; // 112.5%
 
-		SetStat(WeaponStatIcons.Icon.Damages, (MinDamage + MaxDamage) / 2);
+		SetStat(VSConstManager.WeaponStat.Dammages, (MinDamage + MaxDamage) / 2);
 	}
 
 	private void UpdateAmmo()
 	{
 		// Quality 0 gives 1 ammo.
 		Ammo = base.Quality + 1;
-		SetStat(WeaponStatIcons.Icon.Ammos, Ammo);
+		SetStat(VSConstManager.WeaponStat.Ammo, Ammo);
 	}
 
 	private void UpdatePower()
@@ -143,7 +143,7 @@ public partial class VermineBombe : WeaponBase, IRangeable, IDamageable, IAerial
 		// power.
 		Range = base.Quality * 3 + BasePower;
 
-		SetStat(WeaponStatIcons.Icon.Power, Range);
+		SetStat(VSConstManager.WeaponStat.Range, Range);
 	}
 
 	/// <summary>

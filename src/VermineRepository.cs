@@ -2,6 +2,7 @@ using Godot;
 using System;
 using System.Collections.Generic;
 using VerminSlayer2.models;
+using VerminSlayer2.entity.neutral.component;
 
 public partial class VermineRepository : Node
 {

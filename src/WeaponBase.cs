@@ -45,6 +45,8 @@ public abstract partial class WeaponBase : Node2D
             };
         }
     }
+    protected void SetStat(VSConstManager.WeaponStat weaponStat, int value) => SetStat((int)weaponStat, value);
+
     /// <summary>
     /// This returns the live dictionary, so changes made by callers alter the weapon's stats.
     /// </summary>

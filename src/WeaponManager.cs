@@ -70,7 +70,7 @@ public partial class WeaponManager : Node
 
 		// Init players weapons
 		Weapons = new List<WeaponBase>();
-		Weapons.Add(WeaponRepository.Instance.GetWeaponInstance((int)WeaponRepository.WeaponId.Laser));
+		Weapons.Add(WeaponRepository.Instance.GetWeaponInstance(PlayerInfoManager.InsectNetWeaponId));
 		var weaponsEquiped = PlayerInfoManager.Instance.WeaponsEquiped;
 		// Empty entries (-1) are skipped, so list indexes shift past a gap. With equipped [5, -1,
 		// 7], Weapons[2] holds weapon 7, but _ammos[2] and the cooldown of slot 2 stay those of
@@ -131,7 +131,7 @@ public partial class WeaponManager : Node
 
 	private void InitCooldownsAmmos()
 	{
-		WeaponBase laser = WeaponRepository.Instance.GetWeaponInstance((int)WeaponRepository.WeaponId.Laser);
+		WeaponBase laser = WeaponRepository.Instance.GetWeaponInstance(PlayerInfoManager.InsectNetWeaponId);
 		_cooldown1.WaitTime = ApplySpeedBonusToCooldown(laser.Cooldown);
 		_ammos[0] = laser.Ammo;
 		var weaponsEquiped = PlayerInfoManager.Instance.WeaponsEquiped;
@@ -321,7 +321,7 @@ public partial class WeaponManager : Node
 		// differ from _currentWeapon when the list has gaps.
 		if (_weaponSlotId == 0)
 		{
-			weaponId = (int)WeaponRepository.WeaponId.Laser;
+			weaponId = PlayerInfoManager.InsectNetWeaponId;
 		}
 		else
 		{

@@ -133,7 +133,7 @@ public partial class WormHole : WeaponBase, ILifeTimeable
         var cooldown = BaseCooldown - Mathf.Log(Level);
         // The int cast truncates, so 7.70 becomes 7; Level must be at least 1, because Log(0) is
         // negative infinity.
-        SetStat(weaponStat: weaponStat.cooldown, value: (int)cooldown); // not trusting automatic casting
+        SetStat(weaponStat: VSConstManager.WeaponStat.Cooldown, value: (int)cooldown); // not trusting automatic casting
     }
 
     private void UpdateAmmo()
@@ -141,7 +141,7 @@ public partial class WormHole : WeaponBase, ILifeTimeable
         // Quality is offset by one so quality 0 still gets BaseAmmo, e.g. base 2 at quality 2
         // gives 6.
         Ammo = BaseAmmo * (Quality + 1);
-        SetStat(weaponStat: weaponStat.ammo, value: Ammo);
+        SetStat(weaponStat: VSConstManager.WeaponStat.Ammo, value: Ammo);
     }
 
     // only exit portal will let you go in

@@ -1,5 +1,4 @@
 using Godot;
-using VerminSlayer2.entity;
 
 namespace VerminSlayer2.service
 {
