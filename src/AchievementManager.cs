@@ -428,7 +428,7 @@ public partial class AchievementManager : Node
   /// cast to int, and the expression runs with this node as base instance, so formulas can read its
   /// public properties.
   /// </summary>
-  private int Evaluate(string command, string[] variableNames = null, object[] variableValues = null)
+  private int Evaluate(string command, string[] variableNames = null, Variant[] variableValues = null)
   {
     var expression = new Expression();
     var error = expression.Parse(command, variableNames);
@@ -439,7 +439,7 @@ public partial class AchievementManager : Node
     }
 
     // Execute the expression with the inputs and return the result.
-    return (int)expression.Execute(new Godot.Collections.Array((variableValues ?? new object[0]).Select(v => (Variant)v)), this);
+    return (int)expression.Execute(new Godot.Collections.Array(variableValues ?? new Variant[0]), this);
   }
 
 

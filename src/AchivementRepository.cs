@@ -15,7 +15,7 @@ public partial class AchivementRepository : Node
         {
             Id = 1,
             Title = "Finish exp_goal level",
-            Variable = "level_play_count",
+            Variable = "LevelPlayCount",
             Goal = "exp_level",
             CoinsReward = 500,
             DiamondsReward = 90,
@@ -25,7 +25,7 @@ public partial class AchivementRepository : Node
         {
             Id = 2,
             Title = "Kill exp_goal vermines",
-            Variable = "vermines_kill_count",
+            Variable = "VerminKillCount",
             Goal = "exp_level * exp_level * 10",
             CoinsReward = 1000,
             DiamondsReward = 90,
@@ -35,7 +35,7 @@ public partial class AchivementRepository : Node
         {
             Id = 3,
             Title = "Upgrade weapons exp_goal times",
-            Variable = "upgrade_count",
+            Variable = "UpgradeCount",
             Goal = "exp_level * exp_level",
             CoinsReward = 1000,
             DiamondsReward = 90,
@@ -45,7 +45,7 @@ public partial class AchivementRepository : Node
         {
             Id = 4,
             Title = "Buy exp_goal weapons from the market",
-            Variable = "weapons_count",
+            Variable = "WeaponsCount",
             Goal = "exp_level",
             CoinsReward = 1000,
             DiamondsReward = 90,

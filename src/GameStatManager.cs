@@ -214,7 +214,7 @@ public partial class GameStatManager : Node
 			$"X-Auth-Token: {authToken}"
 		};
 		
-		var error = _httpRequest.Request(ApiEndpointUrl, headers, HttpClient.Method.Post, jsonData);
+		var error = _httpRequest.Request((string)ProjectSettings.GetSetting("game_stats/api_endpoint_url", ApiEndpointUrl), headers, HttpClient.Method.Post, jsonData);
 		
 		if (error != Error.Ok)
 		{

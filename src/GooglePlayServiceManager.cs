@@ -88,6 +88,7 @@ public partial class GooglePlayServiceManager : Node
 	private void OnSignInSuccess(string accountId)
     {
         _state = States.Connected;
+		EmitSignal(SignalName.OnPlayerConnect);
 		GPGS.Call("loadPlayerInfo");
     }
 	private void OnSignInFailed(int errorCode)

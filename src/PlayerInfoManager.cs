@@ -68,6 +68,7 @@ public partial class PlayerInfoManager : Node
     public override void _Ready()
     {
         InitializeEnergy();
+        MigrateOldSaveFile();
         LoadData();
         InstantiateStuff();
         Instance = this;
