@@ -1,7 +1,7 @@
 using ExcelDataReader;
 using ExcelTest.Models;
-using LP.CommissionEngine.Core.Domain;
-using LP.Utilities;
+using EVBERO.CommissionEngine.Core.Domain;
+using EVBERO.Utilities;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
