@@ -1,0 +1,192 @@
+// Stands in for the Godot engine's Tween: property, callback and interval steps, sequential or parallel,
+// loops, easing, driven by the scene tree's frame step and stopped by pause through the node it is bound to.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Godot
+{
+    public partial class Tween : RefCounted
+    {
+        public enum TransitionType { Linear = 0, Sine = 1, Quint = 2, Quart = 3, Quad = 4, Expo = 5, Elastic = 6, Cubic = 7, Circ = 8, Bounce = 9, Back = 10, Spring = 11 }
+        public enum EaseType { In = 0, Out = 1, InOut = 2, OutIn = 3 }
+        public new class SignalName : RefCounted.SignalName { public static readonly StringName Finished = "finished", LoopFinished = "loop_finished", StepFinished = "step_finished"; }
+        public event Action Finished { add => Connect(SignalName.Finished, Callable.From(value)); remove => Disconnect(SignalName.Finished, Callable.From(value)); }
+
+        private readonly Node _bound;
+        private readonly List<List<Tweener>> _steps = new();
+        private int _current, _loops = 1, _loopsDone;
+        private bool _running = true, _valid = true, _stepStarted, _parallelAll, _nextParallel;
+        private TransitionType _trans = TransitionType.Linear;
+        private EaseType _ease = EaseType.InOut;
+        internal long CreatedFrame;
+
+        internal Tween(Node bound) { _bound = bound; }
+
+        private T Append<T>(T tweener) where T : Tweener
+        {
+            if ((_parallelAll || _nextParallel) && _steps.Count > 0) _steps[^1].Add(tweener); else _steps.Add(new List<Tweener> { tweener });
+            _nextParallel = false;
+            return tweener;
+        }
+
+        public PropertyTweener TweenProperty(GodotObject @object, NodePath property, Variant finalVal, double duration) =>
+            Append(new PropertyTweener(@object, property, finalVal, duration, _trans, _ease));
+        public CallbackTweener TweenCallback(Callable callback) => Append(new CallbackTweener(callback));
+        public IntervalTweener TweenInterval(double time) => Append(new IntervalTweener(time));
+
+        public Tween SetParallel(bool parallel = true) { _parallelAll = parallel; return this; }
+        public Tween Parallel() { _nextParallel = true; return this; }
+        public Tween Chain() { _nextParallel = false; _steps.Add(new List<Tweener>()); return this; }
+        public Tween SetLoops(int loops = 0) { _loops = loops; return this; }
+        public Tween SetEase(EaseType ease) { _ease = ease; return this; }
+        public Tween SetTrans(TransitionType trans) { _trans = trans; return this; }
+
+        public bool IsRunning() => _running && _valid;
+        public bool IsValid() => _valid;
+        public void Play() { if (_valid) _running = true; }
+        public void Pause() => _running = false;
+        public void Stop() { _running = false; _current = 0; _loopsDone = 0; _stepStarted = false; }
+        public void Kill() { _running = false; _valid = false; }
+
+        /// <summary>Moves the tween on by one frame; false once it is done with (finished or killed).</summary>
+        internal bool Advance(double delta)
+        {
+            if (!_valid) return false;
+            if (!_running) return true;
+            if (_bound != null && !IsInstanceValid(_bound)) { Kill(); return false; }
+            if (_bound != null && !_bound.CanProcess()) return true;
+            if (_steps.Count == 0) { GD.PushError("Tween without commands, aborting."); Kill(); return false; }
+            for (int guard = 0; _running && guard < 10000; guard++)
+            {
+                var step = _steps[_current];
+                if (!_stepStarted) { foreach (var t in step) t.Start(); _stepStarted = true; }
+                double left = step.Count == 0 ? delta : double.MaxValue;
+                foreach (var t in step.ToList()) left = Math.Min(left, t.Advance(delta));
+                if (left < 0) break;
+                delta = left;
+                _stepStarted = false;
+                if (++_current < _steps.Count) continue;
+                _current = 0;
+                _loopsDone++;
+                if (_loops > 0 && _loopsDone >= _loops)
+                {
+                    _running = false;
+                    EmitSignal(SignalName.Finished);
+                    if (!_running) _valid = false;
+                    return _valid;
+                }
+                EmitSignal(SignalName.LoopFinished, _loopsDone);
+                if (delta <= 0) break;
+            }
+            return true;
+        }
+
+        internal static double Ease(double t, TransitionType trans, EaseType ease)
+        {
+            Func<double, double> @in = trans switch
+            {
+                TransitionType.Sine => x => 1 - Math.Cos(x * Math.PI / 2),
+                TransitionType.Quad => x => x * x,
+                TransitionType.Cubic => x => x * x * x,
+                TransitionType.Quart => x => Math.Pow(x, 4),
+                TransitionType.Quint => x => Math.Pow(x, 5),
+                TransitionType.Expo => x => x == 0 ? 0 : Math.Pow(2, 10 * x - 10),
+                TransitionType.Circ => x => 1 - Math.Sqrt(1 - x * x),
+                _ => x => x,
+            };
+            return ease switch
+            {
+                EaseType.In => @in(t),
+                EaseType.Out => 1 - @in(1 - t),
+                EaseType.InOut => t < 0.5 ? @in(2 * t) / 2 : 1 - @in(2 - 2 * t) / 2,
+                _ => t < 0.5 ? (1 - @in(1 - 2 * t)) / 2 : 0.5 + @in(2 * t - 1) / 2,
+            };
+        }
+    }
+
+    public abstract partial class Tweener : RefCounted
+    {
+        public new class SignalName : RefCounted.SignalName { public static readonly StringName Finished = "finished"; }
+        protected double Elapsed;
+        internal virtual void Start() => Elapsed = 0;
+        /// <summary>Adds the frame's time; returns the time left over past this tweener's end (negative while it runs).</summary>
+        internal abstract double Advance(double delta);
+    }
+
+    public partial class PropertyTweener : Tweener
+    {
+        private readonly GodotObject _target;
+        private readonly NodePath _property;
+        private readonly Variant _final;
+        private readonly double _duration;
+        private Variant _initial, _to;
+        private Variant? _from;
+        private double _delay;
+        private bool _relative;
+        private Tween.TransitionType _trans;
+        private Tween.EaseType _ease;
+
+        internal PropertyTweener(GodotObject target, NodePath property, Variant final, double duration, Tween.TransitionType trans, Tween.EaseType ease)
+        { _target = target; _property = property; _final = final; _duration = duration; _trans = trans; _ease = ease; }
+
+        public PropertyTweener SetEase(Tween.EaseType ease) { _ease = ease; return this; }
+        public PropertyTweener SetTrans(Tween.TransitionType trans) { _trans = trans; return this; }
+        public PropertyTweener SetDelay(double delay) { _delay = delay; return this; }
+        public PropertyTweener From(Variant value) { _from = value; return this; }
+        public PropertyTweener AsRelative() { _relative = true; return this; }
+
+        internal override void Start()
+        {
+            base.Start();
+            if (!IsInstanceValid(_target)) return;
+            _initial = _from ?? _target.GetIndexed(_property);
+            _to = _relative ? Lerp(_initial, _final, 1, true) : _final;
+        }
+
+        internal override double Advance(double delta)
+        {
+            Elapsed += delta;
+            double end = _delay + _duration;
+            if (Elapsed < _delay || !IsInstanceValid(_target)) return Elapsed - end;
+            double t = _duration <= 0 ? 1 : Math.Min(1, (Elapsed - _delay) / _duration);
+            _target.SetIndexed(_property, Lerp(_initial, _to, Tween.Ease(t, _trans, _ease), false));
+            return Elapsed - end;
+        }
+
+        private static Variant Lerp(Variant a, Variant b, double t, bool add)
+        {
+            float f = (float)t;
+            return (a.Obj, b.Obj) switch
+            {
+                (Vector2 x, Vector2 y) => add ? x + y : x + (y - x) * f,
+                (Color x, Color y) => add ? new Color(x.R + y.R, x.G + y.G, x.B + y.B, x.A + y.A) : new Color(x.R + (y.R - x.R) * f, x.G + (y.G - x.G) * f, x.B + (y.B - x.B) * f, x.A + (y.A - x.A) * f),
+                (long or double, long or double) => add ? (double)a + (double)b : (double)a + ((double)b - (double)a) * t,
+                _ => t >= 1 || add ? b : a,
+            };
+        }
+    }
+
+    public partial class CallbackTweener : Tweener
+    {
+        private readonly Callable _callback;
+        private double _delay;
+        private bool _done;
+        internal CallbackTweener(Callable callback) { _callback = callback; }
+        public CallbackTweener SetDelay(double delay) { _delay = delay; return this; }
+        internal override void Start() { base.Start(); _done = false; }
+        internal override double Advance(double delta)
+        {
+            Elapsed += delta;
+            if (!_done && Elapsed >= _delay) { _done = true; var c = _callback; EngineHost.Guard(() => c.Call()); }
+            return Elapsed - _delay;
+        }
+    }
+
+    public partial class IntervalTweener : Tweener
+    {
+        private readonly double _time;
+        internal IntervalTweener(double time) { _time = time; }
+        internal override double Advance(double delta) { Elapsed += delta; return Elapsed - _time; }
+    }
+}
