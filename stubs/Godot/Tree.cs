@@ -23,6 +23,8 @@ namespace Godot
             ResDir = Path.GetFullPath(projectDir);
             UserDir = Path.GetFullPath(userDir);
             Directory.CreateDirectory(UserDir);
+            System.Diagnostics.Trace.Listeners.Clear();
+            System.Diagnostics.Trace.Listeners.Add(new AssertListener());
             Deferred.Clear();
             DeleteQueue.Clear();
             ProjectSettings.Load(Path.Combine(ResDir, "project.godot"));
@@ -53,6 +55,14 @@ namespace Godot
             var doomed = DeleteQueue.ToList();
             DeleteQueue.Clear();
             foreach (var n in doomed) n.Free();
+        }
+
+        /// <summary>The engine prints a failed Debug.Assert and goes on (the default listener would end the process).</summary>
+        private sealed class AssertListener : System.Diagnostics.TraceListener
+        {
+            public override void Write(string message) => Console.Error.Write(message);
+            public override void WriteLine(string message) => Console.Error.WriteLine(message);
+            public override void Fail(string message, string detailMessage) => GD.PushError($"Assertion failed: {message} {detailMessage}".TrimEnd());
         }
 
         /// <summary>What the engine does with an exception thrown by a script's callback: print it and go on.</summary>
