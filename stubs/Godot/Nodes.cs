@@ -401,7 +401,12 @@ namespace Godot
         public static bool IsAnythingPressed() => false;
         public static bool IsMouseButtonPressed(MouseButton button) => false;
         public static bool IsKeyPressed(Key keycode) => false;
-        public static void SetCustomMouseCursor(Resource image, CursorShape shape = CursorShape.Arrow, Vector2? hotspot = null) { }
+        /// <summary>The image the window shows for each cursor shape; a null image gives the shape back to the system.</summary>
+        internal static readonly Dictionary<CursorShape, Resource> CustomCursors = new();
+        public static void SetCustomMouseCursor(Resource image, CursorShape shape = CursorShape.Arrow, Vector2? hotspot = null)
+        {
+            if (image == null) CustomCursors.Remove(shape); else CustomCursors[shape] = image;
+        }
     }
 
     public static partial class InputMap

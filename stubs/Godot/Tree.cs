@@ -33,6 +33,7 @@ namespace Godot
             TranslationServer.Load();
             AudioServer.Load();
             InputMap.Load();
+            Input.CustomCursors.Clear();
             var tree = new SceneTree();
             Engine.MainLoop = tree;
             return tree;
@@ -40,6 +41,9 @@ namespace Godot
 
         /// <summary>One frame: processing, timers, HTTP, tweens, then deferred calls, then the nodes queued for deletion.</summary>
         public static void Iterate(double delta) => (Engine.GetMainLoop() as SceneTree)?.Step(delta);
+
+        /// <summary>The image the window shows for a cursor shape (null: the system's own cursor).</summary>
+        public static Resource CustomCursor(Input.CursorShape shape) => Input.CustomCursors.GetValueOrDefault(shape);
 
         internal static void Defer(GodotObject target, Action call) => Deferred.Enqueue((target, call));
 
