@@ -8,10 +8,12 @@ namespace GodotHost;
 
 public static class Boot
 {
-    /// <summary>Starts the tree for the project folder (res://) and the user folder (user://) and adds the autoloads.</summary>
-    public static SceneTree Start(string projectDir, string userDir)
+    /// <summary>Starts the tree for the project folder (res://) and the user folder (user://) and adds the autoloads;
+    /// beforeAutoloads runs once the engine is up (singletons of plugins, settings given at launch).</summary>
+    public static SceneTree Start(string projectDir, string userDir, Action beforeAutoloads = null)
     {
         var tree = EngineHost.Start(projectDir, userDir);
+        beforeAutoloads?.Invoke();
         var assembly = Assembly.Load((string)ProjectSettings.GetSetting("dotnet/project/assembly_name", "Game"));
         foreach (var (name, path) in Autoloads(System.IO.Path.Combine(projectDir, "project.godot")))
         {
@@ -46,9 +48,9 @@ public static class Boot
     }
 
     /// <summary>The whole run: start, main scene, frames of 1/60 s; returns the exit code.</summary>
-    public static int Run(string projectDir, string userDir, int frames)
+    public static int Run(string projectDir, string userDir, int frames, Action beforeAutoloads = null)
     {
-        var tree = Start(projectDir, userDir);
+        var tree = Start(projectDir, userDir, beforeAutoloads);
         var main = (string)ProjectSettings.GetSetting("application/run/main_scene", "");
         GD.Print($"Main scene: {main}");
         var error = tree.ChangeSceneToFile(main);
