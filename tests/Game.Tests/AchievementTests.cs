@@ -1,15 +1,11 @@
 namespace Game.Tests;
 
-public sealed class AchievementTests : IDisposable
+public sealed class AchievementTests : Started
 {
-    private readonly string _user = Directory.CreateTempSubdirectory("game-achievements-").FullName;
-
-    public void Dispose() => Directory.Delete(_user, true);
-
     [Fact]
     public void An_achievement_counts_once_its_goal_is_met_and_the_counters_survive_a_new_start()
     {
-        GodotHost.Boot.Start(StartTests.SrcDir(), _user);
+        GodotHost.Boot.Start(StartTests.SrcDir(), User);
         var achievements = AchievementManager.Instance;
         Assert.Equal(0, achievements.GetObtainedAchievementsCount());
 
@@ -20,7 +16,7 @@ public sealed class AchievementTests : IDisposable
         achievements.IncrementVerminKillCount(); // 10, and saves
         Assert.Equal(2, achievements.GetObtainedAchievementsCount());
 
-        GodotHost.Boot.Start(StartTests.SrcDir(), _user);
+        GodotHost.Boot.Start(StartTests.SrcDir(), User);
         var reloaded = AchievementManager.Instance;
         Assert.NotSame(achievements, reloaded);
         Assert.Equal((1, 10, 3), (reloaded.LevelPlayCount, reloaded.VerminKillCount, reloaded.DailyConnectionCount));

@@ -5,18 +5,14 @@ using PlayGamesPlugin;
 
 namespace Game.Tests;
 
-public sealed class SignInTests : IDisposable
+public sealed class SignInTests : Started
 {
-    private readonly string _user = Directory.CreateTempSubdirectory("game-signin-").FullName;
-
-    public void Dispose() => Directory.Delete(_user, true);
-
     [Fact]
     public void Sign_in_through_the_plugin_connects_uploads_the_score_and_names_the_player_in_the_stats()
     {
         using var server = new StatsServer(StatsTests.FreePort());
         var plugin = new PlayGamesServices("p_42");
-        GodotHost.Boot.Start(StartTests.SrcDir(), _user, () =>
+        GodotHost.Boot.Start(StartTests.SrcDir(), User, () =>
         {
             Engine.RegisterSingleton("GodotPlayGamesServices", plugin);
             ProjectSettings.SetSetting("game_stats/api_endpoint_url", server.Url);
@@ -26,8 +22,8 @@ public sealed class SignInTests : IDisposable
         int connects = 0;
         service.OnPlayerConnect += () => connects++;
 
-        EngineHost.Iterate(1.0 / 60); // the plugin answers the sign-in
-        EngineHost.Iterate(1.0 / 60); // then the player info
+        Frames(1); // the plugin answers the sign-in
+        Frames(1); // then the player info
 
         Assert.Equal((GooglePlayServiceManager.States.Connected, 1), (service.GetState(), connects));
         PlayerInfoManager.Instance.AddDiamonds(120);

@@ -6,12 +6,8 @@ using Godot;
 
 namespace Game.Tests;
 
-public sealed class StatsTests : IDisposable
+public sealed class StatsTests : Started
 {
-    private readonly string _user = Directory.CreateTempSubdirectory("game-stats-").FullName;
-
-    public void Dispose() => Directory.Delete(_user, true);
-
     internal static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
@@ -27,7 +23,7 @@ public sealed class StatsTests : IDisposable
         (long, long)? answer = null;
         GameStatManager.Instance.ApiRequestCompleted += (result, code, _) => answer = (result, code);
         GameStatManager.Instance.SendGameStats(95.5f, 3, 10, 7, 42, 1, "player-uid", "save-uid");
-        for (int i = 0; i < 1000 && answer == null; i++) { EngineHost.Iterate(1.0 / 60); Thread.Sleep(5); }
+        for (int i = 0; i < 1000 && answer == null; i++) { Frames(1); Thread.Sleep(5); }
         return answer ?? throw new TimeoutException("ApiRequestCompleted was not emitted");
     }
 
@@ -38,7 +34,7 @@ public sealed class StatsTests : IDisposable
     {
         using var server = new StatsServer(FreePort());
         var url = serverUp ? server.Url : $"http://127.0.0.1:{FreePort()}/api/game-data";
-        GodotHost.Boot.Start(StartTests.SrcDir(), _user, () => ProjectSettings.SetSetting("game_stats/api_endpoint_url", url));
+        GodotHost.Boot.Start(StartTests.SrcDir(), User, () => ProjectSettings.SetSetting("game_stats/api_endpoint_url", url));
         var stats = GameStatManager.Instance;
         stats.StartRecord(3);
         stats.RegisterShot(0); stats.RegisterShot(0); stats.RegisterShot(2);
