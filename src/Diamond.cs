@@ -7,11 +7,10 @@ public partial class Diamond : Node2D
 	}
 
 	/// <summary>
-	/// Picked up by a tap on its tile: the level counts it and the diamond goes.
+	/// Picked up by a tap on its tile: the diamond goes. The level counted it when it dropped.
 	/// </summary>
 	public void PickUp()
 	{
-		GetNode<LevelManager>("/root/Level").IncrementDiamonds();
 		QueueFree();
 	}
 

@@ -189,6 +189,7 @@ public partial class LevelManager : Node2D
 	///<param name="vermine"></param>
 	public void OnMobDied(Vermine vermine)
 	{
+		DropDiamondScene(vermine);
 	}
 
 	/// <summary>

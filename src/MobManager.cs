@@ -52,6 +52,7 @@ public partial class MobManager : Node
 	public void OnMobDied(Vermine vermine)
 	{
 		KillCount += 1;
+		AchievementManager.Instance.IncrementVerminKillCount();
 
 		// Mobs with zero or negative coins award nothing, but the coin count display is refreshed
 		// and a coin is dropped either way.

@@ -147,6 +147,7 @@ public partial class PlayerInfoManager : Node
         Coins = 0;
         ResearchCoins = 0;
         CapturedVermines = new();
+        VerminesKnown = Array.Empty<int>();
         Energy = 50;
         IntroWasPlayed = false;
         TutorialsData = new List<bool> { true, true, true };

@@ -167,6 +167,12 @@ public partial class WaveManager : Node
                 int index = rng.Next(vermines.Count);
                 vermines[index].Coins += 1;
             }
+            // Add diamonds
+            for(int i = 0; i < waveChapterReward.Diamonds; i++)
+            {
+                int index = rng.Next(vermines.Count);
+                vermines[index].Diamonds += 1;
+            }
 
             foreach(var vermine in vermines) 
             {

@@ -44,6 +44,24 @@ public sealed class ProgressTests : Started
         Assert.Empty(Directory.GetFiles(User, "*.save"));
     }
 
+    [Fact]
+    public void A_new_game_starts_with_an_empty_codex_after_another_slot_was_loaded()
+    {
+        Start();
+        Player.CreateNewSlot(1, DifficultyLevel.Easy);
+        Player.AddCapturedVermine(4);
+        Player.AddCapturedVermine(6);
+        Player.Save();
+        Player.LoadSlot(1);
+        Assert.Equal(new[] { 4, 6 }, Player.VerminesKnown);
+
+        Player.CreateNewSlot(2, DifficultyLevel.Easy);
+        Assert.Empty(Player.VerminesKnown);
+        Assert.Empty(Player.CapturedVermines);
+        Player.LoadSlot(2);
+        Assert.Empty(Player.VerminesKnown);
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]

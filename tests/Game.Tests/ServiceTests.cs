@@ -117,7 +117,7 @@ public sealed class ServiceTests : Started
     }
 
     [Fact]
-    public void A_picked_up_diamond_counts_in_the_level_and_goes_at_the_frame_end()
+    public void A_picked_up_diamond_goes_at_the_frame_end_and_is_not_counted_again()
     {
         Start();
         var level = new LevelManager { Name = "Level" };
@@ -126,7 +126,7 @@ public sealed class ServiceTests : Started
         level.AddChild(diamond);
 
         diamond.Call("PickUp"); // as WeaponManager calls it on a tapped tile's diamonds
-        Assert.Equal(1, level.GetDiamonds());
+        Assert.Equal(0, level.GetDiamonds()); // the level counted it when it dropped
         Assert.True(GodotObject.IsInstanceValid(diamond));
         Frames(1);
         Assert.False(GodotObject.IsInstanceValid(diamond));
