@@ -45,7 +45,6 @@ namespace Godot
         private readonly string _p;
         public NodePath() { _p = ""; }
         public NodePath(string path) { _p = path ?? ""; }
-        public bool IsAbsolute() => _p.StartsWith('/');
         public bool IsEmpty => _p.Length == 0;
         internal string NodePart => _p.Contains(':') ? _p[.._p.IndexOf(':')] : _p;
         internal string SubPart => _p.Contains(':') ? _p[(_p.IndexOf(':') + 1)..] : "";
@@ -171,18 +170,9 @@ namespace Godot
         public static Variant From<T>(in T from) => FromObject(from);
         public static Variant CreateFrom<T>(in T from) => FromObject(from);
 
-        public bool AsBool() => (bool)ToType(typeof(bool));
-        public int AsInt32() => (int)ToType(typeof(int));
-        public long AsInt64() => (long)ToType(typeof(long));
-        public float AsSingle() => (float)ToType(typeof(float));
-        public double AsDouble() => (double)ToType(typeof(double));
         public string AsString() => (string)ToType(typeof(string));
-        public StringName AsStringName() => (StringName)ToType(typeof(StringName));
-        public Vector2 AsVector2() => (Vector2)ToType(typeof(Vector2));
         public int[] AsInt32Array() => (int[])ToType(typeof(int[]));
         public string[] AsStringArray() => (string[])ToType(typeof(string[]));
-        public byte[] AsByteArray() => (byte[])ToType(typeof(byte[]));
-        public GodotObject AsGodotObject() => _o as GodotObject;
         public Collections.Dictionary AsGodotDictionary() => (Collections.Dictionary)ToType(typeof(Collections.Dictionary));
         public Collections.Dictionary<TKey, TValue> AsGodotDictionary<TKey, TValue>() => new(AsGodotDictionary());
         public Collections.Array AsGodotArray() => (Collections.Array)ToType(typeof(Collections.Array));
@@ -298,7 +288,7 @@ namespace Godot
     public partial class GodotObject : IDisposable
     {
         [Flags] public enum ConnectFlags { Deferred = 1, Persist = 2, OneShot = 4, ReferenceCounted = 8 }
-        public class SignalName { public static readonly StringName ScriptChanged = "script_changed"; public static readonly StringName PropertyListChanged = "property_list_changed"; }
+        public class SignalName { }
 
         private static ulong _nextId = 1;
         private readonly ulong _id = _nextId++;
@@ -306,7 +296,6 @@ namespace Godot
         private Dictionary<string, List<(Callable callable, uint flags)>> _connections;
         private HashSet<string> _userSignals;
 
-        public ulong GetInstanceId() => _id;
         public static bool IsInstanceValid(GodotObject instance) => instance != null && !instance._freed;
         internal bool Freed => _freed;
         public void Free() => FreeObject();
@@ -322,7 +311,6 @@ namespace Godot
             while (t.Assembly != typeof(GodotObject).Assembly) t = t.BaseType;
             return t.Name == nameof(GodotObject) ? "Object" : t.Name;
         }
-        public bool IsClass(string @class) { for (var t = GetType(); t != null; t = t.BaseType) if (t.Name == @class) return true; return false; }
         public override string ToString() => $"<{GetClass()}#{_id}>";
 
         // ---- signals ----
@@ -499,9 +487,8 @@ namespace Godot
 
     public partial class Resource : RefCounted
     {
-        public new class SignalName : RefCounted.SignalName { public static readonly StringName Changed = "changed"; }
+        public new class SignalName : RefCounted.SignalName { }
         public string ResourcePath { get; set; } = "";
-        public string ResourceName { get; set; } = "";
         public Resource Duplicate(bool subresources = false) { var r = (Resource)MemberwiseClone(); r.ResourcePath = ""; return r; }
     }
 }

@@ -15,12 +15,9 @@ namespace Godot
         public static Vector2 Left => new(-1, 0);
         public static Vector2 Right => new(1, 0);
         public float Length() => MathF.Sqrt(X * X + Y * Y);
-        public float LengthSquared() => X * X + Y * Y;
         public Vector2 Normalized() { float l = Length(); return l == 0 ? this : new Vector2(X / l, Y / l); }
         public float DistanceTo(Vector2 to) => (to - this).Length();
-        public float Angle() => MathF.Atan2(Y, X);
         public float AngleTo(Vector2 to) => MathF.Atan2(X * to.Y - Y * to.X, X * to.X + Y * to.Y);
-        public float Dot(Vector2 with) => X * with.X + Y * with.Y;
         public Vector2 Rotated(float angle) { float s = MathF.Sin(angle), c = MathF.Cos(angle); return new Vector2(X * c - Y * s, X * s + Y * c); }
         public Vector2 MoveToward(Vector2 to, float delta) { var d = to - this; float l = d.Length(); return l <= delta || l < 1e-6f ? to : this + d / l * delta; }
         public Vector2 Lerp(Vector2 to, float weight) => this + (to - this) * weight;
@@ -112,17 +109,12 @@ namespace Godot
     {
         public static Color Aqua => new(0f, 1f, 1f);
         public static Color Beige => new(0.96f, 0.96f, 0.86f);
-        public static Color Black => new(0f, 0f, 0f);
         public static Color CornflowerBlue => new(0.39f, 0.58f, 0.93f);
         public static Color Crimson => new(0.86f, 0.08f, 0.24f);
         public static Color DarkGray => new(0.66f, 0.66f, 0.66f);
-        public static Color Gray => new(0.75f, 0.75f, 0.75f);
-        public static Color Green => new(0f, 1f, 0f);
         public static Color Red => new(1f, 0f, 0f);
-        public static Color Transparent => new(1f, 1f, 1f, 0f);
         public static Color WebPurple => new(0.5f, 0f, 0.5f);
         public static Color White => new(1f, 1f, 1f);
-        public static Color Yellow => new(1f, 1f, 0f);
     }
 
     public static class Mathf
@@ -141,7 +133,6 @@ namespace Godot
         public static float Log(float s) => MathF.Log(s);
         public static float Pow(float x, float y) => MathF.Pow(x, y);
         public static float DegToRad(float deg) => deg * (Pi / 180f);
-        public static float RadToDeg(float rad) => rad * (180f / Pi);
         public static bool IsEqualApprox(float a, float b) => a == b || MathF.Abs(a - b) < Math.Max(1e-5f * MathF.Abs(a), 1e-5f);
         public static bool IsEqualApprox(float a, float b, float tolerance) => a == b || MathF.Abs(a - b) < tolerance;
         public static int Max(int a, int b) => Math.Max(a, b);
@@ -153,8 +144,6 @@ namespace Godot
         public static float PosMod(float a, float b) { float c = a % b; return (c < 0 && b > 0) || (c > 0 && b < 0) ? c + b : c; }
         public static int RoundToInt(float s) => (int)MathF.Round(s);
         public static int RoundToInt(double s) => (int)Math.Round(s);
-        public static int FloorToInt(float s) => (int)MathF.Floor(s);
-        public static int CeilToInt(float s) => (int)MathF.Ceiling(s);
         public static float Floor(float s) => MathF.Floor(s);
         public static float Round(float s) => MathF.Round(s);
         public static int Sign(int s) => Math.Sign(s);

@@ -11,18 +11,13 @@ namespace Godot
     // ---- canvas ----
     public partial class CanvasItem : Node
     {
-        public new class SignalName : Node.SignalName { public static readonly StringName VisibilityChanged = "visibility_changed", Draw = "draw"; }
+        public new class SignalName : Node.SignalName { }
         public bool Visible { get; set; } = true;
         public Color Modulate { get; set; } = Colors.White;
-        public Color SelfModulate { get; set; } = Colors.White;
         public Material Material { get; set; }
-        public int ZIndex { get; set; }
         public void Show() => Visible = true;
         public void Hide() => Visible = false;
-        public bool IsVisibleInTree() { for (Node n = this; n != null; n = n.GetParent()) if (n is CanvasItem { Visible: false }) return false; return true; }
         public Vector2 GetGlobalMousePosition() => Vector2.Zero;
-        public Vector2 GetLocalMousePosition() => Vector2.Zero;
-        public void QueueRedraw() { }
         /// <summary>Position of the nearest canvas item above, up to a canvas layer (translation only).</summary>
         internal Vector2 ParentOrigin()
         {
@@ -36,18 +31,13 @@ namespace Godot
     {
         public Node2D() { }
         public Vector2 Position { get; set; }
-        public float Rotation { get; set; }
-        public float RotationDegrees { get => Mathf.RadToDeg(Rotation); set => Rotation = Mathf.DegToRad(value); }
         public Vector2 Scale { get; set; } = Vector2.One;
         public Vector2 GlobalPosition { get => ParentOrigin() + Position; set => Position = value - ParentOrigin(); }
         public Vector2 ToLocal(Vector2 globalPoint) => globalPoint - GlobalPosition;
-        public Vector2 ToGlobal(Vector2 localPoint) => localPoint + GlobalPosition;
-        public void LookAt(Vector2 point) => Rotation = (point - GlobalPosition).Angle();
     }
 
     public partial class CanvasLayer : Node
     {
-        public int Layer { get; set; } = 1;
         public bool Visible { get; set; } = true;
         public void Show() => Visible = true;
         public void Hide() => Visible = false;
@@ -56,24 +46,15 @@ namespace Godot
     public partial class Control : CanvasItem
     {
         public enum MouseFilterEnum { Stop = 0, Pass = 1, Ignore = 2 }
-        public new class SignalName : CanvasItem.SignalName
-        {
-            public static readonly StringName MouseEntered = "mouse_entered", MouseExited = "mouse_exited", GuiInput = "gui_input", Resized = "resized", FocusEntered = "focus_entered", FocusExited = "focus_exited";
-        }
+        public new class SignalName : CanvasItem.SignalName { }
         private readonly Dictionary<string, Color> _themeColors = new();
         public Vector2 Position { get; set; }
         public Vector2 Size { get; set; }
         public Vector2 Scale { get; set; } = Vector2.One;
-        public Vector2 PivotOffset { get; set; }
-        public Vector2 CustomMinimumSize { get; set; }
         public MouseFilterEnum MouseFilter { get; set; } = MouseFilterEnum.Stop;
         public Vector2 GlobalPosition { get => ParentOrigin() + Position; set => Position = value - ParentOrigin(); }
         public Rect2 GetGlobalRect() => new(GlobalPosition, Size * Scale);
-        public Rect2 GetRect() => new(Position, Size * Scale);
         public void AddThemeColorOverride(StringName name, Color color) => _themeColors[name] = color;
-        public Color GetThemeColor(StringName name, StringName themeType = null) => _themeColors.TryGetValue(name, out var c) ? c : Colors.White;
-        public bool HasThemeColorOverride(StringName name) => _themeColors.ContainsKey(name);
-        public void GrabFocus() { }
         internal override bool SetSpecial(string name, Variant value)
         {
             if (!name.StartsWith("theme_override_colors/")) return false;
@@ -105,27 +86,20 @@ namespace Godot
 
     public partial class BaseButton : Control
     {
-        public new class SignalName : Control.SignalName { public static readonly StringName Pressed = "pressed", Toggled = "toggled", ButtonDown = "button_down", ButtonUp = "button_up"; }
+        public new class SignalName : Control.SignalName { public static readonly StringName Pressed = "pressed"; }
         public event Action Pressed { add => Connect(SignalName.Pressed, Callable.From(value)); remove => Disconnect(SignalName.Pressed, Callable.From(value)); }
         public bool Disabled { get; set; }
         public bool ButtonPressed { get; set; }
-        public bool ToggleMode { get; set; }
     }
-    public partial class Button : BaseButton { public new class SignalName : BaseButton.SignalName { } public string Text { get; set; } = ""; public Texture2D Icon { get; set; } }
+    public partial class Button : BaseButton { public new class SignalName : BaseButton.SignalName { } public string Text { get; set; } = ""; }
     public partial class TextureButton : BaseButton
     {
-        public Texture2D TextureNormal { get; set; }
-        public Texture2D TexturePressed { get; set; }
-        public Texture2D TextureHover { get; set; }
-        public Texture2D TextureDisabled { get; set; }
     }
 
     public partial class Sprite2D : Node2D
     {
         public Texture2D Texture { get; set; }
         public int Frame { get; set; }
-        public int Hframes { get; set; } = 1;
-        public int Vframes { get; set; } = 1;
         public bool FlipH { get; set; }
         public bool FlipV { get; set; }
         public Vector2 Offset { get; set; }
@@ -133,14 +107,13 @@ namespace Godot
 
     public partial class AnimatedSprite2D : Node2D
     {
-        public new class SignalName : Node2D.SignalName { public static readonly StringName AnimationFinished = "animation_finished", AnimationLooped = "animation_looped", FrameChanged = "frame_changed"; }
+        public new class SignalName : Node2D.SignalName { public static readonly StringName AnimationFinished = "animation_finished"; }
         public event Action AnimationFinished { add => Connect(SignalName.AnimationFinished, Callable.From(value)); remove => Disconnect(SignalName.AnimationFinished, Callable.From(value)); }
         public SpriteFrames SpriteFrames { get; set; }
         public StringName Animation { get; set; } = "default";
         public int Frame { get; set; }
         public bool FlipH { get; set; }
         public bool FlipV { get; set; }
-        public float SpeedScale { get; set; } = 1;
         private bool _playing;
         public void Play(StringName name = null, float customSpeed = 1f, bool fromEnd = false)
         {
@@ -157,7 +130,6 @@ namespace Godot
         public Vector2 Zoom { get; set; } = Vector2.One;
         public Vector2 Offset { get; set; }
         public bool Enabled { get; set; } = true;
-        public void MakeCurrent() { }
     }
 
     public partial class CollisionObject2D : Node2D
@@ -169,13 +141,9 @@ namespace Godot
     public partial class StaticBody2D : PhysicsBody2D { }
     public partial class Area2D : CollisionObject2D
     {
-        public new class SignalName : Node2D.SignalName { public static readonly StringName BodyEntered = "body_entered", BodyExited = "body_exited", AreaEntered = "area_entered", AreaExited = "area_exited"; }
-        public bool Monitoring { get; set; } = true;
-        public bool Monitorable { get; set; } = true;
-        public Collections.Array<Node2D> GetOverlappingBodies() => new();
-        public Collections.Array<Area2D> GetOverlappingAreas() => new();
+        public new class SignalName : Node2D.SignalName { }
     }
-    public partial class CollisionShape2D : Node2D { public bool Disabled { get; set; } public Resource Shape { get; set; } }
+    public partial class CollisionShape2D : Node2D { }
 
     public partial class RayCast2D : Node2D
     {
@@ -185,7 +153,6 @@ namespace Godot
         public void ForceRaycastUpdate() { }
         public bool IsColliding() => false;
         public GodotObject GetCollider() => null;
-        public Vector2 GetCollisionPoint() => Vector2.Zero;
     }
 
     public partial class AudioStreamPlayer : Node
@@ -196,8 +163,6 @@ namespace Godot
         public AudioStream Stream { get; set; }
         public StringName Bus { get; set; } = "Master";
         public float VolumeDb { get; set; }
-        public float PitchScale { get; set; } = 1;
-        public bool Autoplay { get; set; }
         public bool Playing { get; set; }
         public void Play(float fromPosition = 0f) => Playing = true;
         public void Stop() => Playing = false;
@@ -205,7 +170,7 @@ namespace Godot
 
     public partial class AnimationMixer : Node
     {
-        public new class SignalName : Node.SignalName { public static readonly StringName AnimationFinished = "animation_finished", AnimationStarted = "animation_started"; }
+        public new class SignalName : Node.SignalName { public static readonly StringName AnimationFinished = "animation_finished"; }
         public delegate void AnimationFinishedEventHandler(StringName animName);
         public event AnimationFinishedEventHandler AnimationFinished
         {
@@ -234,9 +199,6 @@ namespace Godot
         public enum TrackType { Value = 0, Position3D = 1, Rotation3D = 2, Scale3D = 3, BlendShape = 4, Method = 5, Bezier = 6, Audio = 7, Animation = 8 }
         private sealed class Track { public TrackType Type; public NodePath Path; public List<Variant> Keys = new(); }
         private readonly List<Track> _tracks = new();
-        public int AddTrack(TrackType type, int atPosition = -1) { _tracks.Add(new Track { Type = type, Path = "" }); return _tracks.Count - 1; }
-        public void TrackSetPath(int trackIdx, NodePath path) => _tracks[trackIdx].Path = path;
-        public int TrackInsertKey(int trackIdx, double time, Variant key, float transition = 1f) { _tracks[trackIdx].Keys.Add(key); return _tracks[trackIdx].Keys.Count - 1; }
         public int GetTrackCount() => _tracks.Count;
         public TrackType TrackGetType(int trackIdx) => _tracks[trackIdx].Type;
         public NodePath TrackGetPath(int trackIdx) => _tracks[trackIdx].Path;
@@ -259,7 +221,6 @@ namespace Godot
             var atlas = atlasCoords ?? new Vector2I(-1, -1);
             if (sourceId < 0 || atlas == new Vector2I(-1, -1)) _cells.Remove(coords); else _cells[coords] = (sourceId, atlas, alternativeTile);
         }
-        public void EraseCell(Vector2I coords) => _cells.Remove(coords);
         public void Clear() => _cells.Clear();
         public int GetCellSourceId(Vector2I coords) => _cells.TryGetValue(coords, out var c) ? c.source : -1;
         public Vector2I GetCellAtlasCoords(Vector2I coords) => _cells.TryGetValue(coords, out var c) ? c.atlas : new Vector2I(-1, -1);
@@ -290,8 +251,6 @@ namespace Godot
     public partial class Texture2D : Texture
     {
         public virtual Vector2 GetSize() => Vector2.Zero;
-        public int GetWidth() => (int)GetSize().X;
-        public int GetHeight() => (int)GetSize().Y;
     }
     public partial class CompressedTexture2D : Texture2D
     {
@@ -316,17 +275,10 @@ namespace Godot
             GD.PushError($"Animation '{anim}' doesn't exist.");
             return new();
         }
-        public void AddAnimation(StringName anim) => _anims.TryAdd(anim, new());
-        public void RemoveAnimation(StringName anim) => _anims.Remove(anim);
         public bool HasAnimation(StringName anim) => _anims.ContainsKey(anim);
         public string[] GetAnimationNames() => _anims.Keys.ToArray();
         public int GetFrameCount(StringName anim) => Anim(anim).Count;
         public Texture2D GetFrameTexture(StringName anim, int idx) { var l = Anim(anim); return idx >= 0 && idx < l.Count ? l[idx].texture : null; }
-        public void AddFrame(StringName anim, Texture2D texture, float duration = 1f, int atPosition = -1)
-        {
-            var l = Anim(anim);
-            if (atPosition < 0 || atPosition > l.Count) l.Add((texture, duration)); else l.Insert(atPosition, (texture, duration));
-        }
         public void SetFrame(StringName anim, int idx, Texture2D texture, float duration = 1f)
         {
             var l = Anim(anim);
@@ -338,11 +290,8 @@ namespace Godot
     public partial class Shader : Resource { public string Code { get; set; } = ""; }
     public partial class ShaderMaterial : Material
     {
-        private readonly Dictionary<string, Variant> _params = new();
         public ShaderMaterial() { }
         public Shader Shader { get; set; }
-        public void SetShaderParameter(StringName param, Variant value) => _params[param] = value;
-        public Variant GetShaderParameter(StringName param) => _params.TryGetValue(param, out var v) ? v : default;
     }
 
     public partial class AudioStream : Resource { }
@@ -357,11 +306,9 @@ namespace Godot
     public partial class InputEvent : Resource
     {
         public virtual bool IsPressed() => false;
-        public bool IsEcho() => false;
         public virtual string AsText() => "";
         public bool IsAction(StringName action, bool exactMatch = false) => InputMap.Matches(action, this);
         public bool IsActionPressed(StringName action, bool allowEcho = false, bool exactMatch = false) => IsPressed() && IsAction(action);
-        public bool IsActionReleased(StringName action, bool exactMatch = false) => !IsPressed() && IsAction(action);
     }
     public partial class InputEventFromWindow : InputEvent { }
     public partial class InputEventWithModifiers : InputEventFromWindow { public bool ShiftPressed { get; set; } public bool CtrlPressed { get; set; } public bool AltPressed { get; set; } }
@@ -384,7 +331,6 @@ namespace Godot
     {
         public MouseButton ButtonIndex { get; set; }
         public bool Pressed { get; set; }
-        public bool DoubleClick { get; set; }
         public override bool IsPressed() => Pressed;
         public override string AsText() => ButtonIndex.ToString() + " Mouse Button";
     }
@@ -396,11 +342,8 @@ namespace Godot
     {
         public enum CursorShape { Arrow = 0, Ibeam = 1, PointingHand = 2, Cross = 3, Wait = 4, Busy = 5, Drag = 6, CanDrop = 7, Forbidden = 8, Vsize = 9, Hsize = 10, Bdiagsize = 11, Fdiagsize = 12, Move = 13, Vsplit = 14, Hsplit = 15, Help = 16 }
         public static bool IsActionPressed(StringName action, bool exactMatch = false) => false;
-        public static bool IsActionJustPressed(StringName action, bool exactMatch = false) => false;
-        public static bool IsActionJustReleased(StringName action, bool exactMatch = false) => false;
         public static bool IsAnythingPressed() => false;
         public static bool IsMouseButtonPressed(MouseButton button) => false;
-        public static bool IsKeyPressed(Key keycode) => false;
         /// <summary>The image the window shows for each cursor shape; a null image gives the shape back to the system.</summary>
         internal static readonly Dictionary<CursorShape, Resource> CustomCursors = new();
         public static void SetCustomMouseCursor(Resource image, CursorShape shape = CursorShape.Arrow, Vector2? hotspot = null)
@@ -433,10 +376,6 @@ namespace Godot
             }
         }
 
-        public static bool HasAction(StringName action) => Actions.ContainsKey(action);
-        public static Collections.Array<StringName> GetActions() => new(Actions.Keys.Select(k => (StringName)k));
-        public static void AddAction(StringName action, float deadzone = 0.5f) => Actions.TryAdd(action, new());
-        public static void ActionAddEvent(StringName action, InputEvent @event) { if (Actions.TryGetValue(action, out var l)) l.Add(@event); }
         public static Collections.Array<InputEvent> ActionGetEvents(StringName action)
         {
             if (Actions.TryGetValue(action, out var l)) return new(l);

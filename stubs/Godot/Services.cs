@@ -104,7 +104,6 @@ namespace Godot
         private FileStream _fs;
         private bool _eof;
 
-        public static Error GetOpenError() => _openError;
         public static bool FileExists(string path) => File.Exists(ProjectSettings.GlobalizePath(path));
 
         public static FileAccess Open(string path, ModeFlags flags)
@@ -127,11 +126,7 @@ namespace Godot
             return null;
         }
 
-        public bool IsOpen() => _fs != null;
         public bool EofReached() => _eof;
-        public ulong GetLength() => (ulong)(_fs?.Length ?? 0);
-        public ulong GetPosition() => (ulong)(_fs?.Position ?? 0);
-        public void Seek(ulong position) { _fs.Position = (long)position; _eof = false; }
 
         /// <summary>Reads up to the next line feed, leaving out every carriage return; reading at the end sets EofReached.</summary>
         public string GetLine()
@@ -164,7 +159,6 @@ namespace Godot
             _fs.Write(b, 0, b.Length);
             return true;
         }
-        public bool StoreLine(string line) => StoreString(line + "\n");
         public void Flush() => _fs?.Flush();
         public void Close() { _fs?.Dispose(); _fs = null; }
         protected override void Dispose(bool disposing) => Close();
@@ -184,8 +178,6 @@ namespace Godot
             }
             catch (IOException) { return Error.Failed; }
         }
-        public static Error MakeDirRecursiveAbsolute(string path) { Directory.CreateDirectory(ProjectSettings.GlobalizePath(path)); return Error.Ok; }
-        public static bool DirExistsAbsolute(string path) => Directory.Exists(ProjectSettings.GlobalizePath(path));
     }
 
     public static partial class ProjectSettings
@@ -257,7 +249,6 @@ namespace Godot
             return path;
         }
 
-        public static bool HasSetting(string name) => Settings.ContainsKey(name);
         public static Variant GetSetting(string name, Variant defaultValue = default) => Settings.TryGetValue(name, out var v) ? v : defaultValue;
         public static void SetSetting(string name, Variant value)
         {
@@ -289,8 +280,6 @@ namespace Godot
             }
         }
 
-        public string GetErrorMessage() => _error;
-        public int GetErrorLine() => _errorLine;
 
         public static Variant ParseString(string jsonString)
         {
@@ -439,7 +428,6 @@ namespace Godot
 
         public static void SetLocale(string locale) => _locale = locale;
         public static string GetLocale() => _locale;
-        public static string[] GetLoadedLocales() => Tables.Keys.ToArray();
 
         /// <summary>The message in the current locale, else in its language, else in the fallback locale, else the message itself.</summary>
         public static StringName Translate(StringName message, StringName context = null)
@@ -484,12 +472,9 @@ namespace Godot
             return new Bus();
         }
 
-        public static int GetBusCount() => Buses.Count;
         public static int GetBusIndex(StringName busName) => Buses.FindIndex(b => b.Name == busName);
-        public static string GetBusName(int busIdx) => At(busIdx).Name;
         public static bool IsBusMute(int busIdx) => At(busIdx).Mute;
         public static void SetBusMute(int busIdx, bool enable) => At(busIdx).Mute = enable;
-        public static float GetBusVolumeDb(int busIdx) => At(busIdx).VolumeDb;
         public static void SetBusVolumeDb(int busIdx, float volumeDb) => At(busIdx).VolumeDb = volumeDb;
     }
 
@@ -499,15 +484,12 @@ namespace Godot
         internal static MainLoop MainLoop;
         internal static void Reset() => Singletons.Clear();
 
-        public static bool IsEditorHint() => false;
         public static MainLoop GetMainLoop() => MainLoop;
-        public static ulong GetProcessFrames() => (ulong)((MainLoop as SceneTree)?.GetFrame() ?? 0);
         public static void RegisterSingleton(StringName name, GodotObject instance)
         {
             if (Singletons.ContainsKey(name)) { GD.PushError($"Singleton already exists: '{name}'."); return; }
             Singletons[name] = instance;
         }
-        public static void UnregisterSingleton(StringName name) => Singletons.Remove(name);
         public static bool HasSingleton(StringName name) => Singletons.ContainsKey(name);
         public static GodotObject GetSingleton(StringName name)
         {
@@ -522,7 +504,6 @@ namespace Godot
         public static string GetName() => OperatingSystem.IsWindows() ? "Windows" : OperatingSystem.IsMacOS() ? "macOS" : OperatingSystem.IsAndroid() ? "Android" : "Linux";
         public static string GetVersion() => Environment.OSVersion.Version.ToString();
         public static string GetLocale() { var n = CultureInfo.CurrentCulture.Name.Replace('-', '_'); return n.Length == 0 ? "en" : n; }
-        public static string GetLocaleLanguage() => GetLocale().Split('_')[0];
     }
 
     public static partial class Time
@@ -534,11 +515,6 @@ namespace Godot
             var n = Now(utc);
             return new Collections.Dictionary { { "hour", n.Hour }, { "minute", n.Minute }, { "second", n.Second } };
         }
-        public static Collections.Dictionary GetDateDictFromSystem(bool utc = false)
-        {
-            var n = Now(utc);
-            return new Collections.Dictionary { { "year", n.Year }, { "month", n.Month }, { "day", n.Day }, { "weekday", (int)n.DayOfWeek } };
-        }
         /// <summary>Reads "YYYY-MM-DD", "YYYY-MM-DDTHH:MM:SS" or "YYYY-MM-DD HH:MM:SS" as UTC; anything else gives 0.</summary>
         public static long GetUnixTimeFromDatetimeString(string datetime)
         {
@@ -549,7 +525,6 @@ namespace Godot
             return 0;
         }
         public static double GetUnixTimeFromSystem() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
-        public static ulong GetTicksMsec() => (ulong)Environment.TickCount64;
     }
 
     /// <summary>Arithmetic and logic formulas; the evaluation is NCalc's, with integer division kept integral as the engine does.</summary>
@@ -610,6 +585,5 @@ namespace Godot
         }
 
         public string GetErrorText() => _error;
-        public bool HasExecuteFailed() => _failed;
     }
 }

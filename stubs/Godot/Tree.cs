@@ -85,7 +85,7 @@ namespace Godot
         public enum ProcessModeEnum { Inherit = 0, Pausable = 1, WhenPaused = 2, Always = 3, Disabled = 4 }
         public new class SignalName : GodotObject.SignalName
         {
-            public static readonly StringName Ready = "ready", Renamed = "renamed", TreeEntered = "tree_entered", TreeExiting = "tree_exiting", TreeExited = "tree_exited",
+            public static readonly StringName Ready = "ready", TreeEntered = "tree_entered", TreeExiting = "tree_exiting", TreeExited = "tree_exited",
                 ChildEnteredTree = "child_entered_tree", ChildExitingTree = "child_exiting_tree";
         }
         public event Action Ready { add => Connect(SignalName.Ready, Callable.From(value)); remove => Disconnect(SignalName.Ready, Callable.From(value)); }
@@ -129,7 +129,6 @@ namespace Godot
         internal virtual void EngineReady() { }
 
         public bool IsInsideTree() => _tree != null;
-        public bool IsNodeReady() => _readyDone;
         public override bool IsQueuedForDeletion() => _queued;
 
         public SceneTree GetTree()
@@ -144,7 +143,6 @@ namespace Godot
             return null;
         }
 
-        public Window GetWindow() => GetViewport() as Window;
 
         public NodePath GetPath()
         {
@@ -179,12 +177,6 @@ namespace Godot
             }
         }
 
-        public void AddSibling(Node sibling, bool forceReadableName = false)
-        {
-            if (_parent == null) { GD.PushError("Can't add a sibling to a node without parent."); return; }
-            _parent.AddChild(sibling, forceReadableName);
-            _parent.MoveChild(sibling, GetIndex() + 1);
-        }
 
         public void RemoveChild(Node node)
         {
@@ -198,11 +190,6 @@ namespace Godot
             node._parent = null;
         }
 
-        public void Reparent(Node newParent, bool keepGlobalTransform = true)
-        {
-            _parent?.RemoveChild(this);
-            newParent.AddChild(this);
-        }
 
         internal void EnterTree(SceneTree tree)
         {
@@ -243,7 +230,6 @@ namespace Godot
             return _children[idx];
         }
         public T GetChild<T>(int idx, bool includeInternal = false) where T : class => (T)(object)GetChild(idx, includeInternal);
-        public int GetIndex(bool includeInternal = false) => _parent?._children.IndexOf(this) ?? -1;
 
         public void MoveChild(Node childNode, int toIndex)
         {
@@ -307,7 +293,6 @@ namespace Godot
         public T GetNode<T>(NodePath path) where T : class => (T)(object)GetNode(path);
         public Node GetNodeOrNull(NodePath path) => Resolve(path);
         public T GetNodeOrNull<T>(NodePath path) where T : class => Resolve(path) as T;
-        public bool HasNode(NodePath path) => Resolve(path) != null;
 
         // ---- lifetime ----
         public void QueueFree()
@@ -375,9 +360,6 @@ namespace Godot
             return t;
         }
 
-        public void SetProcess(bool enable) { }
-        public void SetPhysicsProcess(bool enable) { }
-        public void SetProcessInput(bool enable) { }
         public string Tr(StringName message, StringName context = null) => TranslationServer.Translate(message, context);
     }
 
@@ -385,7 +367,7 @@ namespace Godot
     {
         public new class SignalName : GodotObject.SignalName
         {
-            public static readonly StringName ProcessFrame = "process_frame", PhysicsFrame = "physics_frame", TreeChanged = "tree_changed";
+            public static readonly StringName ProcessFrame = "process_frame", PhysicsFrame = "physics_frame";
         }
 
         private readonly List<Tween> _tweens = new();
@@ -394,8 +376,6 @@ namespace Godot
         public Window Root { get; }
         public Node CurrentScene { get; set; }
         public bool Paused { get; set; }
-        public bool QuitRequested { get; private set; }
-        public int ExitCode { get; private set; }
 
         public SceneTree()
         {
@@ -404,7 +384,6 @@ namespace Godot
         }
 
         public long GetFrame() => _frame;
-        public void Quit(int exitCode = 0) { QuitRequested = true; ExitCode = exitCode; }
 
         public Tween CreateTween() { var t = new Tween(null); AddTween(t); return t; }
         internal void AddTween(Tween t) { t.CreatedFrame = _frame; _tweens.Add(t); }
@@ -457,7 +436,7 @@ namespace Godot
 
     public partial class Viewport : Node
     {
-        public new class SignalName : Node.SignalName { public static readonly StringName SizeChanged = "size_changed"; }
+        public new class SignalName : Node.SignalName { }
         internal void Enter(SceneTree tree) { EnterTree(tree); ReadyPass(); }
         public Rect2 GetVisibleRect() => new(0, 0, (int)ProjectSettings.GetSetting("display/window/size/viewport_width", 1152), (int)ProjectSettings.GetSetting("display/window/size/viewport_height", 648));
         public Vector2 GetMousePosition() => Vector2.Zero;
@@ -482,7 +461,6 @@ namespace Godot
         public bool Autostart { get; set; }
         public bool Paused { get; set; }
         public double TimeLeft => _running ? Math.Max(_left, 0) : 0;
-        public bool IsStopped() => !_running;
 
         public void Start(double timeSec = -1)
         {

@@ -10,7 +10,7 @@ namespace Godot
     {
         public enum TransitionType { Linear = 0, Sine = 1, Quint = 2, Quart = 3, Quad = 4, Expo = 5, Elastic = 6, Cubic = 7, Circ = 8, Bounce = 9, Back = 10, Spring = 11 }
         public enum EaseType { In = 0, Out = 1, InOut = 2, OutIn = 3 }
-        public new class SignalName : RefCounted.SignalName { public static readonly StringName Finished = "finished", LoopFinished = "loop_finished", StepFinished = "step_finished"; }
+        public new class SignalName : RefCounted.SignalName { public static readonly StringName Finished = "finished", LoopFinished = "loop_finished"; }
         public event Action Finished { add => Connect(SignalName.Finished, Callable.From(value)); remove => Disconnect(SignalName.Finished, Callable.From(value)); }
 
         private readonly Node _bound;
@@ -33,11 +33,9 @@ namespace Godot
         public PropertyTweener TweenProperty(GodotObject @object, NodePath property, Variant finalVal, double duration) =>
             Append(new PropertyTweener(@object, property, finalVal, duration, _trans, _ease));
         public CallbackTweener TweenCallback(Callable callback) => Append(new CallbackTweener(callback));
-        public IntervalTweener TweenInterval(double time) => Append(new IntervalTweener(time));
 
         public Tween SetParallel(bool parallel = true) { _parallelAll = parallel; return this; }
         public Tween Parallel() { _nextParallel = true; return this; }
-        public Tween Chain() { _nextParallel = false; _steps.Add(new List<Tweener>()); return this; }
         public Tween SetLoops(int loops = 0) { _loops = loops; return this; }
         public Tween SetEase(EaseType ease) { _ease = ease; return this; }
         public Tween SetTrans(TransitionType trans) { _trans = trans; return this; }
@@ -120,10 +118,9 @@ namespace Godot
         private readonly NodePath _property;
         private readonly Variant _final;
         private readonly double _duration;
-        private Variant _initial, _to;
+        private Variant _initial;
         private Variant? _from;
         private double _delay;
-        private bool _relative;
         private Tween.TransitionType _trans;
         private Tween.EaseType _ease;
 
@@ -134,14 +131,12 @@ namespace Godot
         public PropertyTweener SetTrans(Tween.TransitionType trans) { _trans = trans; return this; }
         public PropertyTweener SetDelay(double delay) { _delay = delay; return this; }
         public PropertyTweener From(Variant value) { _from = value; return this; }
-        public PropertyTweener AsRelative() { _relative = true; return this; }
 
         internal override void Start()
         {
             base.Start();
             if (!IsInstanceValid(_target)) return;
             _initial = _from ?? _target.GetIndexed(_property);
-            _to = _relative ? Lerp(_initial, _final, 1, true) : _final;
         }
 
         internal override double Advance(double delta)
@@ -150,19 +145,19 @@ namespace Godot
             double end = _delay + _duration;
             if (Elapsed < _delay || !IsInstanceValid(_target)) return Elapsed - end;
             double t = _duration <= 0 ? 1 : Math.Min(1, (Elapsed - _delay) / _duration);
-            _target.SetIndexed(_property, Lerp(_initial, _to, Tween.Ease(t, _trans, _ease), false));
+            _target.SetIndexed(_property, Lerp(_initial, _final, Tween.Ease(t, _trans, _ease)));
             return Elapsed - end;
         }
 
-        private static Variant Lerp(Variant a, Variant b, double t, bool add)
+        private static Variant Lerp(Variant a, Variant b, double t)
         {
             float f = (float)t;
             return (a.Obj, b.Obj) switch
             {
-                (Vector2 x, Vector2 y) => add ? x + y : x + (y - x) * f,
-                (Color x, Color y) => add ? new Color(x.R + y.R, x.G + y.G, x.B + y.B, x.A + y.A) : new Color(x.R + (y.R - x.R) * f, x.G + (y.G - x.G) * f, x.B + (y.B - x.B) * f, x.A + (y.A - x.A) * f),
-                (long or double, long or double) => add ? (double)a + (double)b : (double)a + ((double)b - (double)a) * t,
-                _ => t >= 1 || add ? b : a,
+                (Vector2 x, Vector2 y) => x + (y - x) * f,
+                (Color x, Color y) => new Color(x.R + (y.R - x.R) * f, x.G + (y.G - x.G) * f, x.B + (y.B - x.B) * f, x.A + (y.A - x.A) * f),
+                (long or double, long or double) => (double)a + ((double)b - (double)a) * t,
+                _ => t >= 1 ? b : a,
             };
         }
     }
@@ -181,12 +176,5 @@ namespace Godot
             if (!_done && Elapsed >= _delay) { _done = true; var c = _callback; EngineHost.Guard(() => c.Call()); }
             return Elapsed - _delay;
         }
-    }
-
-    public partial class IntervalTweener : Tweener
-    {
-        private readonly double _time;
-        internal IntervalTweener(double time) { _time = time; }
-        internal override double Advance(double delta) { Elapsed += delta; return Elapsed - _time; }
     }
 }

@@ -47,16 +47,15 @@ public static class Boot
         return type == null ? null : (Node)Activator.CreateInstance(type);
     }
 
-    /// <summary>The whole run: start, main scene, frames of 1/60 s; returns the exit code.</summary>
-    public static int Run(string projectDir, string userDir, int frames, Action beforeAutoloads = null)
+    /// <summary>The whole run: start, main scene, frames of 1/60 s.</summary>
+    public static void Run(string projectDir, string userDir, int frames, Action beforeAutoloads = null)
     {
         var tree = Start(projectDir, userDir, beforeAutoloads);
         var main = (string)ProjectSettings.GetSetting("application/run/main_scene", "");
         GD.Print($"Main scene: {main}");
         var error = tree.ChangeSceneToFile(main);
         if (error != Error.Ok) GD.PrintErr($"Main scene '{main}' could not be opened: {error}");
-        for (int i = 0; i < frames && !tree.QuitRequested; i++) EngineHost.Iterate(1.0 / 60);
+        for (int i = 0; i < frames; i++) EngineHost.Iterate(1.0 / 60);
         GD.Print($"Stopped after {tree.GetFrame()} frames.");
-        return tree.ExitCode;
     }
 }

@@ -12,8 +12,9 @@ if (rest.Count < 2 || (at >= 0 && statsUrl == null))
     Console.Error.WriteLine("usage: GodotHost PROJECT_DIR USER_DIR [FRAMES] [--play-games] [--stats-url URL]");
     return 2;
 }
-return GodotHost.Boot.Run(rest[0], rest[1], rest.Count > 2 ? int.Parse(rest[2]) : 120, () =>
+GodotHost.Boot.Run(rest[0], rest[1], rest.Count > 2 ? int.Parse(rest[2]) : 120, () =>
 {
     if (playGames) Engine.RegisterSingleton("GodotPlayGamesServices", new PlayGamesPlugin.PlayGamesServices());
     if (statsUrl != null) ProjectSettings.SetSetting("game_stats/api_endpoint_url", statsUrl);
 });
+return 0;
