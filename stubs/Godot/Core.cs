@@ -175,8 +175,6 @@ namespace Godot
         public string[] AsStringArray() => (string[])ToType(typeof(string[]));
         public Collections.Dictionary AsGodotDictionary() => (Collections.Dictionary)ToType(typeof(Collections.Dictionary));
         public Collections.Dictionary<TKey, TValue> AsGodotDictionary<TKey, TValue>() => new(AsGodotDictionary());
-        public Collections.Array AsGodotArray() => (Collections.Array)ToType(typeof(Collections.Array));
-        public Collections.Array<T> AsGodotArray<T>() => new(AsGodotArray());
 
         public static implicit operator Variant(bool from) => FromObject(from);
         public static implicit operator Variant(int from) => FromObject(from);
@@ -261,7 +259,6 @@ namespace Godot
         /// <summary>Used by the generated signal events, whose handlers are the scripts' own delegate types.</summary>
         public static Callable FromDelegate(Delegate d) => new(d);
 
-        public bool IsValid => Delegate != null || (Target != null && GodotObject.IsInstanceValid(Target));
 
         public Variant Call(params Variant[] args)
         {

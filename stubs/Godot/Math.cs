@@ -20,10 +20,6 @@ namespace Godot
         public float AngleTo(Vector2 to) => MathF.Atan2(X * to.Y - Y * to.X, X * to.X + Y * to.Y);
         public Vector2 Rotated(float angle) { float s = MathF.Sin(angle), c = MathF.Cos(angle); return new Vector2(X * c - Y * s, X * s + Y * c); }
         public Vector2 MoveToward(Vector2 to, float delta) { var d = to - this; float l = d.Length(); return l <= delta || l < 1e-6f ? to : this + d / l * delta; }
-        public Vector2 Lerp(Vector2 to, float weight) => this + (to - this) * weight;
-        public Vector2 Abs() => new(MathF.Abs(X), MathF.Abs(Y));
-        public Vector2 Floor() => new(MathF.Floor(X), MathF.Floor(Y));
-        public Vector2 Round() => new(MathF.Round(X), MathF.Round(Y));
         public static Vector2 operator +(Vector2 left, Vector2 right) => new(left.X + right.X, left.Y + right.Y);
         public static Vector2 operator -(Vector2 left, Vector2 right) => new(left.X - right.X, left.Y - right.Y);
         public static Vector2 operator -(Vector2 vec) => new(-vec.X, -vec.Y);
@@ -44,8 +40,6 @@ namespace Godot
     {
         public int X, Y;
         public Vector2I(int x, int y) { X = x; Y = y; }
-        public static Vector2I Zero => new(0, 0);
-        public static Vector2I One => new(1, 1);
         public static Vector2I Up => new(0, -1);
         public static Vector2I Down => new(0, 1);
         public static Vector2I Left => new(-1, 0);
@@ -68,7 +62,6 @@ namespace Godot
     {
         public Vector2 Position { get; set; }
         public Vector2 Size { get; set; }
-        public Vector2 End => Position + Size;
         public Rect2(Vector2 position, Vector2 size) { Position = position; Size = size; }
         public Rect2(float x, float y, float width, float height) : this(new Vector2(x, y), new Vector2(width, height)) { }
         public bool HasPoint(Vector2 point) => point.X >= Position.X && point.Y >= Position.Y && point.X < Position.X + Size.X && point.Y < Position.Y + Size.Y;
@@ -82,10 +75,8 @@ namespace Godot
     {
         public Vector2I Position { get; set; }
         public Vector2I Size { get; set; }
-        public Vector2I End => Position + Size;
         public Rect2I(Vector2I position, Vector2I size) { Position = position; Size = size; }
         public Rect2I(int x, int y, int width, int height) : this(new Vector2I(x, y), new Vector2I(width, height)) { }
-        public bool HasPoint(Vector2I point) => point.X >= Position.X && point.Y >= Position.Y && point.X < Position.X + Size.X && point.Y < Position.Y + Size.Y;
         public bool Equals(Rect2I other) => Position == other.Position && Size == other.Size;
         public override bool Equals(object obj) => obj is Rect2I r && Equals(r);
         public override int GetHashCode() => HashCode.Combine(Position, Size);
@@ -131,7 +122,6 @@ namespace Godot
         public static float Sin(float s) => MathF.Sin(s);
         public static float Sqrt(float s) => MathF.Sqrt(s);
         public static float Log(float s) => MathF.Log(s);
-        public static float Pow(float x, float y) => MathF.Pow(x, y);
         public static float DegToRad(float deg) => deg * (Pi / 180f);
         public static bool IsEqualApprox(float a, float b) => a == b || MathF.Abs(a - b) < Math.Max(1e-5f * MathF.Abs(a), 1e-5f);
         public static bool IsEqualApprox(float a, float b, float tolerance) => a == b || MathF.Abs(a - b) < tolerance;
@@ -139,25 +129,17 @@ namespace Godot
         public static float Max(float a, float b) => MathF.Max(a, b);
         public static int Min(int a, int b) => Math.Min(a, b);
         public static float Min(float a, float b) => MathF.Min(a, b);
-        public static float Lerp(float from, float to, float weight) => from + (to - from) * weight;
         public static int PosMod(int a, int b) { int c = a % b; return (c < 0 && b > 0) || (c > 0 && b < 0) ? c + b : c; }
         public static float PosMod(float a, float b) { float c = a % b; return (c < 0 && b > 0) || (c > 0 && b < 0) ? c + b : c; }
         public static int RoundToInt(float s) => (int)MathF.Round(s);
         public static int RoundToInt(double s) => (int)Math.Round(s);
-        public static float Floor(float s) => MathF.Floor(s);
-        public static float Round(float s) => MathF.Round(s);
-        public static int Sign(int s) => Math.Sign(s);
-        public static float Sign(float s) => MathF.Sign(s);
     }
 
     public partial class RandomNumberGenerator : RefCounted
     {
         private Random _rng = new();
-        public ulong Seed { get; set; }
         public void Randomize() => _rng = new Random();
-        public float Randf() => (float)_rng.NextDouble();
         public float RandfRange(float from, float to) => from + (float)_rng.NextDouble() * (to - from);
         public int RandiRange(int from, int to) => (int)_rng.NextInt64(Math.Min(from, to), (long)Math.Max(from, to) + 1);
-        public uint Randi() => (uint)_rng.NextInt64(0, 1L << 32);
     }
 }

@@ -36,12 +36,7 @@ namespace Godot
         public Vector2 ToLocal(Vector2 globalPoint) => globalPoint - GlobalPosition;
     }
 
-    public partial class CanvasLayer : Node
-    {
-        public bool Visible { get; set; } = true;
-        public void Show() => Visible = true;
-        public void Hide() => Visible = false;
-    }
+    public partial class CanvasLayer : Node { }
 
     public partial class Control : CanvasItem
     {
@@ -74,13 +69,13 @@ namespace Godot
     public partial class BoxContainer : Container { }
     public partial class HBoxContainer : BoxContainer { }
     public partial class VBoxContainer : BoxContainer { }
-    public partial class GridContainer : Container { public int Columns { get; set; } = 1; }
+    public partial class GridContainer : Container { }
     public partial class ScrollContainer : Container { }
     public partial class MarginContainer : Container { }
     public partial class Panel : Control { public new class SignalName : Control.SignalName { } }
     public partial class PanelContainer : Container { }
     public partial class ColorRect : Control { public Color Color { get; set; } = Colors.White; }
-    public partial class TextureRect : Control { public Texture2D Texture { get; set; } public bool FlipH { get; set; } }
+    public partial class TextureRect : Control { }
     public partial class Label : Control { public new class SignalName : Control.SignalName { } public string Text { get; set; } = ""; }
     public partial class RichTextLabel : Control { public string Text { get; set; } = ""; }
 
@@ -98,11 +93,6 @@ namespace Godot
 
     public partial class Sprite2D : Node2D
     {
-        public Texture2D Texture { get; set; }
-        public int Frame { get; set; }
-        public bool FlipH { get; set; }
-        public bool FlipV { get; set; }
-        public Vector2 Offset { get; set; }
     }
 
     public partial class AnimatedSprite2D : Node2D
@@ -113,23 +103,16 @@ namespace Godot
         public StringName Animation { get; set; } = "default";
         public int Frame { get; set; }
         public bool FlipH { get; set; }
-        public bool FlipV { get; set; }
-        private bool _playing;
         public void Play(StringName name = null, float customSpeed = 1f, bool fromEnd = false)
         {
             if (name != null && !name.IsEmpty && name != Animation) { Animation = name; Frame = 0; }
-            _playing = true;
         }
-        public void Stop() { _playing = false; Frame = 0; }
-        public void Pause() => _playing = false;
-        public bool IsPlaying() => _playing;
+        public void Stop() => Frame = 0;
     }
 
     public partial class Camera2D : Node2D
     {
         public Vector2 Zoom { get; set; } = Vector2.One;
-        public Vector2 Offset { get; set; }
-        public bool Enabled { get; set; } = true;
     }
 
     public partial class CollisionObject2D : Node2D
@@ -149,7 +132,6 @@ namespace Godot
     {
         public bool Enabled { get; set; } = true;
         public Vector2 TargetPosition { get; set; } = new(0, 50);
-        public uint CollisionMask { get; set; } = 1;
         public void ForceRaycastUpdate() { }
         public bool IsColliding() => false;
         public GodotObject GetCollider() => null;
@@ -186,25 +168,21 @@ namespace Godot
     public partial class AnimationPlayer : AnimationMixer
     {
         public new class SignalName : AnimationMixer.SignalName { }
-        public StringName CurrentAnimation { get; set; } = "";
-        private bool _playing;
-        public void Play(StringName name = null, double customBlend = -1, float customSpeed = 1f, bool fromEnd = false) { if (name != null) CurrentAnimation = name; _playing = true; }
+        public void Play(StringName name = null, double customBlend = -1, float customSpeed = 1f, bool fromEnd = false) { }
         public void Queue(StringName name) { }
-        public void Stop(bool keepState = false) => _playing = false;
-        public bool IsPlaying() => _playing;
+        public void Stop(bool keepState = false) { }
     }
 
     public partial class Animation : Resource
     {
         public enum TrackType { Value = 0, Position3D = 1, Rotation3D = 2, Scale3D = 3, BlendShape = 4, Method = 5, Bezier = 6, Audio = 7, Animation = 8 }
-        private sealed class Track { public TrackType Type; public NodePath Path; public List<Variant> Keys = new(); }
-        private readonly List<Track> _tracks = new();
-        public int GetTrackCount() => _tracks.Count;
-        public TrackType TrackGetType(int trackIdx) => _tracks[trackIdx].Type;
-        public NodePath TrackGetPath(int trackIdx) => _tracks[trackIdx].Path;
-        public int TrackGetKeyCount(int trackIdx) => _tracks[trackIdx].Keys.Count;
-        public Variant TrackGetKeyValue(int trackIdx, int keyIdx) => _tracks[trackIdx].Keys[keyIdx];
-        public void TrackSetKeyValue(int trackIdx, int key, Variant value) => _tracks[trackIdx].Keys[key] = value;
+        // Tracks come with an animation's scene, which this engine does not read, so an animation has none.
+        public int GetTrackCount() => 0;
+        public TrackType TrackGetType(int trackIdx) => throw new ArgumentOutOfRangeException(nameof(trackIdx));
+        public NodePath TrackGetPath(int trackIdx) => throw new ArgumentOutOfRangeException(nameof(trackIdx));
+        public int TrackGetKeyCount(int trackIdx) => throw new ArgumentOutOfRangeException(nameof(trackIdx));
+        public Variant TrackGetKeyValue(int trackIdx, int keyIdx) => throw new ArgumentOutOfRangeException(nameof(trackIdx));
+        public void TrackSetKeyValue(int trackIdx, int key, Variant value) => throw new ArgumentOutOfRangeException(nameof(trackIdx));
     }
 
     // ---- tiles ----
@@ -215,7 +193,6 @@ namespace Godot
     {
         private readonly Dictionary<Vector2I, (int source, Vector2I atlas, int alt)> _cells = new();
         public TileSet TileSet { get; set; } = new();
-        public bool Enabled { get; set; } = true;
         public void SetCell(Vector2I coords, int sourceId = -1, Vector2I? atlasCoords = null, int alternativeTile = 0)
         {
             var atlas = atlasCoords ?? new Vector2I(-1, -1);
@@ -334,9 +311,9 @@ namespace Godot
         public override bool IsPressed() => Pressed;
         public override string AsText() => ButtonIndex.ToString() + " Mouse Button";
     }
-    public partial class InputEventMouseMotion : InputEventMouse { public Vector2 Relative { get; set; } public Vector2 Velocity { get; set; } }
+    public partial class InputEventMouseMotion : InputEventMouse { }
     public partial class InputEventScreenTouch : InputEventFromWindow { public int Index { get; set; } public Vector2 Position { get; set; } public bool Pressed { get; set; } public override bool IsPressed() => Pressed; }
-    public partial class InputEventScreenDrag : InputEventFromWindow { public int Index { get; set; } public Vector2 Position { get; set; } public Vector2 Relative { get; set; } public Vector2 Velocity { get; set; } }
+    public partial class InputEventScreenDrag : InputEventFromWindow { public int Index { get; set; } public Vector2 Position { get; set; } public Vector2 Relative { get; set; } }
 
     public static partial class Input
     {

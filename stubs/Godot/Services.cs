@@ -28,13 +28,8 @@ namespace Godot
         public static void PrintErr(params object[] what) => Console.Error.WriteLine(string.Concat((what ?? new object[] { null }).Select(Str)));
         public static void PushError(string message) => Console.Error.WriteLine("ERROR: " + message);
         public static void PushError(params object[] what) => PushError(string.Concat(what.Select(Str)));
-        public static void PushWarning(string message) => Console.Error.WriteLine("WARNING: " + message);
-        public static void PushWarning(params object[] what) => PushWarning(string.Concat(what.Select(Str)));
 
-        public static void Randomize() => _rng = new Random();
-        public static void Seed(ulong seed) => _rng = new Random(unchecked((int)seed));
         public static float Randf() => (float)_rng.NextDouble();
-        public static uint Randi() => (uint)_rng.NextInt64(0, 1L << 32);
         public static int RandRange(int from, int to) => from <= to ? (int)_rng.NextInt64(from, (long)to + 1) : (int)_rng.NextInt64(to, (long)from + 1);
         public static double RandRange(double from, double to) => from + _rng.NextDouble() * (to - from);
 
@@ -100,7 +95,6 @@ namespace Godot
     public partial class FileAccess : RefCounted
     {
         public enum ModeFlags { Read = 1, Write = 2, ReadWrite = 3, WriteRead = 7 }
-        private static Error _openError;
         private FileStream _fs;
         private bool _eof;
 
@@ -117,12 +111,9 @@ namespace Godot
                     ModeFlags.ReadWrite => new FileStream(full, FileMode.Open, System.IO.FileAccess.ReadWrite, FileShare.ReadWrite),
                     _ => new FileStream(full, FileMode.Create, System.IO.FileAccess.ReadWrite, FileShare.ReadWrite),
                 };
-                _openError = Error.Ok;
                 return new FileAccess { _fs = fs };
             }
-            catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException) { _openError = Error.FileNotFound; }
-            catch (UnauthorizedAccessException) { _openError = Error.FileNoPermission; }
-            catch (IOException) { _openError = Error.FileCantOpen; }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
             return null;
         }
 
@@ -159,7 +150,6 @@ namespace Godot
             _fs.Write(b, 0, b.Length);
             return true;
         }
-        public void Flush() => _fs?.Flush();
         public void Close() { _fs?.Dispose(); _fs = null; }
         protected override void Dispose(bool disposing) => Close();
     }
@@ -533,7 +523,6 @@ namespace Godot
         private string _text;
         private string[] _inputs = System.Array.Empty<string>();
         private string _error = "";
-        private bool _failed;
 
         public Error Parse(string expression, string[] inputNames = null)
         {
@@ -552,7 +541,6 @@ namespace Godot
 
         public Variant Execute(Collections.Array inputs = null, GodotObject baseInstance = null, bool showError = true, bool constCallsOnly = false)
         {
-            _failed = true;
             if (_text == null) { _error = "Expression was not parsed."; if (showError) GD.PushError(_error); return default; }
             var values = inputs?.ToList() ?? new List<Variant>();
             if (values.Count != _inputs.Length) { _error = $"Invalid input count: expected {_inputs.Length}, got {values.Count}."; if (showError) GD.PushError(_error); return default; }
@@ -572,7 +560,6 @@ namespace Godot
             try
             {
                 var result = e.Evaluate();
-                _failed = false;
                 _error = "";
                 return Variant.FromObject(result is decimal m ? (double)m : result);
             }

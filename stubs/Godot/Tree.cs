@@ -239,16 +239,6 @@ namespace Godot
             _children.Insert(Math.Clamp(toIndex, 0, _children.Count), childNode);
         }
 
-        public Node FindChild(string pattern, bool recursive = true, bool owned = true)
-        {
-            foreach (var c in _children)
-            {
-                if (System.IO.Enumeration.FileSystemName.MatchesSimpleExpression(pattern, c.Name, false)) return c;
-                if (recursive && c.FindChild(pattern, true, owned) is Node r) return r;
-            }
-            return null;
-        }
-
         // ---- paths ----
         private Node Resolve(NodePath path)
         {
@@ -446,7 +436,6 @@ namespace Godot
 
     public partial class Window : Viewport
     {
-        public string Title { get; set; } = "";
     }
 
     public partial class Timer : Node
@@ -459,7 +448,6 @@ namespace Godot
         public double WaitTime { get; set; } = 1.0;
         public bool OneShot { get; set; }
         public bool Autostart { get; set; }
-        public bool Paused { get; set; }
         public double TimeLeft => _running ? Math.Max(_left, 0) : 0;
 
         public void Start(double timeSec = -1)
@@ -476,7 +464,7 @@ namespace Godot
 
         internal override void EngineProcess(double delta)
         {
-            if (!_running || Paused) return;
+            if (!_running) return;
             _left -= delta;
             if (_left > 0) return;
             if (OneShot) Stop(); else _left += WaitTime;

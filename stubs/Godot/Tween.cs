@@ -16,7 +16,7 @@ namespace Godot
         private readonly Node _bound;
         private readonly List<List<Tweener>> _steps = new();
         private int _current, _loops = 1, _loopsDone;
-        private bool _running = true, _valid = true, _stepStarted, _parallelAll, _nextParallel;
+        private bool _running = true, _valid = true, _stepStarted, _parallelAll;
         private TransitionType _trans = TransitionType.Linear;
         private EaseType _ease = EaseType.InOut;
         internal long CreatedFrame;
@@ -25,8 +25,7 @@ namespace Godot
 
         private T Append<T>(T tweener) where T : Tweener
         {
-            if ((_parallelAll || _nextParallel) && _steps.Count > 0) _steps[^1].Add(tweener); else _steps.Add(new List<Tweener> { tweener });
-            _nextParallel = false;
+            if (_parallelAll && _steps.Count > 0) _steps[^1].Add(tweener); else _steps.Add(new List<Tweener> { tweener });
             return tweener;
         }
 
@@ -35,15 +34,12 @@ namespace Godot
         public CallbackTweener TweenCallback(Callable callback) => Append(new CallbackTweener(callback));
 
         public Tween SetParallel(bool parallel = true) { _parallelAll = parallel; return this; }
-        public Tween Parallel() { _nextParallel = true; return this; }
         public Tween SetLoops(int loops = 0) { _loops = loops; return this; }
         public Tween SetEase(EaseType ease) { _ease = ease; return this; }
         public Tween SetTrans(TransitionType trans) { _trans = trans; return this; }
 
         public bool IsRunning() => _running && _valid;
-        public bool IsValid() => _valid;
         public void Play() { if (_valid) _running = true; }
-        public void Pause() => _running = false;
         public void Stop() { _running = false; _current = 0; _loopsDone = 0; _stepStarted = false; }
         public void Kill() { _running = false; _valid = false; }
 
@@ -119,8 +115,6 @@ namespace Godot
         private readonly Variant _final;
         private readonly double _duration;
         private Variant _initial;
-        private Variant? _from;
-        private double _delay;
         private Tween.TransitionType _trans;
         private Tween.EaseType _ease;
 
@@ -129,24 +123,21 @@ namespace Godot
 
         public PropertyTweener SetEase(Tween.EaseType ease) { _ease = ease; return this; }
         public PropertyTweener SetTrans(Tween.TransitionType trans) { _trans = trans; return this; }
-        public PropertyTweener SetDelay(double delay) { _delay = delay; return this; }
-        public PropertyTweener From(Variant value) { _from = value; return this; }
 
         internal override void Start()
         {
             base.Start();
             if (!IsInstanceValid(_target)) return;
-            _initial = _from ?? _target.GetIndexed(_property);
+            _initial = _target.GetIndexed(_property);
         }
 
         internal override double Advance(double delta)
         {
             Elapsed += delta;
-            double end = _delay + _duration;
-            if (Elapsed < _delay || !IsInstanceValid(_target)) return Elapsed - end;
-            double t = _duration <= 0 ? 1 : Math.Min(1, (Elapsed - _delay) / _duration);
+            if (!IsInstanceValid(_target)) return Elapsed - _duration;
+            double t = _duration <= 0 ? 1 : Math.Min(1, Elapsed / _duration);
             _target.SetIndexed(_property, Lerp(_initial, _final, Tween.Ease(t, _trans, _ease)));
-            return Elapsed - end;
+            return Elapsed - _duration;
         }
 
         private static Variant Lerp(Variant a, Variant b, double t)
@@ -165,16 +156,14 @@ namespace Godot
     public partial class CallbackTweener : Tweener
     {
         private readonly Callable _callback;
-        private double _delay;
         private bool _done;
         internal CallbackTweener(Callable callback) { _callback = callback; }
-        public CallbackTweener SetDelay(double delay) { _delay = delay; return this; }
         internal override void Start() { base.Start(); _done = false; }
         internal override double Advance(double delta)
         {
             Elapsed += delta;
-            if (!_done && Elapsed >= _delay) { _done = true; var c = _callback; EngineHost.Guard(() => c.Call()); }
-            return Elapsed - _delay;
+            if (!_done) { _done = true; var c = _callback; EngineHost.Guard(() => c.Call()); }
+            return Elapsed;
         }
     }
 }
