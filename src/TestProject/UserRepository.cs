@@ -1,6 +1,8 @@
+using System;
 using System.Web;
 using System.Data;
 using System.Data.SqlClient;
+using System.Security.Cryptography;
 using System.Web.Configuration;
 using TestProject.Models;
 
@@ -23,10 +25,10 @@ namespace TestProject
             cmdInsert.CommandText = "WriteUser";
             cmdInsert.CommandType = CommandType.StoredProcedure;
             cmdInsert.Parameters.AddWithValue("@UserID", userID);
-            cmdInsert.Parameters.AddWithValue("@Password", password);
+            cmdInsert.Parameters.AddWithValue("@Password", HashPassword(password));
             connection.Open();
-            cmdInsert.ExecuteNonQuery();
-            connection.Close();
+            try { cmdInsert.ExecuteNonQuery(); }
+            finally { connection.Close(); }
         }
 
         public UserModel GetUser(string userID)
@@ -38,14 +40,17 @@ namespace TestProject
             cmdReadUser.CommandType = CommandType.Text;
             cmdReadUser.Parameters.AddWithValue("@UserID", userID);
             connection.Open();
-            IDataReader reader = cmdReadUser.ExecuteReader();
-            if (reader.Read())
+            try
             {
-                user.ID = reader.GetInt32(0);
-                user.UserID = reader.GetString(1);
-                user.Password = reader.GetString(2);
+                IDataReader reader = cmdReadUser.ExecuteReader();
+                if (reader.Read())
+                {
+                    user.ID = reader.GetInt32(0);
+                    user.UserID = reader.GetString(1);
+                    user.Password = reader.GetString(2);
+                }
             }
-            connection.Close();
+            finally { connection.Close(); }
 
 
             return user;
@@ -58,11 +63,12 @@ namespace TestProject
             cmdUpdate.CommandText = "UpdateUser";
             cmdUpdate.CommandType = CommandType.StoredProcedure;
             cmdUpdate.Parameters.AddWithValue("@UserID", userID);
-            cmdUpdate.Parameters.AddWithValue("@Password", password);
+            // An empty password keeps the one stored (the page doesn't show it back).
+            cmdUpdate.Parameters.AddWithValue("@Password", password == "" ? (object)DBNull.Value : HashPassword(password));
             cmdUpdate.Parameters.AddWithValue("@ID", id);
             connection.Open();
-            cmdUpdate.ExecuteNonQuery();
-            connection.Close();
+            try { cmdUpdate.ExecuteNonQuery(); }
+            finally { connection.Close(); }
         }
         #region Forms&Auth
         public bool IsValidUser(string userID, string password)
@@ -71,19 +77,41 @@ namespace TestProject
             connection.Open();
             SqlCommand cmdSelect = new SqlCommand();
             cmdSelect.Connection = this.connection;
-            cmdSelect.CommandText = "SELECT * FROM dbo.[User] WHERE UserID = @UserID AND Password = @Password";
+            cmdSelect.CommandText = "SELECT Password FROM dbo.[User] WHERE UserID = @UserID";
             cmdSelect.CommandType = CommandType.Text;
             cmdSelect.Parameters.AddWithValue("@UserID", userID);
-            cmdSelect.Parameters.AddWithValue("@Password", password);
-            SqlDataReader reader = cmdSelect.ExecuteReader();
-            if (reader.Read())
+            try
             {
-                isValid = true;
+                SqlDataReader reader = cmdSelect.ExecuteReader();
+                while (reader.Read())
+                {
+                    isValid |= VerifyPassword(password, reader.GetString(0));
+                }
+                reader.Close();
             }
-            reader.Close();
-            connection.Close();
+            finally { connection.Close(); }
 
             return isValid;
+        }
+
+        // Passwords are kept as "salt:hash", PBKDF2 (HMAC-SHA256) over a random salt, both in Base64.
+        static string HashPassword(string password)
+        {
+            using (var kdf = new Rfc2898DeriveBytes(password, 16, 100000, HashAlgorithmName.SHA256))
+                return Convert.ToBase64String(kdf.Salt) + ":" + Convert.ToBase64String(kdf.GetBytes(32));
+        }
+
+        static bool VerifyPassword(string password, string stored)
+        {
+            string[] parts = stored.Split(':');
+            if (parts.Length != 2) return false;
+            byte[] expected = Convert.FromBase64String(parts[1]);
+            byte[] actual;
+            using (var kdf = new Rfc2898DeriveBytes(password, Convert.FromBase64String(parts[0]), 100000, HashAlgorithmName.SHA256))
+                actual = kdf.GetBytes(expected.Length);
+            int diff = 0;
+            for (int i = 0; i < expected.Length; i++) diff |= expected[i] ^ actual[i];
+            return diff == 0;
         }
         #endregion
     }

@@ -33,20 +33,25 @@ public class SiteTests(Site site) : IClassFixture<Site>
     }
 
     [Fact]
-    public async Task Account_page_shows_the_users_row_and_updates_it()
+    public async Task Account_page_shows_the_users_row_and_updates_it_and_no_password_is_kept_or_shown_in_plain()
     {
         using var b = site.Browser();
-        await Register(b, "sora", "old");
-        await LogIn(b, "sora", "old");
+        await Register(b, "sora", "old-secret");
+        await LogIn(b, "sora", "old-secret");
         var page = (await Get(b, "UserPage.aspx")).Body;
         Assert.Matches("<span id=\"idLabel\">[1-9][0-9]*</span>", page);
         Assert.Contains("value=\"sora\" name=\"userIDTextBox\"", page);
-        Assert.Contains("value=\"old\" name=\"passwordTextBox\"", page);
+        Assert.DoesNotContain("old-secret", page);
+        Assert.DoesNotContain("old-secret", File.ReadAllText(site.Database));
+        // An empty password box keeps the password; a new one replaces it.
+        await PostBack(b, "UserPage.aspx", ("userIDTextBox", "sora"), ("passwordTextBox", ""), ("updateButton", "Update"));
+        using var other = site.Browser();
+        Assert.Equal("/WelcomePage.aspx", (await LogIn(other, "sora", "old-secret")).Url);
         var updated = await PostBack(b, "UserPage.aspx", ("userIDTextBox", "sora"), ("passwordTextBox", "new"), ("updateButton", "Update"));
         Assert.Contains("alert('수정 완료')", updated.Body);
-        Assert.Contains("value=\"new\" name=\"passwordTextBox\"", (await Get(b, "UserPage.aspx")).Body);
-        using var other = site.Browser();
-        Assert.Equal("/WelcomePage.aspx", (await LogIn(other, "sora", "new")).Url);
+        using var third = site.Browser();
+        Assert.Equal("/WelcomePage.aspx", (await LogIn(third, "sora", "new")).Url);
+        Assert.StartsWith("/LoginPage.aspx", (await LogIn(third, "sora", "old-secret")).Url);
     }
 
     [Fact]
