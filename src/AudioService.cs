@@ -158,8 +158,9 @@ public partial class AudioService : Node
         if (stream == null)
             throw new ArgumentNullException(nameof(stream), "Audio stream cannot be null");
         
-        // Silently return if the same music is already playing
-        if (_currentMusicPlayer.Stream == stream && _currentMusicPlayer.Playing)
+        // Silently return if the same music is already playing, or is the one a crossfade brings in
+        var playingPlayer = _isCrossfading ? _nextMusicPlayer : _currentMusicPlayer;
+        if (playingPlayer.Stream == stream && playingPlayer.Playing)
         {
             return;
         }
@@ -204,6 +205,11 @@ public partial class AudioService : Node
             _currentMusicTween.Kill();
             _currentMusicTween = null;
         }
+        // A crossfade's fade-in would otherwise go on, swap the players and keep the incoming track
+        _nextMusicTween?.Kill();
+        _nextMusicTween = null;
+        _nextMusicPlayer.Stop();
+        _nextMusicPlayer.Stream = null;
         
         // Fade out and then stop the music
         _currentMusicTween = CreateTween();

@@ -54,7 +54,7 @@ public partial class CameraVS : Camera2D
         // Each call starts a new tween without stopping earlier ones. The latest target is read
         // from _zoomLevel, not from the animated Zoom.
         var tween = CreateTween();
-        tween.SetLoops(0);
+        tween.SetLoops(1);
         tween.TweenProperty(this, "zoom", new Vector2(_zoomLevel, _zoomLevel), ZoomDuration)
             .SetTrans(Tween.TransitionType.Sine)
             .SetEase(Tween.EaseType.Out);
@@ -64,11 +64,11 @@ public partial class CameraVS : Camera2D
     {
         if (@event.IsActionPressed("zoom_in"))
         {
-            SetZoomLevel(_zoomLevel - ZoomFactor);
+            SetZoomLevel(_zoomLevel + ZoomFactor);
         }
         if (@event.IsActionPressed("zoom_out"))
         {
-            SetZoomLevel(_zoomLevel + ZoomFactor);
+            SetZoomLevel(_zoomLevel - ZoomFactor);
         }
     }
 

@@ -337,16 +337,16 @@ public partial class GameManager : Node
 	}
 
 	/// <summary>
-	/// Truncates toward zero for both signs, so -200 and 200 give tile -1 and 1, and -64 through 64
-	/// all map to tile 0.
+	/// Rounds down for both signs, as the tile grid does, so -200 and 200 give tile -2 and 1, and 0
+	/// through 127 map to tile 0.
 	/// </summary>
 	private static int ToTileNumber(int position)
 	{
 		int i = position % TileSize;
 		if (position > 0)
 			position -= i;
-		else
-			position += i;
+		else if (i != 0)
+			position -= i + TileSize;
 		return position / TileSize;
 	}
 

@@ -28,6 +28,10 @@ public partial class SelectSlotButton : Button
         {
             _sprite.Visible = false;
         }
-        else _sprite.Frame = weaponId;
+        else
+        {
+            _sprite.Visible = true;
+            _sprite.Frame = weaponId;
+        }
     }
 }

@@ -35,9 +35,9 @@ public partial class TileMapContainer : Node2D
 		var groundUsedCells = _ground.GetUsedCells();
 		float tileSize = 128f;
 
-		// Bounds start at zero, so the map origin is always inside them. Cells at x 2..6 give minX
-		// 0, maxX 768, centreX 384.
-		float minX = 0f, maxX = 0f, minY = 0f, maxY = 0f;
+		// Bounds start from the first cell, so only the cells count. Cells at x 2..6 give minX
+		// 256, maxX 768, centreX 512.
+		float minX = float.MaxValue, maxX = float.MinValue, minY = float.MaxValue, maxY = float.MinValue;
 
 		foreach (Vector2I cell in groundUsedCells)
 		{
@@ -45,8 +45,8 @@ public partial class TileMapContainer : Node2D
 			float x = cell.X * tileSize;
 			float y = cell.Y * tileSize;
 
-			if (x < minX) minX = x; else if (x > maxX) maxX = x;
-			if (y < minY) minY = y; else if (y > maxY) maxY = y;
+			if (x < minX) minX = x; if (x > maxX) maxX = x;
+			if (y < minY) minY = y; if (y > maxY) maxY = y;
 		}
 
 		float centerX = (maxX - minX) * 0.5f + minX;

@@ -59,10 +59,10 @@ public partial class Train : Node2D
         _crossingTimer.OneShot = false;
         _crossingTimer.Timeout += OnCrossingTimerTimeout;
         AddChild(_crossingTimer);
-        // The repeating timer starts at once, so with InitialDelay set the first timed crossing
-        // can fire before the delayed one; StartCrossing ignores whichever comes second while the
-        // train is moving.
-        _crossingTimer.Start();
+        // The repeating timer starts with the first crossing, so with InitialDelay set no timed
+        // crossing fires before the delayed one.
+        if (InitialDelay <= 0)
+            _crossingTimer.Start();
 
         if (InitialDelay > 0)
         {
@@ -72,6 +72,7 @@ public partial class Train : Node2D
             initialDelayTimer.Timeout += () =>
             {
                 StartCrossing();
+                _crossingTimer.Start();
                 initialDelayTimer.QueueFree();
             };
             AddChild(initialDelayTimer);

@@ -70,9 +70,10 @@ public partial class Vehicle : Node2D
         _crossingTimer.OneShot = false;
         _crossingTimer.Timeout += OnCrossingTimerTimeout;
         AddChild(_crossingTimer);
-        // The repeating timer starts now, independent of InitialDelay; ticks that arrive
-        // mid-crossing are ignored by StartCrossing.
-        _crossingTimer.Start();
+        // The repeating timer starts with the first crossing, so with InitialDelay set no timed
+        // crossing fires before the delayed one.
+        if (InitialDelay <= 0)
+            _crossingTimer.Start();
 
         if (InitialDelay > 0)
         {
@@ -82,6 +83,7 @@ public partial class Vehicle : Node2D
             initialDelayTimer.Timeout += () =>
             {
                 StartCrossing();
+                _crossingTimer.Start();
                 initialDelayTimer.QueueFree();
             };
             AddChild(initialDelayTimer);

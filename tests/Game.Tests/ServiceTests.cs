@@ -3,7 +3,7 @@ using Godot;
 
 namespace Game.Tests;
 
-/// <summary>Language, sound, cursor and the diamond pick-up, through the autoloads the start adds.</summary>
+/// <summary>Language, sound, cursor, the diamond pick-up, tiles and the level camera, through the autoloads the start adds.</summary>
 public sealed class ServiceTests : Started
 {
     private const string Menu = "res://assets/audio/main_menu_theme.mp3", Win = "res://assets/audio/winning_theme.mp3";
@@ -79,6 +79,34 @@ public sealed class ServiceTests : Started
     }
 
     [Fact]
+    public void PlayMusic_of_the_outgoing_track_during_a_crossfade_crossfades_back_to_it()
+    {
+        Start();
+        AudioService.Instance.PlayMusic(Menu);
+        AudioService.Instance.PlayMusic(Win);
+        var (old, next) = (Player("CurrentMusicPlayer"), Player("NextMusicPlayer"));
+        Frames(30);
+        AudioService.Instance.PlayMusic(Menu);
+        Frames(62);
+        Assert.Equal((false, true, 0f, GD.Load<AudioStream>(Menu)), (old.Playing, next.Playing, next.VolumeDb, next.Stream));
+    }
+
+    [Fact]
+    public void StopMusic_during_a_crossfade_stops_the_incoming_track_too()
+    {
+        Start();
+        AudioService.Instance.PlayMusic(Menu);
+        AudioService.Instance.PlayMusic(Win);
+        var next = Player("NextMusicPlayer");
+        Frames(30);
+        AudioService.Instance.StopMusic();
+        Frames(45); // past the crossfade's end
+        Assert.False(next.Playing);
+        Frames(20);
+        Assert.False(Player("CurrentMusicPlayer").Playing);
+    }
+
+    [Fact]
     public void PlayVfx_takes_a_pooled_player_and_a_finished_one_goes_back_to_the_pool()
     {
         Start();
@@ -131,5 +159,30 @@ public sealed class ServiceTests : Started
         Frames(1);
         Assert.False(GodotObject.IsInstanceValid(diamond));
         Assert.Equal(0, level.GetChildCount());
+    }
+
+    [Fact]
+    public void CenterOnTile_puts_a_point_in_the_middle_of_the_tile_that_holds_it() =>
+        Assert.Equal((new Vector2(-192, -64), new Vector2(320, 64)),
+            (GameManager.CenterOnTile(new Vector2(-150, -64)), GameManager.CenterOnTile(new Vector2(300, 0))));
+
+    [Fact]
+    public void The_zoom_in_key_zooms_the_level_camera_in_as_the_zoom_in_button_does()
+    {
+        Start();
+        var level = new Node { Name = "Level" };
+        var canvas = new CanvasLayer { Name = "CanvasLayer" };
+        var ui = new UIControl { Name = "UIControl", ProcessMode = Node.ProcessModeEnum.Disabled };
+        canvas.AddChild(ui); // its _Ready stops at the missing nodes of the unwritten scene
+        level.AddChild(canvas);
+        Tree.Root.AddChild(level);
+        var camera = new CameraVS();
+        level.AddChild(camera); // starts at zoom 0.6
+        ui.EmitSignal(UIControl.SignalName.ZoomIn);
+        Frames(15);
+        Assert.Equal(0.7f, camera.Zoom.X, 3);
+        camera._UnhandledInput(new InputEventKey { PhysicalKeycode = Key.Equal, Pressed = true }); // zoom_in
+        Frames(15);
+        Assert.Equal(0.8f, camera.Zoom.X, 3);
     }
 }
