@@ -279,6 +279,10 @@ public partial class AtomicBombe : WeaponBase, IRangeable, IDamageable, IAerialD
 
     public void GetHit()
     {
+        if (_hasExploded)
+            return;
+
+        _hasExploded = true;
         Explode();
     }
 

@@ -85,6 +85,7 @@ public partial class Bombe : WeaponBase, IRangeable, IDamageable, IAerialDropabl
 
 		UpdateAmmo();
 		UpdatePower();
+		UpdateDamages();
 	}
 
 	private void UpdateCooldown()
@@ -155,8 +156,8 @@ public partial class Bombe : WeaponBase, IRangeable, IDamageable, IAerialDropabl
 
 	public void GetHit()
 	{
-		// This path does not set the explosion flag, so a bomb struck before its countdown ends
-		// still explodes again when the timer runs out.
+		if (_hasExploded) return;
+		_hasExploded = true;
 		Explode();
 	}
 }

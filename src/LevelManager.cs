@@ -144,7 +144,7 @@ public partial class LevelManager : Node2D
 	{
 		for(int i = 0; i < _weaponManager.Weapons.Count(); i++)
 		{
-			_uiControl.UpdateAmmo(i, _weaponManager.Weapons.ElementAt(i).Ammo);
+			_uiControl.UpdateAmmo(i, _weaponManager.Weapons.ElementAt(i)?.Ammo ?? 0);
 		}
 	}
 

@@ -49,6 +49,7 @@ public partial class VermineBombe : WeaponBase, IRangeable, IDamageable, IAerial
 		if (_bombeBlastContainer == null)
 			throw new System.ArgumentNullException("Error: BombeBlastContainer not found");
 
+		_sprite = GetNode<AnimatedSprite2D>("AnimatedSprite2D");
 		_explodeTimer = GetNode<Timer>("ExplodeTimer") ?? throw new System.ArgumentNullException("Error timer not set");
 		_endLifeTimer = GetNode<Timer>("EndLifeTimer") ?? throw new System.ArgumentNullException("Error timer not set");
 
@@ -193,6 +194,12 @@ public partial class VermineBombe : WeaponBase, IRangeable, IDamageable, IAerial
 			waveTiles = RemoveTilesNotGround(waveTiles);
 			if (waveTiles.Count > 0)
 			{
+				// Start(0) would keep the timer's default wait, so the centre ring is spawned at once.
+				if (r == 0)
+				{
+					CreateExplosionWave(waveTiles);
+					continue;
+				}
 
 				// The timer must be a child to tick, and it is freed along with the bomb.
 				Timer wave = new Timer();

@@ -113,7 +113,7 @@ public abstract partial class WeaponBase : Node2D
             if (parent is Node2D parent2D)
             {
                 // Player의 위치를 그대로 사용
-                smokeInstance.Position = parent2D.GlobalPosition;
+                smokeInstance.Position = Position;
                 // The smoke goes under the parent, not this node, so freeing the weapon does not
                 // take the effect with it.
                 parent2D.AddChild(smokeInstance);

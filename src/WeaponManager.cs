@@ -72,18 +72,17 @@ public partial class WeaponManager : Node
 		Weapons = new List<WeaponBase>();
 		Weapons.Add(WeaponRepository.Instance.GetWeaponInstance(PlayerInfoManager.InsectNetWeaponId));
 		var weaponsEquiped = PlayerInfoManager.Instance.WeaponsEquiped;
-		// Empty entries (-1) are skipped, so list indexes shift past a gap. With equipped [5, -1,
-		// 7], Weapons[2] holds weapon 7, but _ammos[2] and the cooldown of slot 2 stay those of
-		// the empty entry.
+		// Empty entries (-1) keep their place as null, so Weapons[N+1] is equipped entry N, as
+		// for _ammos and the cooldowns.
 		foreach (int id in weaponsEquiped)
 		{
-			if (id == -1) continue;
+			if (id == -1) Weapons.Add(null);
 			else {
 				Weapons.Add(WeaponRepository.Instance.GetWeaponInstance(id));
 			}
 		}
-		// Slot 1 is the first equipped weapon, not the laser. If nothing is equipped, Weapons has
-		// one entry, SetWeapon logs an error and _currentWeapon stays null.
+		// Slot 1 is the first equipped weapon, not the laser. If that slot is empty, SetWeapon
+		// logs an error and _currentWeapon stays null.
 		SetWeapon(1);
 		// Index order must match _ammos: the timer at index i refills _ammos[i] in its timeout
 		// handler.
@@ -113,7 +112,7 @@ public partial class WeaponManager : Node
 
 	public void SetWeapon(int slotId)
 	{
-		if (slotId < 0 || slotId >= Weapons.Count)
+		if (slotId < 0 || slotId >= Weapons.Count || Weapons[slotId] == null)
 		{
 			GD.PrintErr($"Invalid weapon ID: {slotId}. Cannot set weapon.");
 			return;
@@ -134,6 +133,7 @@ public partial class WeaponManager : Node
 		WeaponBase laser = WeaponRepository.Instance.GetWeaponInstance(PlayerInfoManager.InsectNetWeaponId);
 		_cooldown1.WaitTime = ApplySpeedBonusToCooldown(laser.Cooldown);
 		_ammos[0] = laser.Ammo;
+		laser.QueueFree();
 		var weaponsEquiped = PlayerInfoManager.Instance.WeaponsEquiped;
 		// Slot N+1 takes equipped entry N, and -1 marks an empty slot. An empty slot keeps 0 ammo
 		// and 0 max ammo, so its timeout refills it to 0.
@@ -146,6 +146,7 @@ public partial class WeaponManager : Node
 			WeaponBase w2 = WeaponRepository.Instance.GetWeaponInstance(slot2);
 			_cooldown2.WaitTime = ApplySpeedBonusToCooldown(w2.Cooldown);
 			_ammos[1] = w2.Ammo;
+			w2.QueueFree();
 		}
 
 		if (slot3 != -1)
@@ -153,6 +154,7 @@ public partial class WeaponManager : Node
 			WeaponBase w3 = WeaponRepository.Instance.GetWeaponInstance(slot3);
 			_cooldown3.WaitTime = ApplySpeedBonusToCooldown(w3.Cooldown);
 			_ammos[2] = w3.Ammo;
+			w3.QueueFree();
 		}
 
 		if (slot4 != -1)
@@ -160,6 +162,7 @@ public partial class WeaponManager : Node
 			WeaponBase w4 = WeaponRepository.Instance.GetWeaponInstance(slot4);
 			_cooldown4.WaitTime = ApplySpeedBonusToCooldown(w4.Cooldown);
 			_ammos[3] = w4.Ammo;
+			w4.QueueFree();
 		}
 
 		// The ammo counts read at load become the refill targets. DoubleAmmo later doubles these
@@ -317,8 +320,8 @@ public partial class WeaponManager : Node
 		localPos = GameManager.CenterOnTile(localPos);
 
 		int weaponId;
-		// The weapon id is worked out again from the equipped list, so the spawned weapon can
-		// differ from _currentWeapon when the list has gaps.
+		// The weapon id is worked out again from the equipped list, whose entry _weaponSlotId - 1
+		// is _currentWeapon.
 		if (_weaponSlotId == 0)
 		{
 			weaponId = PlayerInfoManager.InsectNetWeaponId;
@@ -425,8 +428,8 @@ public partial class WeaponManager : Node
 		// Handle touch events
 		if (@event is InputEventScreenDrag touchEvent)
 		{
-			// Each touch index keeps its latest drag event and is never removed. Once two fingers
-			// have dragged, every later drag returns 0 and counts as no drag.
+			// Each touch index keeps its latest drag event until its finger is lifted. While two
+			// fingers drag, a drag returns 0 and counts as no drag.
 			_events[touchEvent.Index] = touchEvent;
 			if (_events.Count == 1)
 			{
@@ -436,6 +439,10 @@ public partial class WeaponManager : Node
 			{
 				return 0f;
 			}
+		}
+		else if (@event is InputEventScreenTouch touchRelease && !touchRelease.Pressed)
+		{
+			_events.Remove(touchRelease.Index);
 		}
 		return 0f;
 	}

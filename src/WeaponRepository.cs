@@ -94,12 +94,12 @@ public partial class WeaponRepository : Node
             }
 
             // Player progress is matched by weapon id. A weapon the player does not own is
-            // initialised with quality 1, level 1 and empty text.
+            // initialised with quality 1 and level 1.
             var weaponData = PlayerInfoManager.Instance.ItemsData.FirstOrDefault(i => i.Id == weaponId);
             if (weaponData != null) {
                 instance.Init(weaponData.Quality, weaponData.Level, weaponGenericData.Name, weaponGenericData.Description, weaponGenericData.PreviewSpriteFrame);
             }else {
-                instance.Init(1, 1, "", "", 0); // Default init if not found in player data
+                instance.Init(1, 1, weaponGenericData.Name, weaponGenericData.Description, weaponGenericData.PreviewSpriteFrame); // Default init if not found in player data
             }
 
         }
@@ -114,7 +114,7 @@ public partial class WeaponRepository : Node
     private void LoadWeaponData()
     {
         string filePath = "res://data/weapon_db.csv";
-        var file = FileAccess.Open(filePath, FileAccess.ModeFlags.Read);
+        using var file = FileAccess.Open(filePath, FileAccess.ModeFlags.Read);
         if (file == null)
         {
             GD.PrintErr("Could not open CSV file: " + filePath);
