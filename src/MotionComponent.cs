@@ -1,6 +1,7 @@
 using Godot;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using VerminSlayer2.service;
 using static VerminSlayer2.service.DamageManager;
 
@@ -22,6 +23,7 @@ public partial class MotionComponent : Node2D
 
     private const int TileSize = 128;
     private List<Vector2> _availableDirections;
+    private List<Vector2> _scannedDirections;
     private bool _isFlared;
     private Vector2 _flarePosition;
 
@@ -181,7 +183,8 @@ public partial class MotionComponent : Node2D
 
     private Vector2 GetNextDirection()
     {
-        _availableDirections = GetAvailableDirections();
+        _scannedDirections = GetAvailableDirections();
+        _availableDirections = new List<Vector2>(_scannedDirections);
 
         // When boxed in on all sides, this returns Right (the first entry of _directions), which
         // then plays against the obstacle.
@@ -202,7 +205,7 @@ public partial class MotionComponent : Node2D
                 var closestDir = ClosestDirToFlare(_availableDirections, _flarePosition);
                 // The pull toward the flare never forces a U-turn. If the closest direction is the
                 // reverse, a random pick is made from all free directions, the reverse included.
-                if (closestDir != _currentDirection.Rotated(Mathf.DegToRad(180)))
+                if (closestDir != GetOppositeDirection())
                 {
                     _availableDirections = new List<Vector2>
                     {
@@ -212,7 +215,7 @@ public partial class MotionComponent : Node2D
             }
             else
             {
-                Vector2 oppositeDir = _currentDirection.Rotated(Mathf.DegToRad(180));
+                Vector2 oppositeDir = GetOppositeDirection();
                 // Without a flare, turning back is ruled out whenever there are at least two
                 // choices.
                 _availableDirections.Remove(oppositeDir);
@@ -236,7 +239,7 @@ public partial class MotionComponent : Node2D
 
         // The angle is measured from this node's global position to the flare.
         var targetVector = flarePosition - GlobalPosition;
-        var bestAngle = targetVector.AngleTo(_directions[0]);
+        var bestAngle = targetVector.AngleTo(bestMove);
         foreach (var dir in availableDirections)
         {
             var angle = targetVector.AngleTo(dir);
@@ -259,7 +262,7 @@ public partial class MotionComponent : Node2D
 
         if (isRunning) return false;
         List<Vector2> lastDirections = GetAvailableDirections();
-        return !(lastDirections.GetHashCode() == this._availableDirections.GetHashCode());
+        return !lastDirections.SequenceEqual(this._scannedDirections);
     }
 
     public void SetFlare(Vector2 position, float duration)

@@ -335,8 +335,9 @@ public partial class RatBoss : Node2D, IHitable, IBoss
 
             if (!emptySpawn)
             {
-                // A vermine that found no free tile is skipped, but the loop still moves on to the
-                // next one in the group.
+                // A vermine that found no free tile is freed and skipped, but the loop still moves on
+                // to the next one in the group.
+                vermine.QueueFree();
                 continue; // We tried for a long time but wasn't able to find an empty spawn, so ignore the vermine
             }
 

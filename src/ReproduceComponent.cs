@@ -49,7 +49,7 @@ public partial class ReproduceComponent : Node2D, IReproducable
 
 	public void OnArea2DEntered(Area2D area)
 	{
-		if (!AbleToReproduce)
+		if (!AbleToReproduce || _isSterilized)
 		{
 			return;
 		}
@@ -57,8 +57,8 @@ public partial class ReproduceComponent : Node2D, IReproducable
 		// Skip if the area owner is a reproducable that cannot reproduce yet
 		if (area.GetParent() is IReproducable reproducable)
 		{
-			// Both partners must be off cooldown before an encounter can count.
-			if (!reproducable.AbleToReproduce)
+			// Both partners must be off cooldown and fertile before an encounter can count.
+			if (!reproducable.AbleToReproduce || (reproducable is ReproduceComponent partner && partner._isSterilized))
 			{
 				return;
 			}
@@ -78,7 +78,7 @@ public partial class ReproduceComponent : Node2D, IReproducable
 		
 
 		// Skip if the area owner is not a vermine of the same type
-		if (area.GetParent().GetParent() is Vermine vermine && vermine.Id != GetParent<Vermine>().Id)
+		if (area.GetParent().GetParent() is not Vermine vermine || vermine.Id != GetParent<Vermine>().Id)
 		{
 			return;
 		}
@@ -135,8 +135,8 @@ public partial class ReproduceComponent : Node2D, IReproducable
 
 		for (int i = 0; i < spawnCount; i++)
 		{
-			// Re-check global limit before each individual spawn
-			if (mobManager != null && mobManager.GetMobsCount() >= 100)
+			// Re-check global limit before each individual spawn, counting the spawns already deferred
+			if (mobManager != null && mobManager.GetMobsCount() + i >= 100)
 			{
 				break;
 			}
@@ -144,7 +144,7 @@ public partial class ReproduceComponent : Node2D, IReproducable
 			// Defer instantiating the new mob to avoid "Parent node is busy setting up children" error
 			CallDeferred(nameof(DeferredSpawn), vermineId, parentPosition, oppositeDirection);
 			// Emit signal for information
-			EmitSignal(SignalName.MobSpawn, this, Position, oppositeDirection);
+			EmitSignal(SignalName.MobSpawn, this, parentPosition, oppositeDirection);
 		}
 
 		// Reset state and timer

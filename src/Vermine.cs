@@ -194,7 +194,8 @@ public partial class Vermine : Node2D, IHitable
 
 	private SpriteFrames GetShiftAnimationFrames(AnimatedSprite2D animatedSprite2D, int shiftY, string spriteFileName, int? overrideSpriteLine = null)
 	{
-		var spriteFrame = animatedSprite2D.SpriteFrames;
+		// The scene's frames are shared by every creature of that scene, so each edits its own copy.
+		var spriteFrame = (SpriteFrames)animatedSprite2D.SpriteFrames.Duplicate();
 		Texture2D texture2D = null;
 		if (!string.IsNullOrEmpty(spriteFileName))
 		{

@@ -159,16 +159,19 @@ public partial class WaveManager : Node
             }
 
             Random rng = new Random();
+            // With n groups in the chapter, this group hands out every n-th of the chapter's coins
+            // and diamonds, so the chapter's totals are kept.
+            var chapterGroups = waveChapterReward.WaveChapter.VermineGroups.ToList();
+            int groupIndex = chapterGroups.IndexOf(waveGroup);
             // Add coins
-            for(int i = 0; i < waveChapterReward.Coins; i++)
+            for(int i = groupIndex; i < waveChapterReward.Coins; i += chapterGroups.Count)
             {
-                // The chapter's coins are spread over the creatures of this group; with several
-                // groups in a chapter, each group hands out the full coin count again.
+                // Each of this group's coins goes to a random creature of the group.
                 int index = rng.Next(vermines.Count);
                 vermines[index].Coins += 1;
             }
             // Add diamonds
-            for(int i = 0; i < waveChapterReward.Diamonds; i++)
+            for(int i = groupIndex; i < waveChapterReward.Diamonds; i += chapterGroups.Count)
             {
                 int index = rng.Next(vermines.Count);
                 vermines[index].Diamonds += 1;

@@ -486,6 +486,8 @@ namespace Godot
     {
         public new class SignalName : RefCounted.SignalName { }
         public string ResourcePath { get; set; } = "";
-        public Resource Duplicate(bool subresources = false) { var r = (Resource)MemberwiseClone(); r.ResourcePath = ""; return r; }
+        public Resource Duplicate(bool subresources = false) { var r = (Resource)MemberwiseClone(); r.ResourcePath = ""; r.CopyOwnData(); return r; }
+        /// <summary>A copy holds its own lists, as the engine copies a resource's array properties.</summary>
+        internal virtual void CopyOwnData() { }
     }
 }

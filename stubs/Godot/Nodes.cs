@@ -245,7 +245,8 @@ namespace Godot
 
     public partial class SpriteFrames : Resource
     {
-        private readonly Dictionary<string, List<(Texture2D texture, float duration)>> _anims = new() { ["default"] = new() };
+        private Dictionary<string, List<(Texture2D texture, float duration)>> _anims = new() { ["default"] = new() };
+        internal override void CopyOwnData() => _anims = _anims.ToDictionary(a => a.Key, a => a.Value.ToList());
         private List<(Texture2D texture, float duration)> Anim(StringName anim)
         {
             if (_anims.TryGetValue(anim, out var l)) return l;
