@@ -52,7 +52,7 @@ public sealed class Site : IDisposable
 
     public async Task<List<Batch>> Batches() => (await _backendClient.GetFromJsonAsync<List<Batch>>("Commmission/Batches"))!;
 
-    /// <summary>The batches the backend got after the first <paramref name="seen"/>, once there is at least one (sending is not awaited by the page).</summary>
+    /// <summary>The batches the backend got after the first <paramref name="seen"/>, once there is at least one.</summary>
     public async Task<List<Batch>> NewBatches(int seen)
     {
         for (int i = 0; i < 100; i++)

@@ -73,6 +73,39 @@ public class UploadTests(Site site) : IClassFixture<Site>
     [InlineData("Orders")]
     [InlineData("Payments")]
     [InlineData("Upgrades")]
+    public async Task FailedSendIsShownOnThePage(string page)
+    {
+        string url = Environment.GetEnvironmentVariable("BackendAPIs_ServiceHost_URL")!;
+        Environment.SetEnvironmentVariable("BackendAPIs_ServiceHost_URL", "http://127.0.0.1:1");
+        try
+        {
+            Assert.Contains("The upload failed: ", await site.Upload(page, GoodSheet(Kinds[page])));
+        }
+        finally { Environment.SetEnvironmentVariable("BackendAPIs_ServiceHost_URL", url); }
+    }
+
+    [Theory]
+    [InlineData("Orders")]
+    [InlineData("Payments")]
+    [InlineData("Upgrades")]
+    public async Task UploadIsReadFromWhereItWasSavedWhateverTheWorkingDirectory(string page)
+    {
+        var k = Kinds[page];
+        string dir = Directory.GetCurrentDirectory(), elsewhere = Directory.CreateTempSubdirectory("exceltest-cwd").FullName;
+        Directory.SetCurrentDirectory(elsewhere);
+        try
+        {
+            string html = await site.Upload(page, GoodSheet(k));
+            Assert.Contains($"<td>{k.FirstSent.Values.Last()}</td>", html);
+            Assert.DoesNotContain("The upload failed", html);
+        }
+        finally { Directory.SetCurrentDirectory(dir); Directory.Delete(elsewhere, true); }
+    }
+
+    [Theory]
+    [InlineData("Orders")]
+    [InlineData("Payments")]
+    [InlineData("Upgrades")]
     public async Task TemplateDownloadsWithTheHeaderRow(string page)
     {
         var response = await site.Client.GetAsync($"/{page}/GetFileById");

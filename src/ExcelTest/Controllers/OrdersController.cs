@@ -37,7 +37,7 @@ public class OrdersController : Controller
         return View(orders);
     }
     [HttpPost]
-    public IActionResult Index(IFormFile file, [FromServices] Microsoft.AspNetCore.Hosting.IHostingEnvironment hostingEnvironment)
+    public async Task<IActionResult> Index(IFormFile file, [FromServices] Microsoft.AspNetCore.Hosting.IHostingEnvironment hostingEnvironment)
     {
         List<OrderHistoryResult> orders = new();
         try
@@ -48,29 +48,35 @@ public class OrdersController : Controller
             string fileName = Path.Combine(hostingEnvironment.WebRootPath ?? "", "files", storedName);
             string path = fileName;
 
-            // The stream is closed before parsing so the reader opens the complete file.
-            using (Stream stream = System.IO.File.Create(path))
+            // The stream is closed before parsing so the reader opens the complete file, which is
+            // deleted once read.
+            try
             {
-                file.CopyTo(stream);
-                stream.Flush();
+                using (Stream stream = System.IO.File.Create(path))
+                {
+                    file.CopyTo(stream);
+                    stream.Flush();
+                }
+                orders = GetOrdersList(path);
             }
-            orders = GetOrdersList(storedName);
+            finally { System.IO.File.Delete(path); }
 
             // One row with messages holds back the whole batch; nothing is sent unless every row
             // is valid.
             var errorResult = orders.FindAll(x => !string.IsNullOrEmpty(x.Messages));
             if (errorResult.Any())
                 return Index(orders);
-            ProcessOrders(orders);
+            await ProcessOrders(orders);
         }
         catch (Exception ex)
         {
-
+            // The page says why nothing was read or sent: no file, an unreadable sheet or a failed send.
+            ViewData["Error"] = "The upload failed: " + ex.Message;
         }
         return Index(orders);
     }
 
-    private void ProcessOrders(List<OrderHistoryResult> ordersResults)
+    private async Task ProcessOrders(List<OrderHistoryResult> ordersResults)
     {
         List<OrderHistory> orders = ordersResults.Select(x => x.OrderHistory).ToList();
 
@@ -90,14 +96,15 @@ public class OrdersController : Controller
         }
         // Tells the backend which history type the maps hold.
         string par = "?instantCommissionType=OrderHistory";
-        RESTAPIWrapper.Call<List<EvaluationResult>>(extendedServeceUrl, calculationEndPoint, "", par, dictionary, RESTAPIWrapper.RESTType.POST);
+        await RESTAPIWrapper.Call<List<EvaluationResult>>(extendedServeceUrl, calculationEndPoint, "", par, dictionary, RESTAPIWrapper.RESTType.POST);
     }
 
     private List<OrderHistoryResult> GetOrdersList(string fName)
     {
         List<OrderHistory> orders = new();
         List<OrderHistoryResult> ordersResults = new();
-        string rootFolder = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "files", fName);
+        // The full path the upload was saved to.
+        string rootFolder = fName;
 
         string filePath = rootFolder;
 

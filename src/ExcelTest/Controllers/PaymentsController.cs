@@ -36,7 +36,7 @@ public class PaymentsController : Controller
         return View(orders);
     }
     [HttpPost]
-    public IActionResult Index(IFormFile file, [FromServices] Microsoft.AspNetCore.Hosting.IHostingEnvironment hostingEnvironment)
+    public async Task<IActionResult> Index(IFormFile file, [FromServices] Microsoft.AspNetCore.Hosting.IHostingEnvironment hostingEnvironment)
     {
         List<PaymentHistoryResult> orders = new();
         try
@@ -47,28 +47,34 @@ public class PaymentsController : Controller
             string fileName = Path.Combine(hostingEnvironment.WebRootPath ?? "", "files", storedName);
             string path = fileName;
 
-            using (Stream stream = System.IO.File.Create(path))
+            // The upload is deleted once read.
+            try
             {
-                file.CopyTo(stream);
-                stream.Flush();
+                using (Stream stream = System.IO.File.Create(path))
+                {
+                    file.CopyTo(stream);
+                    stream.Flush();
+                }
+                orders = GetOrdersList(path);
             }
-            orders = GetOrdersList(storedName);
+            finally { System.IO.File.Delete(path); }
 
             // One row with messages holds back the whole batch; nothing is sent unless every row
             // is valid.
             var errorResult = orders.FindAll(x => !string.IsNullOrEmpty(x.Messages));
             if (errorResult.Any())
                 return Index(orders);
-            ProcessOrders(orders);
+            await ProcessOrders(orders);
         }
         catch (Exception ex)
         {
-
+            // The page says why nothing was read or sent: no file, an unreadable sheet or a failed send.
+            ViewData["Error"] = "The upload failed: " + ex.Message;
         }
         return Index(orders);
     }
 
-    private async void ProcessOrders(List<PaymentHistoryResult> ordersResults)
+    private async Task ProcessOrders(List<PaymentHistoryResult> ordersResults)
     {
         List<PaymentHistory> orders = ordersResults.Select(x => x.PaymentHistory).ToList();
 
@@ -94,7 +100,8 @@ public class PaymentsController : Controller
     {
         List<PaymentHistory> orders = new();
         List<PaymentHistoryResult> ordersResults = new();
-        string rootFolder = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "files", fName);
+        // The full path the upload was saved to.
+        string rootFolder = fName;
 
         string filePath = rootFolder;
 

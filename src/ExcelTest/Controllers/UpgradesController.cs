@@ -39,7 +39,7 @@ namespace ExcelTest.Controllers
         }
 
         [HttpPost]
-        public IActionResult Index(IFormFile file, [FromServices] IHostingEnvironment hostingEnvironment)
+        public async Task<IActionResult> Index(IFormFile file, [FromServices] IHostingEnvironment hostingEnvironment)
         {
             var orders = new List<UpgradeHistoryResult>();
             try
@@ -49,26 +49,34 @@ namespace ExcelTest.Controllers
                 string uploadedName = Guid.NewGuid().ToString("N") + ".xlsx";
                 string path = Path.Combine(hostingEnvironment.WebRootPath ?? "", "files", uploadedName);
                 string fileName = path;
-                using (FileStream fileStream = System.IO.File.Create(fileName))
+                // The upload is deleted once read.
+                try
                 {
-                    file.CopyTo(fileStream);
-                    fileStream.Flush();
+                    using (FileStream fileStream = System.IO.File.Create(fileName))
+                    {
+                        file.CopyTo(fileStream);
+                        fileStream.Flush();
+                    }
+                    orders = GetOrdersList(fileName);
                 }
-                orders = GetOrdersList(uploadedName);
+                finally { System.IO.File.Delete(fileName); }
 
                 // All or nothing: a problem in any single row means no rows are sent.
                 var errors = orders.FindAll(x => !string.IsNullOrEmpty(x.Messages));
                 if (errors.Any())
                     return Index(orders);
 
-                ProcessOrders(orders);
+                await ProcessOrders(orders);
             }
             catch (Exception ex)
-            { }
+            {
+                // The page says why nothing was read or sent: no file, an unreadable sheet or a failed send.
+                ViewData["Error"] = "The upload failed: " + ex.Message;
+            }
             return Index(orders);
         }
 
-        private async void ProcessOrders(List<UpgradeHistoryResult> ordersResults)
+        private async Task ProcessOrders(List<UpgradeHistoryResult> ordersResults)
         {
             var orders = ordersResults.Select(x => x.UpgradeHistory).ToList();
             string json = JsonConvert.SerializeObject(orders);
@@ -88,7 +96,8 @@ namespace ExcelTest.Controllers
         {
             var orders = new List<UpgradeHistory>();
             var ordersResults = new List<UpgradeHistoryResult>();
-            string path = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "files", fName);
+            // The full path the upload was saved to.
+            string path = fName;
             string filePath = path;
             // ExcelDataReader needs the code page provider registered on .NET to read legacy
             // encodings inside older workbooks.
