@@ -116,11 +116,9 @@ public partial class AchievementManager : Node
     foreach (var achievement in achievements)
     {
       var lvl = 1;
-      if (AchievementLevels.Contains(achievement))
+      if (_achievementLevels.ContainsKey(achievement.Id.ToString()))
       {
-        // FindIndex returns a zero-based position, not a stored level, so an achievement found
-        // first in the list evaluates with exp_level 0.
-        lvl = AchievementLevels.FindIndex(a => a.Id == achievement.Id);
+        lvl = _achievementLevels[achievement.Id.ToString()];
       }
 
       var goal = Evaluate(achievement.Goal, ["exp_level"], [lvl]);
@@ -134,10 +132,17 @@ public partial class AchievementManager : Node
 
   public void OnGetDailyAchievementReward(int coins, int diamonds, int energies)
   {
+    if (PlayerInfoManager.Instance != null)
+    {
+      PlayerInfoManager.Instance.AddCoins(coins);
+      PlayerInfoManager.Instance.AddDiamonds(diamonds);
+      PlayerInfoManager.Instance.AddEnergy(energies);
+      PlayerInfoManager.Instance.Save();
+    }
     DailyConnectionCount++;
     LastDailyReward = GetSystemUnixTime();
 
-    var modal = GetNode<Control>("/root/MainMenu/AchievementModal");
+    var modal = GetNode<Control>("/root/MainMenu/CanvasLayer/AchievementModal");
     if (modal != null)
       modal.Visible = false;
     Save();
@@ -239,7 +244,7 @@ public partial class AchievementManager : Node
             { "order_count", OrderCount },
             { "upgrade_count", UpgradeCount },
             { "upgrade_quality_count", UpgradeQualityCount },
-            {  "achievements_levels", new Dictionary() { {"ids", AchievementLevels.Select(a => a.Id).ToArray() } } },
+            {  "achievements_levels", new Dictionary() { {"ids", AchievementLevels.Select(a => a.Id).ToArray() }, {"levels", new Godot.Collections.Dictionary<string, int>(_achievementLevels) } } },
             { "last_daily_reward", LastDailyReward },
             { "daily_connection_count", DailyConnectionCount },
             { "weapons_count", WeaponsCount }
@@ -247,22 +252,23 @@ public partial class AchievementManager : Node
   }
 
   /// <summary>
-  /// Every key is required. A save file that lacks one, for example one written before
-  /// weapons_count existed, throws on load.
+  /// A key the save file lacks, for example in one written before weapons_count existed, keeps
+  /// its value already held in memory.
   /// </summary>
   private void SetData(Dictionary data)
   {
-    VerminKillCount = (int)data["vermines_kill_count"];
-    LevelPlayCount = (int)data["level_play_count"];
-    OrderCount = (int)data["order_count"];
-    UpgradeCount = (int)data["upgrade_count"];
-    UpgradeQualityCount = (int)data["upgrade_quality_count"];
-    var achievementLevels = (Godot.Collections.Dictionary)data["achievements_levels"];
+    VerminKillCount = (int)data.GetValueOrDefault("vermines_kill_count", VerminKillCount);
+    LevelPlayCount = (int)data.GetValueOrDefault("level_play_count", LevelPlayCount);
+    OrderCount = (int)data.GetValueOrDefault("order_count", OrderCount);
+    UpgradeCount = (int)data.GetValueOrDefault("upgrade_count", UpgradeCount);
+    UpgradeQualityCount = (int)data.GetValueOrDefault("upgrade_quality_count", UpgradeQualityCount);
+    var achievementLevels = (Godot.Collections.Dictionary)data.GetValueOrDefault("achievements_levels", new Dictionary());
     // Each stored id is restored as a bare AchivementData that holds only its id.
-    AchievementLevels = achievementLevels["ids"].AsInt32Array().Select(id => new AchivementData() { Id = id }).ToList();
-    LastDailyReward = (int)data["last_daily_reward"];
-    DailyConnectionCount = (int)data["daily_connection_count"];
-    WeaponsCount = (int)data["weapons_count"];
+    AchievementLevels = achievementLevels.GetValueOrDefault("ids", new int[0]).AsInt32Array().Select(id => new AchivementData() { Id = id }).ToList();
+    _achievementLevels = achievementLevels.GetValueOrDefault("levels", new Dictionary()).AsGodotDictionary().ToDictionary(l => (string)l.Key, l => (int)l.Value);
+    LastDailyReward = (int)data.GetValueOrDefault("last_daily_reward", LastDailyReward);
+    DailyConnectionCount = (int)data.GetValueOrDefault("daily_connection_count", DailyConnectionCount);
+    WeaponsCount = (int)data.GetValueOrDefault("weapons_count", WeaponsCount);
   }
 
   public void ResetData()
@@ -273,6 +279,7 @@ public partial class AchievementManager : Node
     UpgradeCount = 0;
     UpgradeQualityCount = 0;
     AchievementLevels.Clear();
+    _achievementLevels.Clear();
 
     LastDailyReward = 0;
 
@@ -333,8 +340,7 @@ public partial class AchievementManager : Node
     else
     {
       // A first claim stores level 2 because unclaimed achievements are treated as level 1, so
-      // claiming advances the level by one. These levels live only in memory and are not written
-      // by GetData, so they reset to 1 on every restart.
+      // claiming advances the level by one.
       _achievementLevels[id] = 2;
     }
 

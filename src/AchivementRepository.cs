@@ -60,13 +60,9 @@ public partial class AchivementRepository : Node
         Instance = this;
     }
 
-    /// <summary>
-    /// Indexes the list by position, so Find(1) returns the entry with Id 2, and Find(4) throws
-    /// ArgumentOutOfRangeException.
-    /// </summary>
     public AchivementData Find(int id)
     {
-        return _achivements[id];
+        return _achivements[id - 1];
     }
 
     public List<AchivementData> FindAll()
