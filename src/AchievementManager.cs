@@ -115,11 +115,7 @@ public partial class AchievementManager : Node
     var achievements = repo.FindAll();
     foreach (var achievement in achievements)
     {
-      var lvl = 1;
-      if (_achievementLevels.ContainsKey(achievement.Id.ToString()))
-      {
-        lvl = _achievementLevels[achievement.Id.ToString()];
-      }
+      var lvl = GetAchievementLevel(achievement.Id);
 
       var goal = Evaluate(achievement.Goal, ["exp_level"], [lvl]);
       var val = Evaluate(achievement.Variable);
@@ -128,6 +124,14 @@ public partial class AchievementManager : Node
     }
 
     return count;
+  }
+
+  /// <summary>
+  /// The level starts at 1 when no reward has been claimed for this id.
+  /// </summary>
+  private int GetAchievementLevel(int id)
+  {
+    return _achievementLevels.GetValueOrDefault(id.ToString(), 1);
   }
 
   public void OnGetDailyAchievementReward(int coins, int diamonds, int energies)
@@ -382,13 +386,8 @@ public partial class AchievementManager : Node
 
     foreach (var achievement in achievements)
     { 
-      // The level starts at 1 when no reward has been claimed for this id, and becomes the
-      // exp_level variable in the goal formula.
-      int lvl = 1;
-      if (_achievementLevels.ContainsKey(achievement.Id.ToString()))
-      {
-        lvl = _achievementLevels[achievement.Id.ToString()];
-      }
+      // The level becomes the exp_level variable in the goal formula.
+      int lvl = GetAchievementLevel(achievement.Id);
 
       var goal = Evaluate(achievement.Goal, ["exp_level"], [lvl]);
       var val = Evaluate(achievement.Variable);
