@@ -18,7 +18,7 @@ namespace TestProject
             UserRepository repo = new UserRepository();
             repo.AddUser(userIDTextBox.Text.Trim(), passwordTextBox.Text.Trim());
             string js = "<script>alert('등록 완료');location.href='MainPage.aspx';</script>";
-            this.Page.ClientScript.RegisterClientScriptBlock(this.GetType(), "registerTextBox_Click", js);
+            this.Page.ClientScript.RegisterClientScriptBlock(this.GetType(), "registerButton_Click", js);
         }
     }
 }
