@@ -1,4 +1,4 @@
-// Stands in for SQL Server's query engine: runs one statement on SQLite and writes its result as TDS tokens.
+// Stands in for SQL Server's query engine: runs one statement on SQLite and gives back its rows (Session writes them as TDS tokens).
 using Microsoft.Data.Sqlite;
 
 static class Sql
