@@ -45,8 +45,7 @@ public class OrdersController : Controller
             // A fresh random name per upload keeps concurrent uploads apart and never uses the
             // client's file name.
             string storedName = Guid.NewGuid().ToString("N");
-            string fileName = Path.Combine(hostingEnvironment.WebRootPath ?? "", "files", storedName);
-            string path = fileName;
+            string path = Path.Combine(hostingEnvironment.WebRootPath ?? "", "files", storedName);
 
             // The stream is closed before parsing so the reader opens the complete file, which is
             // deleted once read.
@@ -99,15 +98,10 @@ public class OrdersController : Controller
         await RESTAPIWrapper.Call<List<EvaluationResult>>(extendedServeceUrl, calculationEndPoint, "", par, dictionary, RESTAPIWrapper.RESTType.POST);
     }
 
-    private List<OrderHistoryResult> GetOrdersList(string fName)
+    private List<OrderHistoryResult> GetOrdersList(string filePath)
     {
         List<OrderHistory> orders = new();
         List<OrderHistoryResult> ordersResults = new();
-        // The full path the upload was saved to.
-        string rootFolder = fName;
-
-        string filePath = rootFolder;
-
         // ExcelDataReader needs the legacy code pages to read older .xls files.
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
@@ -249,8 +243,7 @@ public class OrdersController : Controller
     public async Task<IActionResult> GetFileById()
     {
         // Blank template from wwwroot/samples; a missing file gives 404.
-        string rootFolder = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "samples", "OrderHistory.xlsx");
-        string fileName = rootFolder;
+        string fileName = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "samples", "OrderHistory.xlsx");
         if (System.IO.File.Exists(fileName))
         {
             // The file result disposes the opened stream after writing it.

@@ -44,8 +44,7 @@ public class PaymentsController : Controller
             // A fresh random name per upload keeps concurrent uploads apart and never uses the
             // client's file name.
             string storedName = Guid.NewGuid().ToString("N");
-            string fileName = Path.Combine(hostingEnvironment.WebRootPath ?? "", "files", storedName);
-            string path = fileName;
+            string path = Path.Combine(hostingEnvironment.WebRootPath ?? "", "files", storedName);
 
             // The upload is deleted once read.
             try
@@ -93,18 +92,13 @@ public class PaymentsController : Controller
         }
         // Tells the backend which history type the maps hold.
         string par = "?instantCommissionType=PaymentHistory";
-        var calc = await RESTAPIWrapper.Call<List<EvaluationResult>>(extendedServeceUrl, calculationEndPoint, "", par, dictionary, RESTAPIWrapper.RESTType.POST);
+        await RESTAPIWrapper.Call<List<EvaluationResult>>(extendedServeceUrl, calculationEndPoint, "", par, dictionary, RESTAPIWrapper.RESTType.POST);
     }
 
-    private List<PaymentHistoryResult> GetOrdersList(string fName)
+    private List<PaymentHistoryResult> GetOrdersList(string filePath)
     {
         List<PaymentHistory> orders = new();
         List<PaymentHistoryResult> ordersResults = new();
-        // The full path the upload was saved to.
-        string rootFolder = fName;
-
-        string filePath = rootFolder;
-
         // ExcelDataReader needs the legacy code pages to read older .xls files.
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
@@ -231,8 +225,7 @@ public class PaymentsController : Controller
     public async Task<IActionResult> GetFileById()
     {
         // Blank template from wwwroot/samples; a missing file gives 404.
-        string rootFolder = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "samples", "PaymentHistory.xlsx");
-        string fileName = rootFolder;
+        string fileName = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "samples", "PaymentHistory.xlsx");
         if (System.IO.File.Exists(fileName))
         {
             return File(System.IO.File.OpenRead(fileName), "application/octet-stream", Path.GetFileName(fileName));

@@ -48,18 +48,17 @@ namespace ExcelTest.Controllers
                 // .xlsx extension is applied whatever the uploaded type was.
                 string uploadedName = Guid.NewGuid().ToString("N") + ".xlsx";
                 string path = Path.Combine(hostingEnvironment.WebRootPath ?? "", "files", uploadedName);
-                string fileName = path;
                 // The upload is deleted once read.
                 try
                 {
-                    using (FileStream fileStream = System.IO.File.Create(fileName))
+                    using (FileStream fileStream = System.IO.File.Create(path))
                     {
                         file.CopyTo(fileStream);
                         fileStream.Flush();
                     }
-                    orders = GetOrdersList(fileName);
+                    orders = GetOrdersList(path);
                 }
-                finally { System.IO.File.Delete(fileName); }
+                finally { System.IO.File.Delete(path); }
 
                 // All or nothing: a problem in any single row means no rows are sent.
                 var errors = orders.FindAll(x => !string.IsNullOrEmpty(x.Messages));
@@ -92,13 +91,10 @@ namespace ExcelTest.Controllers
             List<EvaluationResult> requestEvaluationResult = await RESTAPIWrapper.Call<List<EvaluationResult>>(extendedServeceUrl, calculationEndPoint, "", par, jsonOrder, RESTAPIWrapper.RESTType.POST, null, "Basic");
         }
 
-        private List<UpgradeHistoryResult> GetOrdersList(string fName)
+        private List<UpgradeHistoryResult> GetOrdersList(string filePath)
         {
             var orders = new List<UpgradeHistory>();
             var ordersResults = new List<UpgradeHistoryResult>();
-            // The full path the upload was saved to.
-            string path = fName;
-            string filePath = path;
             // ExcelDataReader needs the code page provider registered on .NET to read legacy
             // encodings inside older workbooks.
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
@@ -227,8 +223,7 @@ namespace ExcelTest.Controllers
         public async Task<IActionResult> GetFileById()
         {
 
-            string path = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "samples", "UpgradeHistory.xlsx");
-            string fileName = path;
+            string fileName = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "samples", "UpgradeHistory.xlsx");
             if (System.IO.File.Exists(fileName))
             {
                 // FileStreamResult disposes the opened stream once the response has been written.
