@@ -38,7 +38,7 @@ public class PaymentsController : Controller
     [HttpPost]
     public async Task<IActionResult> Index(IFormFile file, [FromServices] Microsoft.AspNetCore.Hosting.IHostingEnvironment hostingEnvironment)
     {
-        List<PaymentHistoryResult> orders = new();
+        List<PaymentHistoryResult> payments = new();
         try
         {
             // A fresh random name per upload keeps concurrent uploads apart and never uses the
@@ -54,30 +54,30 @@ public class PaymentsController : Controller
                     file.CopyTo(stream);
                     stream.Flush();
                 }
-                orders = GetOrdersList(path);
+                payments = GetPaymentsList(path);
             }
             finally { System.IO.File.Delete(path); }
 
             // One row with messages holds back the whole batch; nothing is sent unless every row
             // is valid.
-            var errorResult = orders.FindAll(x => !string.IsNullOrEmpty(x.Messages));
+            var errorResult = payments.FindAll(x => !string.IsNullOrEmpty(x.Messages));
             if (errorResult.Any())
-                return Index(orders);
-            await ProcessOrders(orders);
+                return Index(payments);
+            await ProcessPayments(payments);
         }
         catch (Exception ex)
         {
             // The page says why nothing was read or sent: no file, an unreadable sheet or a failed send.
             ViewData["Error"] = "The upload failed: " + ex.Message;
         }
-        return Index(orders);
+        return Index(payments);
     }
 
-    private async Task ProcessOrders(List<PaymentHistoryResult> ordersResults)
+    private async Task ProcessPayments(List<PaymentHistoryResult> paymentsResults)
     {
-        List<PaymentHistory> orders = ordersResults.Select(x => x.PaymentHistory).ToList();
+        List<PaymentHistory> payments = paymentsResults.Select(x => x.PaymentHistory).ToList();
 
-        string json = JsonConvert.SerializeObject(orders);
+        string json = JsonConvert.SerializeObject(payments);
 
         // The JSON round trip turns each record into a name-to-text map, e.g.
         // {"PaymentId":"3","Vat":"20"}.
@@ -95,10 +95,10 @@ public class PaymentsController : Controller
         await RESTAPIWrapper.Call<List<EvaluationResult>>(extendedServeceUrl, calculationEndPoint, "", par, dictionary, RESTAPIWrapper.RESTType.POST);
     }
 
-    private List<PaymentHistoryResult> GetOrdersList(string filePath)
+    private List<PaymentHistoryResult> GetPaymentsList(string filePath)
     {
-        List<PaymentHistory> orders = new();
-        List<PaymentHistoryResult> ordersResults = new();
+        List<PaymentHistory> payments = new();
+        List<PaymentHistoryResult> paymentsResults = new();
         // ExcelDataReader needs the legacy code pages to read older .xls files.
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
@@ -145,7 +145,7 @@ public class PaymentsController : Controller
                     }
                 }
                 var errorMsg = new List<string>();
-                var orderResult = new PaymentHistoryResult();
+                var paymentResult = new PaymentHistoryResult();
                 if (paymentIdCol < 0)
                 {
                     errorMsg.Add("paymentId column is not found");
@@ -174,15 +174,15 @@ public class PaymentsController : Controller
                 // All missing columns are reported together as one result with an empty record.
                 if (errorMsg.Any())
                 {
-                    ordersResults.Add(new PaymentHistoryResult { Messages = string.Join(" , ", errorMsg), PaymentHistory = new PaymentHistory() });
-                    return ordersResults;
+                    paymentsResults.Add(new PaymentHistoryResult { Messages = string.Join(" , ", errorMsg), PaymentHistory = new PaymentHistory() });
+                    return paymentsResults;
                 }
 
                 // reading rows
                 while (reader.Read() && reader.GetValue(paymentIdCol) != null)
                 {
                     errorMsg = new List<string>();
-                    orderResult = new PaymentHistoryResult();
+                    paymentResult = new PaymentHistoryResult();
 
                     if (!int.TryParse(reader.GetValue(paymentIdCol).ToString(), out int paymentId))
                         errorMsg.Add("paymentId field should be number");
@@ -209,16 +209,16 @@ public class PaymentsController : Controller
 
                     // Failed parses leave defaults, such as 0 or 01/01/0001, but those rows carry
                     // messages and are never sent.
-                    var order = new PaymentHistory() { PaymentId = paymentId, Total = total, Date = date.ToString("dd/MM/yyyy"), Vat = vat, ActivationId = activationId, UserId = userId };
-                    orderResult.PaymentHistory = order;
-                    orderResult.Messages = string.Join(" , ", errorMsg);
-                    ordersResults.Add(orderResult);
+                    var payment = new PaymentHistory() { PaymentId = paymentId, Total = total, Date = date.ToString("dd/MM/yyyy"), Vat = vat, ActivationId = activationId, UserId = userId };
+                    paymentResult.PaymentHistory = payment;
+                    paymentResult.Messages = string.Join(" , ", errorMsg);
+                    paymentsResults.Add(paymentResult);
                     if (errorMsg.Count <= 0)
-                        orders.Add(order);
+                        payments.Add(payment);
                 }
             }
         }
-        return ordersResults;
+        return paymentsResults;
     }
 
     [HttpGet]
