@@ -41,7 +41,7 @@ namespace ExcelTest.Controllers
         [HttpPost]
         public async Task<IActionResult> Index(IFormFile file, [FromServices] IHostingEnvironment hostingEnvironment)
         {
-            var orders = new List<UpgradeHistoryResult>();
+            var upgrades = new List<UpgradeHistoryResult>();
             try
             {
                 // A fresh GUID name keeps concurrent uploads from overwriting each other, and the
@@ -56,29 +56,29 @@ namespace ExcelTest.Controllers
                         file.CopyTo(fileStream);
                         fileStream.Flush();
                     }
-                    orders = GetOrdersList(path);
+                    upgrades = GetUpgradesList(path);
                 }
                 finally { System.IO.File.Delete(path); }
 
                 // All or nothing: a problem in any single row means no rows are sent.
-                var errors = orders.FindAll(x => !string.IsNullOrEmpty(x.Messages));
+                var errors = upgrades.FindAll(x => !string.IsNullOrEmpty(x.Messages));
                 if (errors.Any())
-                    return Index(orders);
+                    return Index(upgrades);
 
-                await ProcessOrders(orders);
+                await ProcessUpgrades(upgrades);
             }
             catch (Exception ex)
             {
                 // The page says why nothing was read or sent: no file, an unreadable sheet or a failed send.
                 ViewData["Error"] = "The upload failed: " + ex.Message;
             }
-            return Index(orders);
+            return Index(upgrades);
         }
 
-        private async Task ProcessOrders(List<UpgradeHistoryResult> ordersResults)
+        private async Task ProcessUpgrades(List<UpgradeHistoryResult> upgradesResults)
         {
-            var orders = ordersResults.Select(x => x.UpgradeHistory).ToList();
-            string json = JsonConvert.SerializeObject(orders);
+            var upgrades = upgradesResults.Select(x => x.UpgradeHistory).ToList();
+            string json = JsonConvert.SerializeObject(upgrades);
             // Round-tripping through JSON turns each UpgradeHistory into a flat name-to-string
             // map, so an UpgradeId of 42 is sent as "42".
             var jsonOrder = JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(json);
@@ -91,10 +91,10 @@ namespace ExcelTest.Controllers
             List<EvaluationResult> requestEvaluationResult = await RESTAPIWrapper.Call<List<EvaluationResult>>(extendedServeceUrl, calculationEndPoint, "", par, jsonOrder, RESTAPIWrapper.RESTType.POST, null, "Basic");
         }
 
-        private List<UpgradeHistoryResult> GetOrdersList(string filePath)
+        private List<UpgradeHistoryResult> GetUpgradesList(string filePath)
         {
-            var orders = new List<UpgradeHistory>();
-            var ordersResults = new List<UpgradeHistoryResult>();
+            var upgrades = new List<UpgradeHistory>();
+            var upgradesResults = new List<UpgradeHistoryResult>();
             // ExcelDataReader needs the code page provider registered on .NET to read legacy
             // encodings inside older workbooks.
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
@@ -143,7 +143,7 @@ namespace ExcelTest.Controllers
                     }
                 }
                 var messages = new List<string>();
-                var orderResult = new UpgradeHistoryResult();
+                var upgradeResult = new UpgradeHistoryResult();
                 // Each missing column is reported, so one upload can list several at once.
                 if (upgradeIdCol < 0) { messages.Add("upgradeId column is not found"); }
                 if (oldPlanCol < 0) { messages.Add("oldPlan column is not found"); }
@@ -157,8 +157,8 @@ namespace ExcelTest.Controllers
                 {
                     // When headers are missing, one result with an empty UpgradeHistory carries
                     // every missing column name, and its non-empty Messages blocks processing.
-                    ordersResults.Add(new UpgradeHistoryResult() { Messages = string.Join(" , ", messages), UpgradeHistory = new UpgradeHistory() });
-                    return ordersResults;
+                    upgradesResults.Add(new UpgradeHistoryResult() { Messages = string.Join(" , ", messages), UpgradeHistory = new UpgradeHistory() });
+                    return upgradesResults;
                 }
 
                 while (reader.Read())
@@ -170,7 +170,7 @@ namespace ExcelTest.Controllers
 
                     //validation
                     messages = new List<string>();
-                    orderResult = new UpgradeHistoryResult();
+                    upgradeResult = new UpgradeHistoryResult();
 
                     // Not null here, because a null upgradeId already ended the loop above.
                     if (!int.TryParse(reader.GetValue(upgradeIdCol).ToString(), out int upgradeId))
@@ -200,23 +200,23 @@ namespace ExcelTest.Controllers
                     if (string.IsNullOrEmpty(soldToParty))
                         messages.Add("soldToParty field should have value");
 
-                    // The order is built even for invalid rows so the page can still show them;
+                    // The upgrade is built even for invalid rows so the page can still show them;
                     // failed parses leave defaults such as 0 or DateTime.MinValue in those fields.
-                    var order = new UpgradeHistory() { UpgradeId = upgradeId, OldPlan = oldPlan, NewPlan = newPlan, NewPrice = newPrice, UpgradeBy = upgradeBy, UpgradeDate = upgradeDate.ToString("dd/MM/yyyy"), SoldToParty = soldToParty };
+                    var upgrade = new UpgradeHistory() { UpgradeId = upgradeId, OldPlan = oldPlan, NewPlan = newPlan, NewPrice = newPrice, UpgradeBy = upgradeBy, UpgradeDate = upgradeDate.ToString("dd/MM/yyyy"), SoldToParty = soldToParty };
 
-                    orderResult.UpgradeHistory = order;
+                    upgradeResult.UpgradeHistory = upgrade;
                     // An empty Messages string means the row is valid; the check before processing
                     // relies on this.
-                    orderResult.Messages = string.Join(" , ", messages);
-                    ordersResults.Add(orderResult);
+                    upgradeResult.Messages = string.Join(" , ", messages);
+                    upgradesResults.Add(upgradeResult);
 
                     if (messages.Count > 0)
                         continue;
 
-                    orders.Add(order);
+                    upgrades.Add(upgrade);
                 }
             }
-            return ordersResults;
+            return upgradesResults;
         }
 
         [HttpGet]
