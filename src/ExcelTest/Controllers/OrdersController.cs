@@ -83,7 +83,7 @@ public class OrdersController : Controller
 
         // The JSON round trip turns each record into a name-to-text map, e.g.
         // {"OrderId":"7","ServicePrice":"12.5"}; null fields stay null.
-        List<Dictionary<string, string>> dictionary = JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(json);
+        List<Dictionary<string, string>> records = JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(json);
 
         string calculationEndPoint = "Commmission/ProcessData";
         // A missing base URL throws before any request is made.
@@ -94,8 +94,8 @@ public class OrdersController : Controller
             throw new Exception("ExtendedServicesURL Emvironment variable is NULL");
         }
         // Tells the backend which history type the maps hold.
-        string par = "?instantCommissionType=OrderHistory";
-        await RESTAPIWrapper.Call<List<EvaluationResult>>(extendedServeceUrl, calculationEndPoint, "", par, dictionary, RESTAPIWrapper.RESTType.POST);
+        string queryParams = "?instantCommissionType=OrderHistory";
+        await RESTAPIWrapper.Call<List<EvaluationResult>>(extendedServeceUrl, calculationEndPoint, "", queryParams, records, RESTAPIWrapper.RESTType.POST);
     }
 
     private List<OrderHistoryResult> GetOrdersList(string filePath)

@@ -81,7 +81,7 @@ public class PaymentsController : Controller
 
         // The JSON round trip turns each record into a name-to-text map, e.g.
         // {"PaymentId":"3","Vat":"20"}.
-        List<Dictionary<string, string>> dictionary = JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(json);
+        List<Dictionary<string, string>> records = JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(json);
 
         string calculationEndPoint = "Commmission/ProcessData";
         string extendedServeceUrl = Environment.GetEnvironmentVariable("BackendAPIs_ServiceHost_URL");
@@ -91,8 +91,8 @@ public class PaymentsController : Controller
             throw new Exception("ExtendedServicesURL Emvironment variable is NULL");
         }
         // Tells the backend which history type the maps hold.
-        string par = "?instantCommissionType=PaymentHistory";
-        await RESTAPIWrapper.Call<List<EvaluationResult>>(extendedServeceUrl, calculationEndPoint, "", par, dictionary, RESTAPIWrapper.RESTType.POST);
+        string queryParams = "?instantCommissionType=PaymentHistory";
+        await RESTAPIWrapper.Call<List<EvaluationResult>>(extendedServeceUrl, calculationEndPoint, "", queryParams, records, RESTAPIWrapper.RESTType.POST);
     }
 
     private List<PaymentHistoryResult> GetPaymentsList(string filePath)

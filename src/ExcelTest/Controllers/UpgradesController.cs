@@ -81,14 +81,14 @@ namespace ExcelTest.Controllers
             string json = JsonConvert.SerializeObject(upgrades);
             // Round-tripping through JSON turns each UpgradeHistory into a flat name-to-string
             // map, so an UpgradeId of 42 is sent as "42".
-            var jsonOrder = JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(json);
+            var records = JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(json);
             string calculationEndPoint = "Commmission/ProcessData";
             string extendedServeceUrl = Environment.GetEnvironmentVariable("BackendAPIs_ServiceHost_URL");
             if (string.IsNullOrEmpty(extendedServeceUrl))
                 throw new Exception("ExtendedServicesURL Emvironment variable is NULL");
             // The query string tells the service which commission type this batch belongs to.
-            string par = "?instantCommissionType=UpgradeHistory";
-            List<EvaluationResult> requestEvaluationResult = await RESTAPIWrapper.Call<List<EvaluationResult>>(extendedServeceUrl, calculationEndPoint, "", par, jsonOrder, RESTAPIWrapper.RESTType.POST, null, "Basic");
+            string queryParams = "?instantCommissionType=UpgradeHistory";
+            List<EvaluationResult> requestEvaluationResult = await RESTAPIWrapper.Call<List<EvaluationResult>>(extendedServeceUrl, calculationEndPoint, "", queryParams, records, RESTAPIWrapper.RESTType.POST, null, "Basic");
         }
 
         private List<UpgradeHistoryResult> GetUpgradesList(string filePath)
@@ -114,10 +114,10 @@ namespace ExcelTest.Controllers
                 reader.Read(); //header row
                 for (int i = 0; i < reader.FieldCount; i++)
                 {
-                    string val = reader.GetValue(i)?.ToString();
+                    string col = reader.GetValue(i)?.ToString();
                     // Header names must match the constants exactly, including case; if a name
                     // appears twice, the later column wins.
-                    switch (val)
+                    switch (col)
                     {
                         case _upgradeIdColName:
                             upgradeIdCol = i;
