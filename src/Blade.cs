@@ -124,13 +124,13 @@ public partial class Blade : WeaponBase
         // Cooldown shrinks by one per level: level 3 gives 17. The value is stored cast to int in
         // stat slot 6.
         float newCooldown = 20f - Level;
-        SetStat(6, (int)newCooldown);
+        SetStat(VSConstManager.WeaponStat.Cooldown, (int)newCooldown);
     }
 
     private void UpdateAmmo()
     {
         Ammo = 1 + Quality;
-        SetStat(0, Ammo);
+        SetStat(VSConstManager.WeaponStat.Ammo, Ammo);
     }
 
     private void UpdateSpawnTime()
@@ -138,7 +138,7 @@ public partial class Blade : WeaponBase
         // Lifetime grows half a second per level, e.g. level 3 gives 11.5s; stat slot 3 keeps the
         // truncated 11, while GetTextData shows 11.5.
         _spawnTime = 10f + (float)Level * 0.5f;
-        SetStat(3, (int)_spawnTime);
+        SetStat(VSConstManager.WeaponStat.LifeTime, (int)_spawnTime);
     }
 
     public override void LevelUp()
@@ -156,7 +156,7 @@ public partial class Blade : WeaponBase
         MinDamage = baseAmount - (baseAmount / 4);
         MaxDamage = baseAmount + (baseAmount / 4);
         // Integer division: both bounds drop the remainder of baseAmount / 4.
-        SetStat(4, (MinDamage + MaxDamage) / 2);
+        SetStat(VSConstManager.WeaponStat.Dammages, (MinDamage + MaxDamage) / 2);
     }
 
     public override void QualityUp()

@@ -48,7 +48,7 @@ public partial class InsectNet : WeaponBase
     {
         // One shot plus one per quality level, so quality 2 gives 3 ammo.
         Ammo = 1 + Quality;
-        SetStat(0, Ammo);
+        SetStat(VSConstManager.WeaponStat.Ammo, Ammo);
     }
 
     /// <summary>

@@ -114,7 +114,7 @@ public partial class Magnet : WeaponBase, IRangeable, ILifeTimeable
 		float offset = Mathf.Log(Level);
 		float newCooldown = BaseCooldown - offset;
 		// The cooldown is truncated to an int. At level 3, 5 - ln 3 ≈ 3.90 is stored as 3.
-		SetStat((int)VSConstManager.WeaponStat.Cooldown, (int)newCooldown);
+		SetStat(VSConstManager.WeaponStat.Cooldown, (int)newCooldown);
 	}
 
 	private void UpdateLifetime()
@@ -122,13 +122,13 @@ public partial class Magnet : WeaponBase, IRangeable, ILifeTimeable
 		// Lifetime grows with the log of Level. Level 1 adds nothing and level 10 adds about 2.3
 		// seconds.
 		LifeTime = BaseLifeTime + Mathf.Log(Level);
-		SetStat((int)VSConstManager.WeaponStat.LifeTime, (int)LifeTime);
+		SetStat(VSConstManager.WeaponStat.LifeTime, (int)LifeTime);
 	}
 
 	private void UpdateAmmo()
 	{
 		Ammo = 1 + Quality;
-		SetStat((int)VSConstManager.WeaponStat.Ammo, Ammo);
+		SetStat(VSConstManager.WeaponStat.Ammo, Ammo);
 	}
 
 	private void UpdatePower()
@@ -136,7 +136,7 @@ public partial class Magnet : WeaponBase, IRangeable, ILifeTimeable
 		// Range is added to, not recomputed from a base, so each call raises it again by the full
 		// Quality, and MultiplyRange results carry over.
 		Range += Quality;
-		SetStat((int)VSConstManager.WeaponStat.Speed, Range);
+		SetStat(VSConstManager.WeaponStat.Speed, Range);
 	}
 
 

@@ -148,13 +148,13 @@ public partial class RobotKiller : WeaponBase, ISpeedable, IDamageable, ILifeTim
 		// would give infinity or NaN.
 		float cooldown = 10f - (float)Math.Log(Level);
 		// The cast truncates, so the shown stat is the whole seconds rounded down.
-		SetStat(6, (int)cooldown);
+		SetStat(VSConstManager.WeaponStat.Cooldown, (int)cooldown);
 	}
 
 	private void UpdateAmmo()
 	{
 		Ammo = 3 + Quality;
-		SetStat(0, Ammo);
+		SetStat(VSConstManager.WeaponStat.Ammo, Ammo);
 	}
 
 	private void UpdateAttack()
@@ -164,7 +164,7 @@ public partial class RobotKiller : WeaponBase, ISpeedable, IDamageable, ILifeTim
 		int attack = BaseDamages + BaseDamages * Quality;
 		MinDamage = attack - attack / 5;
 		MaxDamage = attack + attack / 5;
-		SetStat(4, (MinDamage + MaxDamage) / 2);
+		SetStat(VSConstManager.WeaponStat.Dammages, (MinDamage + MaxDamage) / 2);
 	}
 
 	private void UpdateLifetime()
@@ -172,7 +172,7 @@ public partial class RobotKiller : WeaponBase, ISpeedable, IDamageable, ILifeTim
 		// Level 1 gives 8, level 10 gives about 10.3; this value is what GetLifeTime and the text
 		// report, not the timer's wait time.
 		_lifeTime = 8f + (float)Math.Log(Level);
-		SetStat(3, (int)_lifeTime);
+		SetStat(VSConstManager.WeaponStat.LifeTime, (int)_lifeTime);
 	}
 
 	public override void LevelUp()

@@ -72,21 +72,21 @@ public partial class Sterilizer : WeaponBase
         // Level 1 gives 10 - ln 1 = 10. Level 10 gives 10 - 2.30 = 7.70, which the stat truncates
         // to 7.
         float cooldown = BaseCooldown - Mathf.Log(Level);
-        SetStat((int)VSConstManager.WeaponStat.Cooldown, (int)cooldown);
+        SetStat(VSConstManager.WeaponStat.Cooldown, (int)cooldown);
     }
 
     private void UpdateDuration()
     {
         // Level 10 gives 12.30s. The stat shows 12, but the full value is passed to SetSterilized.
         _duration = DEFAULT_DURATION + Mathf.Log(Level);
-        SetStat((int)VSConstManager.WeaponStat.Duration, (int)_duration);
+        SetStat(VSConstManager.WeaponStat.Duration, (int)_duration);
     }
 
     private void UpdateAmmo()
     {
         // Quality 0 gives BaseAmmo, and quality 2 gives three times BaseAmmo.
         Ammo = BaseAmmo * (Quality + 1);
-        SetStat((int)VSConstManager.WeaponStat.Ammo, Ammo);
+        SetStat(VSConstManager.WeaponStat.Ammo, Ammo);
     }
 
     private void SterilizeNearVermines()

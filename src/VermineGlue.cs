@@ -79,19 +79,19 @@ public partial class VermineGlue : WeaponBase, IRangeable, IAerialDropable
         // Mathf.Log(1) is 0, so quality 1 gives a cooldown of 5. The cast truncates, so quality 3
         // gives 5 - 1.1, which becomes 3.
         float value = 5 - Mathf.Log(Quality);
-        SetStat(6, (int)value);
+        SetStat(VSConstManager.WeaponStat.Cooldown, (int)value);
     }
 
     private void UpdateLifetime()
     {
         _lifeTime = BaseLifeTime + Mathf.Log(Quality);
-        SetStat(3, (int)_lifeTime);
+        SetStat(VSConstManager.WeaponStat.LifeTime, (int)_lifeTime);
     }
 
     private void UpdateAmmo()
     {
         Ammo = 1 + Quality;
-        SetStat(0, Ammo);
+        SetStat(VSConstManager.WeaponStat.Ammo, Ammo);
     }
 
     private void UpdatePower()
@@ -101,7 +101,7 @@ public partial class VermineGlue : WeaponBase, IRangeable, IAerialDropable
         Range += Quality;
         _slowForce = BaseSlowForce + Quality * 0.1f;
         _slowTime = BaseSlowTime + Quality * 0.5f;
-        SetStat(1, Range);
+        SetStat(VSConstManager.WeaponStat.Range, Range);
     }
 
     private void CreateGlue()
