@@ -103,7 +103,7 @@ public partial class BombeBlast : WeaponBase
         var dir = Directions[nextDirection];
         // The ray checks the same offset the next blast is placed at, so no blast is spawned past
         // an obstacle.
-        _ray.TargetPosition = dir*128;
+        _ray.TargetPosition = dir*GameManager.TileSize;
         _ray.ForceRaycastUpdate();
         
         if (!_ray.IsColliding()){
@@ -113,7 +113,7 @@ public partial class BombeBlast : WeaponBase
             _blastContainer.AddChild(scene);
             // With Power 3, each direction gets blasts of power 2, 1 and 0, so 13 tiles are hit
             // counting the center.
-            scene.Init(Position + dir * 128, Power - 1, MinDamage, MaxDamage, false, nextDirection);
+            scene.Init(Position + dir * GameManager.TileSize, Power - 1, MinDamage, MaxDamage, false, nextDirection);
         }
     }
     

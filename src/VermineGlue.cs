@@ -115,7 +115,7 @@ public partial class VermineGlue : WeaponBase, IRangeable, IAerialDropable
         foreach (Vector2 tile in tiles)
         {
             GlueSplash splash = _splashScene.Instantiate<GlueSplash>();
-            Vector2 splashPos = Position + tile * 128;
+            Vector2 splashPos = Position + tile * GameManager.TileSize;
             splash.Position = splashPos;
             AddGlueToContainer(splash);
             splash.SetLifeTime(_lifeTime);
@@ -155,7 +155,7 @@ public partial class VermineGlue : WeaponBase, IRangeable, IAerialDropable
             _ray.Enabled = true;
             // Tiles are 128 pixels, so the offset (2,-1) aims the ray at (256,-128) from the
             // weapon, the same spot the splash is placed at.
-            Vector2 target = tile * 128;
+            Vector2 target = tile * GameManager.TileSize;
             _ray.TargetPosition = target;
             _ray.ForceRaycastUpdate();
             // Tiles whose ray hits something are dropped, so splashes only land on free tiles.

@@ -61,7 +61,7 @@ public partial class WeaponManager : Node
 		_cooldown3 = GetNode<Timer>("WeaponCooldown3") ?? throw new ArgumentNullException("Error weapon cooldown 3 not found");
 		_cooldown4 = GetNode<Timer>("WeaponCooldown4") ?? throw new ArgumentNullException("Error weapon cooldown 4 not found");
 
-		_tileSize = 128;
+		_tileSize = GameManager.TileSize;
 		var root = GetTree().Root;
 		_currentScene = root.GetChild(root.GetChildCount() - 1);
 
