@@ -137,7 +137,7 @@ public partial class Blade : WeaponBase
     {
         // Lifetime grows half a second per level, e.g. level 3 gives 11.5s; stat slot 3 keeps the
         // truncated 11, while GetTextData shows 11.5.
-        _spawnTime = 10f + (float)Level * 0.5f;
+        _spawnTime = 10f + Level * 0.5f;
         SetStat(VSConstManager.WeaponStat.LifeTime, (int)_spawnTime);
     }
 

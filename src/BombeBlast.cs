@@ -25,7 +25,7 @@ public partial class BombeBlast : WeaponBase
         _animatedSprite = GetNode<AnimatedSprite2D>("AnimatedSprite") ?? throw new Exception("error no animated sprite found");
         _ray = GetNode<RayCast2D>("RayCast2D") ?? throw new Exception("Error no ray cast 2D");
         _levelManager = GetNode<LevelManager>("/root/Level") ?? throw new Exception("error LevelManager not found");
-        _blastContainer = GetParent() as Node;
+        _blastContainer = GetParent();
         _animatedSprite.Play("default");
     }
     

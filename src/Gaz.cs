@@ -80,7 +80,6 @@ public partial class Gaz : Node2D
 	
 	private void GazMobs()
 	{
-		var position = GlobalPosition;
 		var mapPosition = GameManager.Instance.WorldToMap(Position);
 
 		// gazing the vermines

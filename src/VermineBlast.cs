@@ -68,7 +68,7 @@ public partial class VermineBlast : WeaponBase
 		{
 			// Rolled separately for each target, so creatures on the same cell can take different
 			// amounts, e.g. anywhere from 2 to 5.
-			int damage = (int)GD.RandRange(MinDamage, MaxDamage);
+			int damage = GD.RandRange(MinDamage, MaxDamage);
 
 			obj.GetHit(damage, Id, DamageManager.DamageType.Explosive);
 		}

@@ -22,11 +22,10 @@ public partial class VermineGlue : WeaponBase, IRangeable, IAerialDropable
 
     public override string GetTextData()
     {
-        string text = $"range: {Range}, " +
+        return $"range: {Range}, " +
         $"life time: {_lifeTime:F1}s, " +
         $"slow time: {_slowTime:F1}s, " +
         $"cooldown: {Cooldown:F1}s";
-        return text;
     }
 
     public override void _Ready()

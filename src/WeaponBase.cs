@@ -109,8 +109,7 @@ public abstract partial class WeaponBase : Node2D
         if (smokeInstance != null)
         {
             // Player의 부모에 Smoke를 추가하여 독립적으로 관리되도록 함
-            var parent = GetParent();
-            if (parent is Node2D parent2D)
+            if (GetParent() is Node2D parent2D)
             {
                 // Player의 위치를 그대로 사용
                 smokeInstance.Position = Position;

@@ -77,8 +77,6 @@ public partial class WeaponCursor : AnimatedSprite2D
                 var spriteTexture = SpriteFrames.GetFrameTexture(Animation, Frame);
                 if (spriteTexture != null)
                 {
-                    var spriteSize = spriteTexture.GetSize();
-                    var offset = spriteSize * Scale / 2;
                     Position = centeredPos;
                 }
                 else
@@ -102,7 +100,6 @@ public partial class WeaponCursor : AnimatedSprite2D
         if (_weaponManager == null)
             return;
 
-        var newFrame = _weaponManager.GetCurrentWeaponSpriteFrame();
-        Frame = newFrame;
+        Frame = _weaponManager.GetCurrentWeaponSpriteFrame();
     }
 }

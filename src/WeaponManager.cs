@@ -410,9 +410,8 @@ public partial class WeaponManager : Node
 		// Any WeaponBase child on the tile counts as a use, whatever weapon it is.
 		foreach (Node child in GetChildren())
 		{
-			if (child is WeaponBase)
+			if (child is WeaponBase weapon)
 			{
-				Node2D weapon = child as Node2D;
 				Vector2I localPosition = _tileMapContainer.LocalToMap(weapon.Position);
 				if (localPosition == tilePosition)
 				{
