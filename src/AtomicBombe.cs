@@ -216,15 +216,15 @@ public partial class AtomicBombe : WeaponBase, IRangeable, IDamageable, IAerialD
 
     private Godot.Collections.Array<Vector2I> RemoveTilesNotGround(Godot.Collections.Array<Vector2I> tiles)
     {
-        Godot.Collections.Array<Vector2I> wTiles = new Godot.Collections.Array<Vector2I>();
+        Godot.Collections.Array<Vector2I> groundTiles = new Godot.Collections.Array<Vector2I>();
         foreach (var tile in tiles)
         {
             if (_levelManager.TileIsGroundAndNotWall(tile))
             {
-                wTiles.Add(tile);
+                groundTiles.Add(tile);
             }
         }
-        return wTiles;
+        return groundTiles;
     }
 
     /// <summary>
@@ -247,8 +247,8 @@ public partial class AtomicBombe : WeaponBase, IRangeable, IDamageable, IAerialD
                 // Rounded Euclidean distance puts each tile in exactly one ring. For example,
                 // (3,4) gives 5 and goes in ring 5, and (1,1) gives 1.41 and goes in ring 1.
                 // Corners of the scanned square that round above the radius are skipped.
-                int distSquared = Mathf.RoundToInt(Mathf.Sqrt((x * x) + (y * y)));
-                if (distSquared == radius)
+                int distance = Mathf.RoundToInt(Mathf.Sqrt((x * x) + (y * y)));
+                if (distance == radius)
                 {
                     tiles.Add(origin + new Vector2I(x, y));
                 }

@@ -136,10 +136,10 @@ public partial class Bombe : WeaponBase, IRangeable, IDamageable, IAerialDropabl
 	/// </summary>
 	private float ToUTime(float totalTime, float timeLeft)
 	{
-		var slope = MaxUTime;
-		var overscore = -slope / totalTime;
-		var usl = overscore * timeLeft + slope;
-		return usl + MinUTime;
+		var intercept = MaxUTime;
+		var slope = -intercept / totalTime;
+		var uTime = slope * timeLeft + intercept;
+		return uTime + MinUTime;
 	}
 
 	private void Explode()

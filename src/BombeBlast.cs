@@ -83,18 +83,18 @@ public partial class BombeBlast : WeaponBase
     
     private void HitNearMobs()
     {
-        var globalPos = GameManager.Instance.WorldToMap(GlobalPosition);
-        var targets = _levelManager.GetIHitable(globalPos);
+        var cell = GameManager.Instance.WorldToMap(GlobalPosition);
+        var targets = _levelManager.GetIHitable(cell);
         if (targets.Count == 0)return;
         HitMobs(targets);
     }
     
     private void HitMobs(List<IHitable> targets)
     {
-        foreach (var t in targets)
+        foreach (var target in targets)
         {
             var damages = GD.RandRange(MinDamage, MaxDamage);
-            t.GetHit(damages, Id, DamageManager.DamageType.Explosive);
+            target.GetHit(damages, Id, DamageManager.DamageType.Explosive);
         }
     }
     
@@ -109,11 +109,11 @@ public partial class BombeBlast : WeaponBase
         if (!_ray.IsColliding()){
             // The copy is added to the container before Init, so its _Ready runs first and _ray
             // and _levelManager are set when Init uses them.
-            var scene = (BombeBlast)Duplicate(15);
-            _blastContainer.AddChild(scene);
+            var blast = (BombeBlast)Duplicate(15);
+            _blastContainer.AddChild(blast);
             // With Power 3, each direction gets blasts of power 2, 1 and 0, so 13 tiles are hit
             // counting the center.
-            scene.Init(Position + dir * GameManager.TileSize, Power - 1, MinDamage, MaxDamage, false, nextDirection);
+            blast.Init(Position + dir * GameManager.TileSize, Power - 1, MinDamage, MaxDamage, false, nextDirection);
         }
     }
     

@@ -64,13 +64,13 @@ public partial class VermineBlast : WeaponBase
 
 	private void HitMobs(List<IHitable> targets)
 	{
-		foreach (IHitable obj in targets)
+		foreach (IHitable target in targets)
 		{
 			// Rolled separately for each target, so creatures on the same cell can take different
 			// amounts, e.g. anywhere from 2 to 5.
 			int damage = GD.RandRange(MinDamage, MaxDamage);
 
-			obj.GetHit(damage, Id, DamageManager.DamageType.Explosive);
+			target.GetHit(damage, Id, DamageManager.DamageType.Explosive);
 		}
 	}
 

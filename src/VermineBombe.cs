@@ -277,9 +277,9 @@ public partial class VermineBombe : WeaponBase, IRangeable, IDamageable, IAerial
 			// restranch  à la position du bombe pour avoir la distance exacte
 			Vector2 explosionPos = GameManager.Instance.MapToLocal(tile);
 			// Blasts live under a child of the bomb, so they take a position relative to the bomb.
-			Vector2 mobPos = explosionPos - Position;
+			Vector2 blastLocalPos = explosionPos - Position;
 
-			explosion.Init(mobPos, MinDamage, MaxDamage, this.Range);
+			explosion.Init(blastLocalPos, MinDamage, MaxDamage, this.Range);
 		}
 	}
 
