@@ -84,10 +84,10 @@ public partial class Gaz : Node2D
 
 		// gazing the vermines
 		var targets = _levelManager.GetIHitable(mapPosition);
-		foreach (var m in targets)
+		foreach (var target in targets)
 		{
 			// Only Vermine targets get sick; other IHitable objects on the tile are skipped.
-			if (m is Vermine vermine)
+			if (target is Vermine vermine)
 			{
 				var damages = GD.RandRange(_minDamage, _maxDamage);
 				vermine.GetSick(damages, _sicknessDuration);

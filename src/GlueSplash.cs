@@ -28,10 +28,10 @@ public partial class GlueSplash : Node2D
         _lifeTimer = GetNode<Timer>("Timer") ?? throw new ArgumentNullException("Error: Timer not found");
         _area = GetNode<Area2D>("Area2D") ?? throw new ArgumentNullException("Error: Area2D not found");
         _sprite = GetNode<AnimatedSprite2D>("AnimatedSprite2D") ?? throw new ArgumentNullException("Error animated sprite not found");
-        RandomNumberGenerator r = new RandomNumberGenerator();
-        r.Randomize();
+        RandomNumberGenerator rng = new RandomNumberGenerator();
+        rng.Randomize();
         // RandiRange includes both ends, so the upper bound is the frame count minus one.
-        _sprite.Frame = r.RandiRange(0, _sprite.SpriteFrames.GetFrameCount(_sprite.Animation) - 1);
+        _sprite.Frame = rng.RandiRange(0, _sprite.SpriteFrames.GetFrameCount(_sprite.Animation) - 1);
         _lifeTimer.Timeout += OnLifeTimerTimeout;
     }
 

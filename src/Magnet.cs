@@ -79,11 +79,11 @@ public partial class Magnet : WeaponBase, IRangeable, ILifeTimeable
 
 	public override void Init(int quality, int level, string weaponName = "", string description = "", int previewSpriteFrame = 0)
 	{
-		string _weaponName = string.IsNullOrEmpty(weaponName) ? "Magnet" : weaponName;
-		string _description = string.IsNullOrEmpty(description) ? "Attract all vermine crossing its parfum" : description;
-		int _frame = previewSpriteFrame == 0 ? 11 : previewSpriteFrame;
+		string name = string.IsNullOrEmpty(weaponName) ? "Magnet" : weaponName;
+		string desc = string.IsNullOrEmpty(description) ? "Attract all vermine crossing its parfum" : description;
+		int frame = previewSpriteFrame == 0 ? 11 : previewSpriteFrame;
 
-		base.Init(quality, level, _weaponName, _description, _frame);
+		base.Init(quality, level, name, desc, frame);
 
 		UpdateCooldown();
 		UpdateAmmo();

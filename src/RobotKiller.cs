@@ -125,11 +125,11 @@ public partial class RobotKiller : WeaponBase, ISpeedable, IDamageable, ILifeTim
 
 	public override void Init(int quality, int level, string weaponName = "", string description = "", int previewSpriteFrame = 0)
 	{
-		var nameTest = string.IsNullOrEmpty(weaponName) ? "Robot Killer" : weaponName;
-		var descriptionTest = string.IsNullOrEmpty(description) ? "Attack any enemy passing by" : description;
+		var name = string.IsNullOrEmpty(weaponName) ? "Robot Killer" : weaponName;
+		var desc = string.IsNullOrEmpty(description) ? "Attack any enemy passing by" : description;
 		// Zero means "not given", so frame 0 itself can never be chosen through this call.
-		var previewSpriteFrameTest = previewSpriteFrame == 0 ? 6 : previewSpriteFrame;
-		base.Init(quality, level, nameTest, descriptionTest, previewSpriteFrameTest);
+		var frame = previewSpriteFrame == 0 ? 6 : previewSpriteFrame;
+		base.Init(quality, level, name, desc, frame);
 
 		UpdateCooldown();
 		UpdateAmmo();

@@ -45,9 +45,9 @@ public partial class Sterilizer : WeaponBase
         var name = string.IsNullOrEmpty(weaponName) ? "Sterilize" : weaponName;
         var desc = string.IsNullOrEmpty(description) ? "Enemies can't reproduce for a while" : description;
         // Frame 0 counts as unset, so it falls back to 7.
-        var sprite = previewSpriteFrame == 0 ? 7 : previewSpriteFrame;
+        var frame = previewSpriteFrame == 0 ? 7 : previewSpriteFrame;
 
-        base.Init(quality, level, name, desc, sprite);
+        base.Init(quality, level, name, desc, frame);
         
         UpdateCooldown();
         UpdateDuration();

@@ -77,8 +77,8 @@ public partial class VermineGlue : WeaponBase, IRangeable, IAerialDropable
     {
         // Mathf.Log(1) is 0, so quality 1 gives a cooldown of 5. The cast truncates, so quality 3
         // gives 5 - 1.1, which becomes 3.
-        float value = 5 - Mathf.Log(Quality);
-        SetStat(VSConstManager.WeaponStat.Cooldown, (int)value);
+        float cooldown = 5 - Mathf.Log(Quality);
+        SetStat(VSConstManager.WeaponStat.Cooldown, (int)cooldown);
     }
 
     private void UpdateLifetime()
@@ -191,7 +191,7 @@ public partial class VermineGlue : WeaponBase, IRangeable, IAerialDropable
         return dx * dx + dy * dy <= r * r;
     }
 
-    private void OnAnimationFinished(string StringName)
+    private void OnAnimationFinished(string animName)
     {
         CreateGlue();
         // The weapon frees itself once its splashes are placed, so it acts only once per drop.
