@@ -27,21 +27,21 @@ public abstract partial class WeaponBase : Node2D
     public int MinDamage { get; set; } = 0;
     public int MaxDamage { get; set; } = 0;
     
-    protected void SetStat(int statType, int weaponLevel)
+    protected void SetStat(int statType, int value)
     {
         if (Stats.ContainsKey(statType))
         {
             // The whole inner dictionary is replaced, so any keys other than "_level" are dropped.
             Stats[statType] = new Dictionary<string, int>
             {
-                { "_level", weaponLevel }
+                { "_level", value }
             };
         }
         else
         {
             Stats[statType] = new Dictionary<string, int>
             {
-                { "_level", weaponLevel }
+                { "_level", value }
             };
         }
     }

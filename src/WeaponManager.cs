@@ -384,8 +384,8 @@ public partial class WeaponManager : Node
 		// Every child of the container must be a Node2D, or the cast throws.
 		foreach (Node2D diamond in _diamondsContainer.GetChildren().Cast<Node2D>())
 		{
-			Vector2I localPosition = _tileMapContainer.LocalToMap(diamond.Position); 
-			if (localPosition == tilePosition)
+			Vector2I mapPosition = _tileMapContainer.LocalToMap(diamond.Position); 
+			if (mapPosition == tilePosition)
 			{
 				diamonds.Add(diamond);
 			}
@@ -412,8 +412,8 @@ public partial class WeaponManager : Node
 		{
 			if (child is WeaponBase weapon)
 			{
-				Vector2I localPosition = _tileMapContainer.LocalToMap(weapon.Position);
-				if (localPosition == tilePosition)
+				Vector2I mapPosition = _tileMapContainer.LocalToMap(weapon.Position);
+				if (mapPosition == tilePosition)
 				{
 					return true;
 				}
@@ -551,14 +551,14 @@ public partial class WeaponManager : Node
 	/// Aerial drop: it ignores ammo, cooldowns and tile checks, and it only records the stat and
 	/// spawns the weapon.
 	/// </summary>
-	internal void Shot(Vector2I ceil, int weaponId)
+	internal void Shot(Vector2I cell, int weaponId)
 	{
 		if (GameStatManager.Instance != null && GameStatManager.Instance.IsRecording)
 		{
 			GameStatManager.Instance.RegisterShot(weaponId);
 		}
 
-		Vector2 aerialPos = _tileMapContainer.MapToLocal(ceil);
+		Vector2 aerialPos = _tileMapContainer.MapToLocal(cell);
 		var weapon = WeaponRepository.Instance.GetWeaponInstance(weaponId);
 		weapon.Position = aerialPos;
 		ApplyBonus(ref weapon);
