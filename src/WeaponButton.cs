@@ -31,8 +31,8 @@ public partial class WeaponButton : TextureButton
 
         // ButtonId 0 skips the equipped-weapon lookup and always shows frame 12.
         if (ButtonId == 0) {
-            _weaponId = 12;
-            _weaponSprite.Frame = 12;
+            _weaponId = PlayerInfoManager.InsectNetWeaponId;
+            _weaponSprite.Frame = PlayerInfoManager.InsectNetWeaponId;
             return;
         }
 
