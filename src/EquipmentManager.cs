@@ -38,7 +38,7 @@ public partial class EquipmentManager : Node
         var equipment = PlayerInfoManager.Instance.EquipmentData;
         // The level cap of 5 matches the length of UpgradeCosts, so GetUpgradeCost below always
         // gets an index from 0 to 4.
-        if (equipment.DefenceLevel >= 5) return false;
+        if (equipment.DefenceLevel >= EquipmentData.MaxLevel) return false;
 
         int cost = GetUpgradeCost(equipment.DefenceLevel);
         if (!TrySpendResearchCoins(cost)) return false;
@@ -57,7 +57,7 @@ public partial class EquipmentManager : Node
     public bool UpgradeSpeed()
     {
         var equipment = PlayerInfoManager.Instance.EquipmentData;
-        if (equipment.SpeedLevel >= 5) return false;
+        if (equipment.SpeedLevel >= EquipmentData.MaxLevel) return false;
 
         int cost = GetUpgradeCost(equipment.SpeedLevel);
         if (!TrySpendResearchCoins(cost)) return false;
@@ -74,7 +74,7 @@ public partial class EquipmentManager : Node
     public bool UpgradeZoom()
     {
         var equipment = PlayerInfoManager.Instance.EquipmentData;
-        if (equipment.ZoomLevel >= 5) return false;
+        if (equipment.ZoomLevel >= EquipmentData.MaxLevel) return false;
 
         int cost = GetUpgradeCost(equipment.ZoomLevel);
         if (!TrySpendResearchCoins(cost)) return false;
@@ -91,7 +91,7 @@ public partial class EquipmentManager : Node
     public bool UpgradeHp()
     {
         var equipment = PlayerInfoManager.Instance.EquipmentData;
-        if (equipment.HpLevel >= 5) return false;
+        if (equipment.HpLevel >= EquipmentData.MaxLevel) return false;
 
         int cost = GetUpgradeCost(equipment.HpLevel);
         if (!TrySpendResearchCoins(cost)) return false;
@@ -108,7 +108,7 @@ public partial class EquipmentManager : Node
     public bool UpgradeDamages()
     {
         var equipment = PlayerInfoManager.Instance.EquipmentData;
-        if (equipment.DamagesLevel >= 5) return false;
+        if (equipment.DamagesLevel >= EquipmentData.MaxLevel) return false;
 
         int cost = GetUpgradeCost(equipment.DamagesLevel);
         if (!TrySpendResearchCoins(cost)) return false;
@@ -240,7 +240,7 @@ public partial class EquipmentManager : Node
     {
         // At level 5 or above this returns -1 rather than reading past the end of UpgradeCosts. A
         // negative level is not guarded here and would throw.
-        if (currentLevel >= 5) return -1;
+        if (currentLevel >= EquipmentData.MaxLevel) return -1;
         return UpgradeCosts[currentLevel];
     }
 
@@ -264,11 +264,11 @@ public partial class EquipmentManager : Node
         var equipment = PlayerInfoManager.Instance.EquipmentData;
         return upgradeType switch
         {
-            UpgradeType.Defence => equipment.DefenceLevel >= 5,
-            UpgradeType.Speed => equipment.SpeedLevel >= 5,
-            UpgradeType.Zoom => equipment.ZoomLevel >= 5,
-            UpgradeType.Hp => equipment.HpLevel >= 5,
-            UpgradeType.Damages => equipment.DamagesLevel >= 5,
+            UpgradeType.Defence => equipment.DefenceLevel >= EquipmentData.MaxLevel,
+            UpgradeType.Speed => equipment.SpeedLevel >= EquipmentData.MaxLevel,
+            UpgradeType.Zoom => equipment.ZoomLevel >= EquipmentData.MaxLevel,
+            UpgradeType.Hp => equipment.HpLevel >= EquipmentData.MaxLevel,
+            UpgradeType.Damages => equipment.DamagesLevel >= EquipmentData.MaxLevel,
             _ => true
         };
     }
