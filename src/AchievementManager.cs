@@ -95,12 +95,12 @@ public partial class AchievementManager : Node
     for (int i = 0; i < 7; i++)
     {
       // At most one of the seven slots can match, so this returns 0 or 1.
-      bool f = i == DailyConnectionCount;
+      bool obtained = i == DailyConnectionCount;
       // A day counts only when it is the current streak slot and more than 24 hours (86400 s) have
       // passed since the last reward. For example, a reward at t=1000 makes the slot countable
       // once the time exceeds 87400.
-      f = f && ((GetSystemUnixTime() - LastDailyReward) > 86400);
-      if (f)
+      obtained = obtained && ((GetSystemUnixTime() - LastDailyReward) > 86400);
+      if (obtained)
         count++;
     }
     return count;
@@ -118,8 +118,8 @@ public partial class AchievementManager : Node
       var lvl = GetAchievementLevel(achievement.Id);
 
       var goal = Evaluate(achievement.Goal, ["exp_level"], [lvl]);
-      var val = Evaluate(achievement.Variable);
-      if (val >= goal)
+      var progress = Evaluate(achievement.Variable);
+      if (progress >= goal)
         count++;
     }
 
@@ -181,10 +181,10 @@ public partial class AchievementManager : Node
     string currentDateString = GetDateStringFromSystem();
 
     // Calculate the unix time for both the input and current date strings.
-    var unixTimeOne = GetUnixTimeFromDatetimeString(currentDateString);
-    var unixTimeTwo = GetUnixTimeFromDatetimeString(date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
+    var currentUnixTime = GetUnixTimeFromDatetimeString(currentDateString);
+    var inputUnixTime = GetUnixTimeFromDatetimeString(date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
 
-    if (unixTimeOne > unixTimeTwo)
+    if (currentUnixTime > inputUnixTime)
     {
       // Update to the current date string if the condition is met.
       return currentDateString;
@@ -358,10 +358,10 @@ public partial class AchievementManager : Node
 
   private void UpdateAchievementRedHot()
   {
-    var modal = GetNode("/root/MainMenu/CanvasLayer/AchievementButton");
+    var achievementButton = GetNode("/root/MainMenu/CanvasLayer/AchievementButton");
 
-    if (modal != null)
-      modal.Call("update");
+    if (achievementButton != null)
+      achievementButton.Call("update");
   }
 
   public void UpdateAchievements()
@@ -390,10 +390,10 @@ public partial class AchievementManager : Node
       int lvl = GetAchievementLevel(achievement.Id);
 
       var goal = Evaluate(achievement.Goal, ["exp_level"], [lvl]);
-      var val = Evaluate(achievement.Variable);
+      var progress = Evaluate(achievement.Variable);
       // The percentage is capped at 100 below, but no lower bound applies. A goal of 0 yields
-      // Infinity, or NaN when val is also 0, both of which then go into the sort.
-      var percent = ((float)val * 100f / goal);
+      // Infinity, or NaN when progress is also 0, both of which then go into the sort.
+      var percent = (progress * 100f / goal);
       if (percent > 100.0)
       {
         percent = 100;
