@@ -127,9 +127,7 @@ public partial class GameManager : Node
 		// on top of a 0..500 roll.
 		int coinsLootCount = MinCoinsLoot + GD.RandRange(0, MaxCoinsLoot);
 		var levelData = LevelRepository.Instance.Find(CurrentLevel);
-		string tileMap = levelData.TileMap;
-		WavesData wavesJson = levelData.WavesData;
-		levelManager.Init(CurrentLevel, diamondsLootCount, coinsLootCount, tileMap, wavesJson, levelData.WeaponReward);
+		levelManager.Init(CurrentLevel, diamondsLootCount, coinsLootCount, levelData.TileMap, levelData.WavesData, levelData.WeaponReward);
 	}
 
 	public Vector2I WorldToMap(Vector2 position)
@@ -263,7 +261,7 @@ public partial class GameManager : Node
 
 		//Energy decrease
 
-		PlayerInfoManager.Instance.ConsumeEnergy((int)GameManager.MaxDiamondsLoot);
+		PlayerInfoManager.Instance.ConsumeEnergy(GameManager.MaxDiamondsLoot);
 
 
 		// Saves after rewards, level-up and stars are applied, so all of them persist together.
@@ -365,7 +363,6 @@ public partial class GameManager : Node
 	{
 		var rewardScene = GetNode<RewardScene>("/root/RewardScene") ??
 			throw new Exception("RewardScene node not found at '/root/RewardScene'.");
-		Node node = GetNode("/root/");
 		rewardScene.Init(weaponId, levelId);
 	}
 
