@@ -169,8 +169,7 @@ public partial class PlayerInfoManager : Node
         // IndexOutOfRangeException.
         for(int i = 0; i < WeaponRepository.Instance.GetWeaponCount(); i++)
         {
-            var weaponScene = WeaponRepository.Instance.LoadWeapon(i);
-            WeaponScenes[i] = weaponScene;
+            WeaponScenes[i] = WeaponRepository.Instance.LoadWeapon(i);
         }
     }
 
@@ -238,8 +237,7 @@ public partial class PlayerInfoManager : Node
             // Upload score to Google Play Services if player is connected
             if (GooglePlayServiceManager.Instance.IsPlayerConnected())
             {
-                var score = GetScore();
-                GooglePlayServiceManager.Instance.UploadScore(score);
+                GooglePlayServiceManager.Instance.UploadScore(GetScore());
             }
         }
     }
@@ -679,7 +677,7 @@ public partial class PlayerInfoManager : Node
         // fraction that integer division count / 10 would drop to zero.
         float percentageBonus = count / (float)n; // count / 10
         float bonusMultiplier = 1f + percentageBonus; // 1 + (count / 10)
-        int amount = (int)((float)count * (float)n * bonusMultiplier);
+        int amount = (int)((float)count * n * bonusMultiplier);
 
         // Add reward and reset count for this vermine type
         AddResearchCoins(amount);
@@ -812,8 +810,7 @@ public partial class PlayerInfoManager : Node
 
     public void UnlockAllVermines()
     {
-        var vermineRepository = VermineRepository.Instance;
-        var allVermineIds = vermineRepository.GetAllIds();
+        var allVermineIds = VermineRepository.Instance.GetAllIds();
         
         foreach (var vermineId in allVermineIds)
         {
