@@ -69,7 +69,7 @@ public partial class LevelRepository : Node
 
             // Column 6 holds the waves cell; because quotes group it, its commas are kept inside
             // one value.
-            var waveres = new WavesData(
+            var wavesData = new WavesData(
                 WaveChapter.FromCsvCell(values[6]),
                 int.Parse(values[3]),
                 int.Parse(values[4]),
@@ -81,7 +81,7 @@ public partial class LevelRepository : Node
                 Id = int.Parse(values[0]),
                 Name = values[1].Trim('"'),
                 TileMap = values[2].Trim('"'),
-                WavesData = waveres,
+                WavesData = wavesData,
                 Description = values.Length > 7 ? values[7] : ""
             };
             // Column 8 is optional; a missing, unparsable or non-positive value leaves
