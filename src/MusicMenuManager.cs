@@ -14,7 +14,6 @@ public partial class MusicMenuManager : AudioStreamPlayer
     private void LoadMusic()
     {
         // Charge le fichier uniquement lorsque la fonction est appelée
-        var audioStream = GD.Load<AudioStream>("res://Audio/main_menu_theme.mp3");
-        Stream = audioStream;
+        Stream = GD.Load<AudioStream>("res://Audio/main_menu_theme.mp3");
     }
 }
