@@ -26,7 +26,7 @@ namespace VerminSlayer2.service
         
         public static int CalculateRealDamages(int rawDamages, DamageType damageType = DamageType.Neutral, DamageType receiverType = DamageType.Neutral)
         {
-            float actualDamages = (float) rawDamages;
+            float actualDamages = rawDamages;
             switch (damageType)
             {
                 case DamageType.Burning:
