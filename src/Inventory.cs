@@ -6,7 +6,7 @@ using VerminSlayer2.service;
 public partial class Inventory : Node2D
 {
     private AnimationPlayer _animationPlayer;
-    private Control _pauseModal;
+    private Control _mainModal;
     private Button _equipButton;
     private Label _weaponDescriptionText;
     private AnimatedSprite2D _modalSpriteDisplay;
@@ -35,7 +35,7 @@ public partial class Inventory : Node2D
     public override void _Ready()
     {
         _animationPlayer = GetNode<AnimationPlayer>("AnimationPlayer") ?? throw new System.ArgumentNullException("Error AnimationPlayer not found");
-        _pauseModal = GetNode<Control>("CanvasLayer/UI/MainModal") ?? throw new System.ArgumentNullException("Error PauseModal not found");
+        _mainModal = GetNode<Control>("CanvasLayer/UI/MainModal") ?? throw new System.ArgumentNullException("Error PauseModal not found");
         _equipButton = GetNode<Button>("CanvasLayer/UI/MainModal/UpgradeMenu/EquipButton") ?? throw new System.ArgumentNullException("Error EquipButton not found");
         _modalSpriteDisplay = GetNode<AnimatedSprite2D>("CanvasLayer/UI/MainModal/UpgradeMenu/DisplayButton/AnimatedSprite2D") ?? throw new System.ArgumentNullException("Error ModalSpriteDisplay not found");
         _slotButton0 = GetNode<SlotButton>("CanvasLayer/UI/TextureRect2/GridContainer/SlotButton1") ?? throw new System.ArgumentNullException("Error SlotButton1 not found");
@@ -85,14 +85,14 @@ public partial class Inventory : Node2D
         _animationPlayer.Play("modal_show");
         // True means the equip button is shown; it is hidden for weapons already in a slot and for
         // index 12.
-        bool isItemEquipped = true;
+        bool showEquipButton = true;
         if (PlayerInfoManager.Instance.WeaponsEquiped.Contains(buttonIndex))
-            isItemEquipped = false;
+            showEquipButton = false;
         if (buttonIndex == 12)
-            isItemEquipped = false;
+            showEquipButton = false;
         _selectedButtonIndex = buttonIndex;
         
-        UpdateMainModal(buttonIndex, isItemEquipped);
+        UpdateMainModal(buttonIndex, showEquipButton);
     }
 
     /// <summary>
