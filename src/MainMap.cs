@@ -8,7 +8,7 @@ public partial class MainMap : Node2D
 	private CameraMainMap _camera;
 	private Node2D _levelButtonContainer;
 	private TextureButton _nextMapButton;
-	private int? _triggeredPathNamation = null;  // Is set on trigger
+	private int? _triggeredPathAnimation = null;  // Is set on trigger
 	private int _adminCounter = 0;
 
 
@@ -47,10 +47,10 @@ public partial class MainMap : Node2D
 
 			// Only has effect if TriggerPathAnimation ran before this node entered the tree.
 			// Cleared so the animation plays once.
-			if (_triggeredPathNamation.HasValue)
+			if (_triggeredPathAnimation.HasValue)
 			{
-				_pathContainer.PlayGrowAnimation(_triggeredPathNamation.Value);
-				_triggeredPathNamation = null;
+				_pathContainer.PlayGrowAnimation(_triggeredPathAnimation.Value);
+				_triggeredPathAnimation = null;
 			}
 
 			// Can run in addition to a triggered animation above.
@@ -109,7 +109,7 @@ public partial class MainMap : Node2D
 
 	internal void TriggerPathAnimation(int levelId)
 	{
-		_triggeredPathNamation = levelId;
+		_triggeredPathAnimation = levelId;
 	}
 
 	public void IncrementAdminCounter()
