@@ -7,13 +7,13 @@ public partial class LevelButtonContainer : Node2D {
 
 		// counter counts every child, so only indicators at position Level or lower are shown.
 		foreach (Node node in GetChildren()) {
-			if (node is LevelIndicator p) {
+			if (node is LevelIndicator levelIndicator) {
 				if (counter <= PlayerInfoManager.Instance.Level) {
-					p.Show();
+					levelIndicator.Show();
 					// Levels with no saved entry show as unfinished with zero stars.
-					p.Init(PlayerInfoManager.Instance.LevelsData.Find(x => x.LevelId == p.LevelId)?.IsFinished ?? false,
-						PlayerInfoManager.Instance.LevelsData.Find(x => x.LevelId == p.LevelId)?.StarsEarned ?? 0);
-				} else p.Hide();
+					levelIndicator.Init(PlayerInfoManager.Instance.LevelsData.Find(x => x.LevelId == levelIndicator.LevelId)?.IsFinished ?? false,
+						PlayerInfoManager.Instance.LevelsData.Find(x => x.LevelId == levelIndicator.LevelId)?.StarsEarned ?? 0);
+				} else levelIndicator.Hide();
 			}
 			counter++;
 		}

@@ -5,8 +5,8 @@ public partial class MainMenuTextureButton : TextureButton
     public void OnPressed()
     {
         // Needs a child named Label, or GetNode throws on press.
-        var text = GetNode<Label>("Label");
+        var label = GetNode<Label>("Label");
         // The override is never removed here, so the label stays white.
-        text.AddThemeColorOverride("font_color", Colors.White);
+        label.AddThemeColorOverride("font_color", Colors.White);
     }
 }

@@ -90,8 +90,8 @@ public partial class Shop : Node2D
 
     public void UpdateCoinsLabel()
     {
-        Label _coinsLabel = GetNode<Label>("CanvasLayer/UI/CoinPanel/CoinCountLabel") ?? throw new Exception("CoinsLabel not found");
-        _coinsLabel.Text = PlayerInfoManager.Instance.Coins.ToString();
+        Label coinsLabel = GetNode<Label>("CanvasLayer/UI/CoinPanel/CoinCountLabel") ?? throw new Exception("CoinsLabel not found");
+        coinsLabel.Text = PlayerInfoManager.Instance.Coins.ToString();
     }
 
     public void OnBackButtonPressed()

@@ -27,11 +27,11 @@ public partial class UIControlAnimationPlayer : AnimationPlayer
 
                 for (int k = 0; k < keyCount; k++)
                 {
-                    Variant valVar = animation.TrackGetKeyValue(trackIdx, k);
-                    if (valVar.VariantType != Variant.Type.Vector2)
+                    Variant keyValue = animation.TrackGetKeyValue(trackIdx, k);
+                    if (keyValue.VariantType != Variant.Type.Vector2)
                         continue;
 
-                    Vector2 pos = (Vector2)valVar;
+                    Vector2 pos = (Vector2)keyValue;
 
                     // Only keys whose X is approximately 940 are moved, and Y is kept. With a
                     // 1280-wide view, X becomes 640.
