@@ -9,7 +9,7 @@ public partial class UICounter : Label
 	private int _step = 1;
 	private float _refreshTime = 0.001f;
 	private int _value = 0;
-	private float _previousDelta = 0f;
+	private float _timeSinceLastStep = 0f;
 	private float _animationTime = 3.0f;
 
 	public int Target
@@ -44,7 +44,7 @@ public partial class UICounter : Label
 		if (_value == _target)
 			return;
 
-		_previousDelta += (float)delta;
+		_timeSinceLastStep += (float)delta;
 		
 		if (IsInterupted)
 		{
@@ -67,16 +67,16 @@ public partial class UICounter : Label
 			_step = 1;
 		// AnimationTime is split over target/step ticks. A target of 500 gives step 5 and 100
 		// ticks of 0.03 s each.
-		_refreshTime = (_animationTime / ((float)_target / (float)_step) );
+		_refreshTime = (_animationTime / ((float)_target / _step) );
 
 		
 		// Only update when enough time has passed
-		if (_previousDelta < _refreshTime)
+		if (_timeSinceLastStep < _refreshTime)
 			return;
 		
 		// Leftover time is dropped and at most one step runs per frame, so slow frames stretch the
 		// count past AnimationTime.
-		_previousDelta = 0f;
+		_timeSinceLastStep = 0f;
 		
 		// Calculate remaining difference to handle approaching target correctly
 		int remaining = _target - _value;
