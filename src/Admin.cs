@@ -244,7 +244,7 @@ public partial class Admin : Node2D
 			try
 			{
 				// Skip header line (id, tip)
-				string headerLine = file.GetLine();
+				file.GetLine();
 				
 				// Parse each line
 				while (!file.EofReached())

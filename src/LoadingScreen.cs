@@ -127,7 +127,7 @@ public partial class LoadingScreen : Node2D
             ?? throw new NullReferenceException("Could not open CSV file: " + filePath);
 
         // The first line is the header and is thrown away.
-        var headerLine = file.GetLine();
+        file.GetLine();
 
         while (!file.EofReached())
         {
@@ -211,12 +211,12 @@ public partial class LoadingScreen : Node2D
         }
         else
         {
-            // Both operands are floats so the division is not an integer one. For example, with 11
+            // The index is cast to float so the division is not an integer one. For example, with 11
             // paths and 3 handled, 3/11 gives about 0.27.
-            _overallProgress = (float)_currentResourceIndex / (float)_resourcePaths.Count;
+            _overallProgress = (float)_currentResourceIndex / _resourcePaths.Count;
         }
 
-        _progressBar.Update((float)_overallProgress);
+        _progressBar.Update(_overallProgress);
     }
 
     private void OnLoadingComplete()

@@ -11,7 +11,7 @@ public partial class UIControlAnimationPlayer : AnimationPlayer
 
         foreach (var anim in GetAnimationList())
         {
-            var animation = GetAnimation((StringName)anim);
+            var animation = GetAnimation(anim);
 
             for (int trackIdx = 0; trackIdx < animation.GetTrackCount(); trackIdx++)
             {
