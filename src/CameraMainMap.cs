@@ -109,8 +109,7 @@ public partial class CameraMainMap : Camera2D
 
         // The list is sorted ascending by LevelId, so index 0 is the lowest-numbered level, taken
         // here as the bottom of the map; this assumes lower level ids sit further down.
-        var lastIndicator = _levelIndicators[0];
-        return lastIndicator.GlobalPosition.Y;
+        return _levelIndicators[0].GlobalPosition.Y;
     }
     
     private void CalculateCameraBounds()
@@ -198,8 +197,7 @@ public partial class CameraMainMap : Camera2D
         {
             // Dividing by zoom keeps the on-screen scroll speed constant: at zoom 2 the camera
             // moves half as far in world units.
-            var moveVector = new Vector2(0, direction.Y * EdgeScrollSpeed * delta / Zoom.Y);
-            Position += moveVector;
+            Position += new Vector2(0, direction.Y * EdgeScrollSpeed * delta / Zoom.Y);
             ClampCameraPosition();
         }
     }
