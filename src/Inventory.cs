@@ -88,7 +88,7 @@ public partial class Inventory : Node2D
         bool showEquipButton = true;
         if (PlayerInfoManager.Instance.WeaponsEquiped.Contains(buttonIndex))
             showEquipButton = false;
-        if (buttonIndex == 12)
+        if (buttonIndex == PlayerInfoManager.InsectNetWeaponId)
             showEquipButton = false;
         _selectedButtonIndex = buttonIndex;
         
@@ -196,7 +196,7 @@ public partial class Inventory : Node2D
     private void OnSelectedSlotButtonPressed(int slotIndex)
     {
         // Index 12 can never be placed in a slot, matching the hidden equip button for it.
-        if (_selectedButtonIndex == 12) return;
+        if (_selectedButtonIndex == PlayerInfoManager.InsectNetWeaponId) return;
         WeaponData selectedWeaponData = PlayerInfoManager.Instance.GetItemDataByWeaponId(_selectedButtonIndex);
         // Slots store the weapon id taken from the item data, not the grid button index.
         PlayerInfoManager.Instance.WeaponsEquiped[slotIndex] = selectedWeaponData.Id;

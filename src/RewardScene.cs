@@ -38,7 +38,7 @@ public partial class RewardScene : Node2D
 	private void EquipWeaponIfSlotAvailable(int weaponId)
 	{
 		// Weapon id 12 is never auto-equipped, though its part is still added.
-		if (weaponId == 12) return;
+		if (weaponId == PlayerInfoManager.InsectNetWeaponId) return;
 
 		var weaponsEquiped = PlayerInfoManager.Instance.WeaponsEquiped;
 		

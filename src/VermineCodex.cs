@@ -132,7 +132,7 @@ public partial class VermineCodex : Node2D
 			// Update captured count
 			int capturedCount = PlayerInfoManager.Instance.GetCapturedVermineCount(vermineId);
 			// The denominator is a fixed 10, independent of the creature.
-			_capturedLabel.Text = $"{TranslationManager.Tr("game.captured")} {capturedCount}/{10}";
+			_capturedLabel.Text = $"{TranslationManager.Tr("game.captured")} {capturedCount}/{PlayerInfoManager.MaxCapturedPerType}";
 			_capturedLabel.Show();
 			
 			// Update sell button state
