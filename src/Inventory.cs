@@ -147,7 +147,7 @@ public partial class Inventory : Node2D
 
         // The foundry button is enabled only below Quality 6 and only when the shown part count
         // reaches the requirement.
-        if (weaponBase.Quality < 6 &&  weaponPartCollected - 1 >= requiredParts)
+        if (weaponBase.Quality < (int)VSConstManager.Quality.Ultimate &&  weaponPartCollected - 1 >= requiredParts)
         {
             _blinkUpgradeButton.Show();
             _foundryButton.Disabled = false;

@@ -54,7 +54,7 @@ public partial class InventoryButton : Button {
 		}
 
 		// Items at Quality 6 or above never blink.
-		if (weaponData.Quality >= 6)
+		if (weaponData.Quality >= (int)VSConstManager.Quality.Ultimate)
 		{
 			_blinkingPanel.Hide();
 			return;

@@ -92,7 +92,7 @@ public partial class MainMapUserInterface : CanvasLayer
         foreach (var weaponData in PlayerInfoManager.Instance.ItemsData)
         {
             // Items at quality 6 or above are skipped and never make the inventory blink.
-            if (weaponData.Quality >= 6)
+            if (weaponData.Quality >= (int)VSConstManager.Quality.Ultimate)
             {
                 continue;
             }
