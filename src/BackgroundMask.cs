@@ -88,7 +88,7 @@ public partial class BackgroundMask : TileMapLayer
 
     // Gradients are collected first and written after the scan, so a gradient placed in one cell
     // cannot change the neighbour checks of cells visited later in the same pass.
-    var fixedArrangements = new List<Dictionary<Vector2I, Vector2I>>();
+    var gradientPlacements = new List<Dictionary<Vector2I, Vector2I>>();
     // Second pass: Apply gradients to outer edges
     for (int x = bounds.Position.X; x < bounds.Position.X + bounds.Size.X; x++)
     {
@@ -97,19 +97,19 @@ public partial class BackgroundMask : TileMapLayer
         var pos = new Vector2I(x, y);
         // Source id 0 is the base fill from the first pass. Any cell on this layer using source 0,
         // including one placed earlier in the editor, is skipped here.
-        bool barrierUpdated = GetCellSourceId(pos) == 0;
-        if (barrierUpdated) continue;
+        bool isBaseFilled = GetCellSourceId(pos) == 0;
+        if (isBaseFilled) continue;
 
         Vector2I gradientTileId = DetermineGradientTile(pos);
         bool gradientNotNeeded = gradientTileId == BASE_TILE;
         if (gradientNotNeeded) continue;
 
-        fixedArrangements.Add(new Dictionary<Vector2I, Vector2I> { { pos, gradientTileId } });
+        gradientPlacements.Add(new Dictionary<Vector2I, Vector2I> { { pos, gradientTileId } });
       }
     }
 
     // Update TileMap with gradiend values
-    foreach (var cell in fixedArrangements)
+    foreach (var cell in gradientPlacements)
     {
       foreach (var (position, gradientTileId) in cell)
       {
