@@ -82,7 +82,7 @@ public partial class LevelManager : Node2D
 		_rewardWeaponId = rewardWeaponId;
 
 		// Each level starts from a base of 100 HP before equipment bonuses are applied.
-		_hp = 100;
+		_hp = GameManager.HpMax;
 		_hp = EquipmentManager.Instance.ApplyHpBonus(_hp);
 
 		// LOAD TILEMAP AND ADD IT TO THE SCENE
@@ -400,7 +400,7 @@ public partial class LevelManager : Node2D
         int totalDamage = _mobManager.GetMobDot();
 
         _processDot += delta;
-        if (_processDot >= 5.0)
+        if (_processDot >= GameManager.DotTick)
         {
             _hp -= totalDamage;
             _uiControl.UpdateFullHp(_hp, totalDamage);
@@ -410,7 +410,7 @@ public partial class LevelManager : Node2D
         // The HP bar preview refreshes once per second and shows the HP left after the next DOT
         // tick, without changing _hp.
         _processHp += delta;
-        if (_processHp >= 1.0)
+        if (_processHp >= GameManager.HpUpdateTick)
         {
             _uiControl.UpdateHpMinusDot(_hp, totalDamage);
             _processHp = 0;
