@@ -320,8 +320,7 @@ public partial class LevelManager : Node2D
 
 			// Fraction of the cooldown still remaining, from 1 at the start down towards 0. A 4 s
 			// timer with 1 s left gives 0.25.
-			double result = (currentTime / originalDuration);
-			_uiControl.UpdateCooldownMask(i, (float)result);
+			_uiControl.UpdateCooldownMask(i, (float)(currentTime / originalDuration));
 		}
 	}
 
@@ -531,16 +530,16 @@ public partial class LevelManager : Node2D
 	/// <returns></returns>
     public List<IHitable> GetIHitable(Vector2I tile)
     {
-        IHitable _hit;
+        IHitable hit;
 
-		IEnumerable<Node2D> _mobsInTile = new List<Vermine>() as IEnumerable<Node2D>;
+		IEnumerable<Node2D> mobsInTile = new List<Vermine>();
 		List<IHitable> ret = new List<IHitable>();
 
 		if(_mobManager != null)
 		{
-			_mobsInTile = _mobManager.GetMobsOnTile(tile);
+			mobsInTile = _mobManager.GetMobsOnTile(tile);
 
-			foreach(var mob in _mobsInTile)
+			foreach(var mob in mobsInTile)
 			{
 				var hitable = mob as IHitable;
 				if (hitable != null) ret.Add(hitable);
@@ -550,14 +549,14 @@ public partial class LevelManager : Node2D
 
 		// The path assumes the instantiated tile map container node is named "TileMapContainer".
 		// If it is not found, only mobs are returned.
-		var _entityContainer = GetNodeOrNull<Node2D>("TileMapContainer/EntityContainer");
-		if (_entityContainer != null)
+		var entityContainer = GetNodeOrNull<Node2D>("TileMapContainer/EntityContainer");
+		if (entityContainer != null)
 		{
-			foreach (var child in _entityContainer.GetChildren())
+			foreach (var child in entityContainer.GetChildren())
 			{
 				if (child != null && GodotObject.IsInstanceValid(child) && (child as IHitable) != null)
 				{
-					_hit = child as IHitable;
+					hit = child as IHitable;
 
 					var boss = child as IBoss;
 					if(boss != null && boss.IsDead())
@@ -567,14 +566,14 @@ public partial class LevelManager : Node2D
 					}
 
 
-					var c2D = child as Node2D;
-					if(c2D != null)
+					var node2D = child as Node2D;
+					if(node2D != null)
 					{
 	
-						Vector2I cell = WorldToMap(c2D.GlobalPosition);
+						Vector2I cell = WorldToMap(node2D.GlobalPosition);
 						if(cell == tile)
 						{
-							ret.Add(_hit);
+							ret.Add(hit);
 						}
 					}
 				}
@@ -616,10 +615,11 @@ public partial class LevelManager : Node2D
     /// <summary>
     /// Add the HP to the level.
     /// </summary>
-    /// <param name="v"></param>
-    internal void AddHp(int v)
+    /// <param name="hp"></param>
+    internal void AddHp(int hp)
     {
-        _hp += v;
+        _hp += hp;
+
     }
 
     /// <summary>
