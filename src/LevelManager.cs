@@ -619,7 +619,6 @@ public partial class LevelManager : Node2D
     internal void AddHp(int hp)
     {
         _hp += hp;
-
     }
 
     /// <summary>
