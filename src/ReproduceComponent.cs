@@ -65,9 +65,9 @@ public partial class ReproduceComponent : Node2D, IReproducable
 		}
 
 		// deactivate horny state if entering an other vermine
-		if (area.GetParent().GetParent() is Vermine vermine2)
+		if (area.GetParent().GetParent() is Vermine otherVermine)
 		{
-			var horny = vermine2.GetNodeOrNull<HornyComponent>("HornyComponent");
+			var horny = otherVermine.GetNodeOrNull<HornyComponent>("HornyComponent");
 			if (horny != null && horny.IsHorny())
 			{
 				// Another vermine's horny state is turned off on contact, even when the encounter
@@ -116,7 +116,7 @@ public partial class ReproduceComponent : Node2D, IReproducable
 		// Check mob manager to avoid too many spawns
 		var mobManager = GetNodeOrNull<MobManager>("/root/Level/MobManager");
 		// Above 100 mobs nothing happens: no animation, and the cooldown is not reset.
-		if (mobManager != null && mobManager.GetMobsCount() >= 100)
+		if (mobManager != null && mobManager.GetMobsCount() >= MobManager.MaxVerminesFromReproduction)
 		{
 			return;
 		}
@@ -136,7 +136,7 @@ public partial class ReproduceComponent : Node2D, IReproducable
 		for (int i = 0; i < spawnCount; i++)
 		{
 			// Re-check global limit before each individual spawn, counting the spawns already deferred
-			if (mobManager != null && mobManager.GetMobsCount() + i >= 100)
+			if (mobManager != null && mobManager.GetMobsCount() + i >= MobManager.MaxVerminesFromReproduction)
 			{
 				break;
 			}
