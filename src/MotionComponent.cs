@@ -90,7 +90,6 @@ public partial class MotionComponent : Node2D
     private List<Vector2> GetAvailableDirections()
     {
         List<Vector2> availableDirections = new List<Vector2>();
-        Node2D parent = GetParent() as Node2D;
         foreach (Vector2 dir in _directions)
         {
             // Each probe reaches exactly one tile ahead in that direction.
@@ -226,8 +225,7 @@ public partial class MotionComponent : Node2D
                     return _currentDirection;
                 }
             }
-            var r = new Random();
-            int roll = r.Next(_availableDirections.Count);
+            int roll = new Random().Next(_availableDirections.Count);
             return _availableDirections[roll];
         }
 
