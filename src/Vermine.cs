@@ -157,7 +157,7 @@ public partial class Vermine : Node2D, IHitable
 	public void UpdateLifebar()
 	{
 		// HpMax must be non-zero; the ratio runs from 0 to 1 while health stays within its clamp.
-		var ratio = ((float)_health / (float)HpMax);
+		var ratio = (float)_health / HpMax;
 
 		_healthBar.Update(ratio);
 	}
@@ -168,8 +168,8 @@ public partial class Vermine : Node2D, IHitable
 
 	public void SetEnemyType(string type)
 	{
-		string sFile = GetShadowFileName(SpriteFile);
-		_shadowSprite.SpriteFrames = GetShiftAnimationFrames(_shadowSprite, 256, sFile, 0);
+		string shadowFile = GetShadowFileName(SpriteFile);
+		_shadowSprite.SpriteFrames = GetShiftAnimationFrames(_shadowSprite, 256, shadowFile, 0);
 		_animatedSprite.SpriteFrames = GetShiftAnimationFrames(_animatedSprite, 256, SpriteFile);
 		_animatedSprite.Play("walk_left");
 		_shadowSprite.Play("walk");
@@ -213,16 +213,16 @@ public partial class Vermine : Node2D, IHitable
 		var newY = actualSpriteLine * shiftY;
 
 		var animations = spriteFrame.GetAnimationNames();
-		foreach (var a in animations)
+		foreach (var animation in animations)
 		{
-			int frameCount = spriteFrame.GetFrameCount(a);
+			int frameCount = spriteFrame.GetFrameCount(animation);
 			for (int i = 0; i < frameCount; i++)
 			{
 				// Each frame texture is duplicated before editing so the region change does not
 				// alter the texture shared with other instances.
-				var original = (Texture2D)spriteFrame.GetFrameTexture(a, i).Duplicate(false);
+				var frameTexture = (Texture2D)spriteFrame.GetFrameTexture(animation, i).Duplicate(false);
 
-				if (original is AtlasTexture atlas)
+				if (frameTexture is AtlasTexture atlas)
 				{
 					if (texture2D != null)
 					{
@@ -235,7 +235,7 @@ public partial class Vermine : Node2D, IHitable
 					atlas.Region = new Rect2(region.Position.X, newY, region.Size.X, region.Size.Y);
 				}
 
-				spriteFrame.SetFrame(a, i, original);
+				spriteFrame.SetFrame(animation, i, frameTexture);
 			}
 		}
 
@@ -262,28 +262,28 @@ public partial class Vermine : Node2D, IHitable
 		int finalDamages = 0;
 		switch (damageType)
 		{
-			case VerminSlayer2.service.DamageManager.DamageType.Burning:
+			case DamageManager.DamageType.Burning:
 				// Damage is scaled by (100 - resistance)/100 and truncated toward zero, e.g. 30
 				// burning damage with ResBurning 50 gives 15, and 3 damage gives 1. A resistance
 				// of 100 gives 0, and one above 100 gives negative damage that raises health.
 				finalDamages = (int)(damages * (100f - ResBurning) / 100f);
 				break;
-			case VerminSlayer2.service.DamageManager.DamageType.Lightning:
+			case DamageManager.DamageType.Lightning:
 				finalDamages = (int)(damages * (100f - ResLighting) / 100f);
 				break;
-			case VerminSlayer2.service.DamageManager.DamageType.Defensive:
+			case DamageManager.DamageType.Defensive:
 				finalDamages = (int)(damages * (100f - ResDefencive) / 100f);
 				break;
-			case VerminSlayer2.service.DamageManager.DamageType.Control:
+			case DamageManager.DamageType.Control:
 				finalDamages = (int)(damages * (100f - ResControl) / 100f);
 				break;
-			case VerminSlayer2.service.DamageManager.DamageType.Toxic:
+			case DamageManager.DamageType.Toxic:
 				finalDamages = (int)(damages * (100f - ResToxic) / 100f);
 				break;
-			case VerminSlayer2.service.DamageManager.DamageType.Explosive:
+			case DamageManager.DamageType.Explosive:
 				finalDamages = (int)(damages * (100f - ResExplosive) / 100f);
 				break;
-			case VerminSlayer2.service.DamageManager.DamageType.Slashing:
+			case DamageManager.DamageType.Slashing:
 				finalDamages = (int)(damages * (100f - ResSlashing) / 100f);
 				break;
 			default:
@@ -325,7 +325,7 @@ public partial class Vermine : Node2D, IHitable
 	{
 		// ResControl is read as a percent chance to ignore the lure, e.g. 50 means half of flares
 		// are ignored and 100 or more ignores them all.
-		float force = ((float)ResControl) / 100f;
+		float force = ResControl / 100f;
 
 		if (GD.Randf() < force)
 		{
