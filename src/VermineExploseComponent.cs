@@ -41,14 +41,13 @@ public partial class VermineExploseComponent : Node2D
 
     private void DropBombe()
     {
-        var instance = WeaponRepository.Instance.GetWeaponInstance(VermineBombeWeaponId);
-        var vermineBombe = instance as VermineBombe;
+        var vermineBombe = WeaponRepository.Instance.GetWeaponInstance(VermineBombeWeaponId) as VermineBombe;
         vermineBombe.GlobalPosition = _parentVermine.GlobalPosition;
 
         // The bomb is parented under the level's WeaponManager, so it outlives the dying vermine
         // instead of being freed with it.
-        var level = GetNode<WeaponManager>("/root/Level/WeaponManager") ?? throw new ArgumentNullException("DropableContainer not found");
-        level.AddChild(vermineBombe);
+        var weaponManager = GetNode<WeaponManager>("/root/Level/WeaponManager") ?? throw new ArgumentNullException("DropableContainer not found");
+        weaponManager.AddChild(vermineBombe);
     }
 
     /// <summary>

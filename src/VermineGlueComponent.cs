@@ -44,14 +44,13 @@ public partial class VermineGlueComponent : Node2D
 
     private void DropGlue()
     {
-        var instance = WeaponRepository.Instance.GetWeaponInstance(VermineGlueWeaponId);
-        var vermineGlue = instance as VermineGlue;
+        var vermineGlue = WeaponRepository.Instance.GetWeaponInstance(VermineGlueWeaponId) as VermineGlue;
         vermineGlue.GlobalPosition = _parentVermine.GlobalPosition;
 
         // The glue goes into DropableContainer, not under the vermine, so it survives the vermine
         // being freed.
-        var level = GetNode<Node2D>("/root/Level/DropableContainer") ?? throw new ArgumentNullException("DropableContainer not found");
-        level.AddChild(vermineGlue);
+        var dropableContainer = GetNode<Node2D>("/root/Level/DropableContainer") ?? throw new ArgumentNullException("DropableContainer not found");
+        dropableContainer.AddChild(vermineGlue);
     }
 
     public override void _ExitTree()
