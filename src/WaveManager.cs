@@ -139,7 +139,7 @@ public partial class WaveManager : Node
                 vermine.Init(1);
 
                 Vector2I randomPosition;
-                bool occupied = false;
+                bool isFree = false;
                 do
                 {
                     int index = new Random().Next(groundCells.Count);
@@ -149,9 +149,9 @@ public partial class WaveManager : Node
                     // A cell is usable only when the walls layer has no tile there (source id -1);
                     // the loop retries random cells until it finds one, so it never ends if every
                     // ground cell also holds a wall.
-                    occupied = wallId == -1;
+                    isFree = wallId == -1;
 
-                }while(!occupied);   
+                }while(!isFree);   
 
                        
                 vermine.Position = _tileMap.GetGround().MapToLocal(randomPosition);
@@ -210,16 +210,16 @@ public partial class WaveManager : Node
 
             // Choisir une position aléatoire pour la vermine spéciale
             Vector2I randomPosition;
-            bool occupied = false;
+            bool isFree = false;
             do
             {
                 int index = rng.Next(groundCells.Count);
                 randomPosition = groundCells[index];
 
                 int wallId = _tileMap.GetWalls().GetCellSourceId(randomPosition);
-                occupied = wallId == -1;
+                isFree = wallId == -1;
 
-            } while(!occupied);   // Vérifier si la position est libre
+            } while(!isFree);   // Vérifier si la position est libre
 
             // Ajouter la position à la vermine spéciale
             specialVermine.Position = _tileMap.GetGround().MapToLocal(randomPosition);
