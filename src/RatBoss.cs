@@ -328,8 +328,8 @@ public partial class RatBoss : Node2D, IHitable, IBoss
                 spawnTilePos = groundCells[randomCellIndex];
 
                 // Check that the tile is a valid empty tile
-                int walls = _tileMapContainer.GetWalls().GetCellSourceId(spawnTilePos);
-                emptySpawn = walls == -1; // If wall is empty we spawn here
+                int wallId = _tileMapContainer.GetWalls().GetCellSourceId(spawnTilePos);
+                emptySpawn = wallId == -1; // If wall is empty we spawn here
                 attemptNum++;
             } while (!emptySpawn && attemptNum < 100); // try 100 times to find an empty spawn
 
@@ -496,7 +496,7 @@ public partial class RatBoss : Node2D, IHitable, IBoss
     #region Casting
     private void SetupCastTimer()
     {
-        _castTimer.WaitTime = (double)CastInterval;
+        _castTimer.WaitTime = CastInterval;
         _castTimer.Autostart = true;
         // The timer repeats, so a cast is attempted every CastInterval seconds until the boss is
         // freed.
