@@ -52,9 +52,9 @@ public partial class DigHoleComponent : Node2D
             {
                 foreach (var child in levelNode.GetChildren())
                 {
-                    if (child is TileMapContainer c)
+                    if (child is TileMapContainer container)
                     {
-                        _tileMapContainer = c;
+                        _tileMapContainer = container;
                         break;
                     }
                 }
