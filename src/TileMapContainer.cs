@@ -33,7 +33,7 @@ public partial class TileMapContainer : Node2D
 	public Vector2 GetCenter()
 	{
 		var groundUsedCells = _ground.GetUsedCells();
-		float tileSize = 128f;
+		float tileSize = GameManager.TileSize;
 
 		// Bounds start from the first cell, so only the cells count. Cells at x 2..6 give minX
 		// 256, maxX 768, centreX 512.
