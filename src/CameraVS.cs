@@ -116,10 +116,10 @@ public partial class CameraVS : Camera2D
 
     private void HandleEdgeScrolling(float delta)
     {
-        var vp = GetViewport();
-        if (vp == null) return;
+        var viewport = GetViewport();
+        if (viewport == null) return;
 
-        Vector2 mouseGlobal = vp.GetMousePosition();
+        Vector2 mouseGlobal = viewport.GetMousePosition();
         // The cursor over UI suppresses edge scrolling, so buttons near the screen edge stay
         // usable.
         if (_uiControl != null && _uiControl.IsMouseOverUI(mouseGlobal))
@@ -127,8 +127,7 @@ public partial class CameraVS : Camera2D
             return;
         }
 
-        var vsr = vp.GetVisibleRect();
-        Vector2 size = vsr.Size;
+        Vector2 size = viewport.GetVisibleRect().Size;
 
         Vector2 edgeMove = Vector2.Zero;
         if (mouseGlobal.X < EdgeScrollThreshold)
@@ -152,17 +151,15 @@ public partial class CameraVS : Camera2D
 
             // Dividing by zoom keeps the on-screen scroll speed constant. At speed 300, zoom 0.5
             // and delta 0.016, the camera moves 9.6 units.
-            Vector2 move = (edgeMove * EdgeScrollSpeed * delta) / _zoomLevel;
-            Position += move;
+            Position += (edgeMove * EdgeScrollSpeed * delta) / _zoomLevel;
             ClampCameraPosition();
         }
     }
 
     public void CenterCamera(TileMapContainer backgroundTilemap)
     {
-        var backgroundTilemapCenter = backgroundTilemap.GetCenter();
         // Centering skips ClampCameraPosition, so the center is not held to the bounds.
-        Position = backgroundTilemapCenter;
+        Position = backgroundTilemap.GetCenter();
     }
 
     private void ClampCameraPosition()
