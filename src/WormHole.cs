@@ -167,11 +167,11 @@ public partial class WormHole : WeaponBase, ILifeTimeable
                 motionComponent.GetTween().Kill();
             }
 
-            var scene = GameManager.Instance.GetPreloadedScene("res://entity/weapons/WormHoleAnimation.tscn")?.Instantiate<Node2D>() ?? throw new ArgumentNullException("Error: WormHoleAnimation scene not found");
+            var wormHoleAnimation = GameManager.Instance.GetPreloadedScene("res://entity/weapons/WormHoleAnimation.tscn")?.Instantiate<Node2D>() ?? throw new ArgumentNullException("Error: WormHoleAnimation scene not found");
             // The effect is placed at the entry point before the mob moves, and it is added to the
             // portals' parent so it outlives this hole.
-            scene.GlobalPosition = mob.GlobalPosition;
-            GetParent().AddChild(scene);
+            wormHoleAnimation.GlobalPosition = mob.GlobalPosition;
+            GetParent().AddChild(wormHoleAnimation);
 
             mob.GlobalPosition = _exitHole.GlobalPosition;
         }
