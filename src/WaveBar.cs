@@ -18,8 +18,6 @@ public partial class WaveBar : TextureRect
 	public void UpdateWaveLabel(int waveIndex, int totalWave)
 	{
 		// Both values are shown exactly as passed, so 3 and 10 display as "3/10".
-		string waveText = $"{waveIndex}/{totalWave}";
-
-		waveNumberLabel.Text = waveText;
+		waveNumberLabel.Text = $"{waveIndex}/{totalWave}";
 	}
 }
