@@ -47,7 +47,6 @@ namespace Godot.Collections
         Array IGenericGodotArray.Untyped => _a;
         public Array() { _a = new Array(); }
         public Array(IEnumerable<T> collection) : this() { foreach (var i in collection) Add(i); }
-        public Array(T[] array) : this((IEnumerable<T>)array) { }
         public Array(Array array) { _a = array ?? throw new ArgumentNullException(nameof(array)); }
 
         private static Variant V(T item) => Variant.From(item);
@@ -64,8 +63,6 @@ namespace Godot.Collections
         public void CopyTo(T[] array, int arrayIndex) { foreach (var i in this) array[arrayIndex++] = i; }
         public IEnumerator<T> GetEnumerator() => _a.Select(v => v.As<T>()).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        public static implicit operator Variant(Array<T> from) => Variant.From(from);
-        public static explicit operator Array<T>(Variant from) => from.As<Array<T>>();
         public override string ToString() => _a.ToString();
     }
 
@@ -76,7 +73,6 @@ namespace Godot.Collections
         private readonly System.Collections.Generic.Dictionary<Variant, Variant> _map = new(VariantKeyComparer.Instance);
 
         public Dictionary() { }
-        public Dictionary(IDictionary<Variant, Variant> dictionary) { foreach (var kv in dictionary) Add(kv.Key, kv.Value); }
 
         public Variant this[Variant key]
         {

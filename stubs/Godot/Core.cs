@@ -21,8 +21,6 @@ namespace Godot
         public string HintString { get; }
     }
     [AttributeUsage(AttributeTargets.Class)] public sealed class ScriptPathAttribute : Attribute { public ScriptPathAttribute(string path) { Path = path; } public string Path { get; } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class GlobalClassAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class ToolAttribute : Attribute { }
 
     public sealed class StringName : IEquatable<StringName>
     {
@@ -45,7 +43,6 @@ namespace Godot
         private readonly string _p;
         public NodePath() { _p = ""; }
         public NodePath(string path) { _p = path ?? ""; }
-        public bool IsEmpty => _p.Length == 0;
         internal string NodePart => _p.Contains(':') ? _p[.._p.IndexOf(':')] : _p;
         internal string SubPart => _p.Contains(':') ? _p[(_p.IndexOf(':') + 1)..] : "";
         public static implicit operator NodePath(string from) => from == null ? null : new NodePath(from);
@@ -168,13 +165,11 @@ namespace Godot
 
         public T As<T>() => (T)ToType(typeof(T));
         public static Variant From<T>(in T from) => FromObject(from);
-        public static Variant CreateFrom<T>(in T from) => FromObject(from);
 
         public string AsString() => (string)ToType(typeof(string));
         public int[] AsInt32Array() => (int[])ToType(typeof(int[]));
         public string[] AsStringArray() => (string[])ToType(typeof(string[]));
         public Collections.Dictionary AsGodotDictionary() => (Collections.Dictionary)ToType(typeof(Collections.Dictionary));
-        public Collections.Dictionary<TKey, TValue> AsGodotDictionary<TKey, TValue>() => new(AsGodotDictionary());
 
         public static implicit operator Variant(bool from) => FromObject(from);
         public static implicit operator Variant(int from) => FromObject(from);
@@ -183,22 +178,14 @@ namespace Godot
         public static implicit operator Variant(float from) => FromObject(from);
         public static implicit operator Variant(double from) => FromObject(from);
         public static implicit operator Variant(string from) => FromObject(from);
-        public static implicit operator Variant(StringName from) => FromObject(from);
-        public static implicit operator Variant(NodePath from) => FromObject(from);
         public static implicit operator Variant(Vector2 from) => FromObject(from);
-        public static implicit operator Variant(Vector2I from) => FromObject(from);
-        public static implicit operator Variant(Rect2 from) => FromObject(from);
         public static implicit operator Variant(Color from) => FromObject(from);
-        public static implicit operator Variant(Callable from) => FromObject(from);
         public static implicit operator Variant(GodotObject from) => FromObject(from);
         public static implicit operator Variant(Collections.Dictionary from) => FromObject(from);
         public static implicit operator Variant(Collections.Array from) => FromObject(from);
         public static implicit operator Variant(byte[] from) => FromObject(from);
         public static implicit operator Variant(int[] from) => FromObject(from);
-        public static implicit operator Variant(long[] from) => FromObject(from);
-        public static implicit operator Variant(float[] from) => FromObject(from);
         public static implicit operator Variant(string[] from) => FromObject(from);
-        public static implicit operator Variant(GodotObject[] from) => FromObject(from);
 
         public static explicit operator bool(Variant from) => (bool)from.ToType(typeof(bool));
         public static explicit operator int(Variant from) => (int)from.ToType(typeof(int));
@@ -207,18 +194,10 @@ namespace Godot
         public static explicit operator float(Variant from) => (float)from.ToType(typeof(float));
         public static explicit operator double(Variant from) => (double)from.ToType(typeof(double));
         public static explicit operator string(Variant from) => (string)from.ToType(typeof(string));
-        public static explicit operator StringName(Variant from) => (StringName)from.ToType(typeof(StringName));
-        public static explicit operator NodePath(Variant from) => (NodePath)from.ToType(typeof(NodePath));
         public static explicit operator Vector2(Variant from) => (Vector2)from.ToType(typeof(Vector2));
-        public static explicit operator Vector2I(Variant from) => (Vector2I)from.ToType(typeof(Vector2I));
         public static explicit operator Color(Variant from) => (Color)from.ToType(typeof(Color));
-        public static explicit operator Callable(Variant from) => (Callable)from.ToType(typeof(Callable));
-        public static explicit operator GodotObject(Variant from) => from._o as GodotObject;
         public static explicit operator Collections.Dictionary(Variant from) => (Collections.Dictionary)from.ToType(typeof(Collections.Dictionary));
         public static explicit operator Collections.Array(Variant from) => (Collections.Array)from.ToType(typeof(Collections.Array));
-        public static explicit operator int[](Variant from) => (int[])from.ToType(typeof(int[]));
-        public static explicit operator string[](Variant from) => (string[])from.ToType(typeof(string[]));
-        public static explicit operator byte[](Variant from) => (byte[])from.ToType(typeof(byte[]));
 
         internal static string Num(double d) => double.IsInfinity(d) ? (d > 0 ? "inf" : "-inf") : double.IsNaN(d) ? "nan"
             : d == Math.Floor(d) && Math.Abs(d) < 1e15 ? d.ToString("0.0", CultureInfo.InvariantCulture) : d.ToString("0.##############", CultureInfo.InvariantCulture);
@@ -253,7 +232,6 @@ namespace Godot
         public static Callable From<T0, T1>(Action<T0, T1> action) => new(action);
         public static Callable From<T0, T1, T2>(Action<T0, T1, T2> action) => new(action);
         public static Callable From<T0, T1, T2, T3>(Action<T0, T1, T2, T3> action) => new(action);
-        public static Callable From<T0, T1, T2, T3, T4>(Action<T0, T1, T2, T3, T4> action) => new(action);
         public static Callable From<TResult>(Func<TResult> func) => new(func);
         public static Callable From<T0, TResult>(Func<T0, TResult> func) => new(func);
         /// <summary>Used by the generated signal events, whose handlers are the scripts' own delegate types.</summary>
