@@ -18,13 +18,10 @@ namespace Godot
         public Vector2 Normalized() { float l = Length(); return l == 0 ? this : new Vector2(X / l, Y / l); }
         public float DistanceTo(Vector2 to) => (to - this).Length();
         public float AngleTo(Vector2 to) => MathF.Atan2(X * to.Y - Y * to.X, X * to.X + Y * to.Y);
-        public Vector2 Rotated(float angle) { float s = MathF.Sin(angle), c = MathF.Cos(angle); return new Vector2(X * c - Y * s, X * s + Y * c); }
         public Vector2 MoveToward(Vector2 to, float delta) { var d = to - this; float l = d.Length(); return l <= delta || l < 1e-6f ? to : this + d / l * delta; }
         public static Vector2 operator +(Vector2 left, Vector2 right) => new(left.X + right.X, left.Y + right.Y);
         public static Vector2 operator -(Vector2 left, Vector2 right) => new(left.X - right.X, left.Y - right.Y);
-        public static Vector2 operator -(Vector2 vec) => new(-vec.X, -vec.Y);
         public static Vector2 operator *(Vector2 vec, float scale) => new(vec.X * scale, vec.Y * scale);
-        public static Vector2 operator *(float scale, Vector2 vec) => vec * scale;
         public static Vector2 operator *(Vector2 left, Vector2 right) => new(left.X * right.X, left.Y * right.Y);
         public static Vector2 operator /(Vector2 vec, float divisor) => new(vec.X / divisor, vec.Y / divisor);
         public static Vector2 operator /(Vector2 vec, Vector2 divisorv) => new(vec.X / divisorv.X, vec.Y / divisorv.Y);
@@ -40,12 +37,7 @@ namespace Godot
     {
         public int X, Y;
         public Vector2I(int x, int y) { X = x; Y = y; }
-        public static Vector2I Up => new(0, -1);
-        public static Vector2I Down => new(0, 1);
-        public static Vector2I Left => new(-1, 0);
-        public static Vector2I Right => new(1, 0);
         public static implicit operator Vector2(Vector2I value) => new(value.X, value.Y);
-        public static explicit operator Vector2I(Vector2 value) => new((int)value.X, (int)value.Y);
         public static Vector2I operator +(Vector2I left, Vector2I right) => new(left.X + right.X, left.Y + right.Y);
         public static Vector2I operator -(Vector2I left, Vector2I right) => new(left.X - right.X, left.Y - right.Y);
         public static Vector2I operator *(Vector2I vec, int scale) => new(vec.X * scale, vec.Y * scale);
@@ -87,7 +79,6 @@ namespace Godot
     {
         public float R, G, B, A;
         public Color(float r, float g, float b, float a = 1f) { R = r; G = g; B = b; A = a; }
-        public Color(Color c, float a = 1f) : this(c.R, c.G, c.B, a) { }
         public static bool operator ==(Color left, Color right) => left.Equals(right);
         public static bool operator !=(Color left, Color right) => !left.Equals(right);
         public bool Equals(Color other) => R == other.R && G == other.G && B == other.B && A == other.A;
@@ -110,29 +101,21 @@ namespace Godot
 
     public static class Mathf
     {
-        public const float Pi = MathF.PI;
         public const float Tau = MathF.PI * 2;
         public static int Abs(int s) => Math.Abs(s);
         public static float Abs(float s) => MathF.Abs(s);
-        public static double Abs(double s) => Math.Abs(s);
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-        public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
         public static float Cos(float s) => MathF.Cos(s);
         public static float Sin(float s) => MathF.Sin(s);
         public static float Sqrt(float s) => MathF.Sqrt(s);
         public static float Log(float s) => MathF.Log(s);
-        public static float DegToRad(float deg) => deg * (Pi / 180f);
         public static bool IsEqualApprox(float a, float b) => a == b || MathF.Abs(a - b) < Math.Max(1e-5f * MathF.Abs(a), 1e-5f);
-        public static bool IsEqualApprox(float a, float b, float tolerance) => a == b || MathF.Abs(a - b) < tolerance;
         public static int Max(int a, int b) => Math.Max(a, b);
         public static float Max(float a, float b) => MathF.Max(a, b);
-        public static int Min(int a, int b) => Math.Min(a, b);
-        public static float Min(float a, float b) => MathF.Min(a, b);
         public static int PosMod(int a, int b) { int c = a % b; return (c < 0 && b > 0) || (c > 0 && b < 0) ? c + b : c; }
         public static float PosMod(float a, float b) { float c = a % b; return (c < 0 && b > 0) || (c > 0 && b < 0) ? c + b : c; }
         public static int RoundToInt(float s) => (int)MathF.Round(s);
-        public static int RoundToInt(double s) => (int)Math.Round(s);
     }
 
     public partial class RandomNumberGenerator : RefCounted
