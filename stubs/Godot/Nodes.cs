@@ -70,14 +70,10 @@ namespace Godot
     public partial class HBoxContainer : BoxContainer { }
     public partial class VBoxContainer : BoxContainer { }
     public partial class GridContainer : Container { }
-    public partial class ScrollContainer : Container { }
-    public partial class MarginContainer : Container { }
     public partial class Panel : Control { public new class SignalName : Control.SignalName { } }
-    public partial class PanelContainer : Container { }
     public partial class ColorRect : Control { public Color Color { get; set; } = Colors.White; }
     public partial class TextureRect : Control { }
     public partial class Label : Control { public new class SignalName : Control.SignalName { } public string Text { get; set; } = ""; }
-    public partial class RichTextLabel : Control { public string Text { get; set; } = ""; }
 
     public partial class BaseButton : Control
     {
@@ -198,7 +194,6 @@ namespace Godot
             var atlas = atlasCoords ?? new Vector2I(-1, -1);
             if (sourceId < 0 || atlas == new Vector2I(-1, -1)) _cells.Remove(coords); else _cells[coords] = (sourceId, atlas, alternativeTile);
         }
-        public void Clear() => _cells.Clear();
         public int GetCellSourceId(Vector2I coords) => _cells.TryGetValue(coords, out var c) ? c.source : -1;
         public Vector2I GetCellAtlasCoords(Vector2I coords) => _cells.TryGetValue(coords, out var c) ? c.atlas : new Vector2I(-1, -1);
         public Collections.Array<Vector2I> GetUsedCells() => new(_cells.Keys);
@@ -312,7 +307,6 @@ namespace Godot
         public override bool IsPressed() => Pressed;
         public override string AsText() => ButtonIndex.ToString() + " Mouse Button";
     }
-    public partial class InputEventMouseMotion : InputEventMouse { }
     public partial class InputEventScreenTouch : InputEventFromWindow { public int Index { get; set; } public Vector2 Position { get; set; } public bool Pressed { get; set; } public override bool IsPressed() => Pressed; }
     public partial class InputEventScreenDrag : InputEventFromWindow { public int Index { get; set; } public Vector2 Position { get; set; } public Vector2 Relative { get; set; } }
 

@@ -27,13 +27,10 @@ namespace Godot
         public static void PrintErr(string what) => Console.Error.WriteLine(what);
         public static void PrintErr(params object[] what) => Console.Error.WriteLine(string.Concat((what ?? new object[] { null }).Select(Str)));
         public static void PushError(string message) => Console.Error.WriteLine("ERROR: " + message);
-        public static void PushError(params object[] what) => PushError(string.Concat(what.Select(Str)));
 
         public static float Randf() => (float)_rng.NextDouble();
         public static int RandRange(int from, int to) => from <= to ? (int)_rng.NextInt64(from, (long)to + 1) : (int)_rng.NextInt64(to, (long)from + 1);
-        public static double RandRange(double from, double to) => from + _rng.NextDouble() * (to - from);
 
-        public static Resource Load(string path) => ResourceLoader.Load(path);
         public static T Load<T>(string path) where T : class => ResourceLoader.Load<T>(path);
     }
 

@@ -89,7 +89,6 @@ namespace Godot
                 ChildEnteredTree = "child_entered_tree", ChildExitingTree = "child_exiting_tree";
         }
         public event Action Ready { add => Connect(SignalName.Ready, Callable.From(value)); remove => Disconnect(SignalName.Ready, Callable.From(value)); }
-        public event Action TreeExiting { add => Connect(SignalName.TreeExiting, Callable.From(value)); remove => Disconnect(SignalName.TreeExiting, Callable.From(value)); }
 
         private static int _autoName;
         private StringName _name = "";
@@ -281,7 +280,6 @@ namespace Godot
             return n;
         }
         public T GetNode<T>(NodePath path) where T : class => (T)(object)GetNode(path);
-        public Node GetNodeOrNull(NodePath path) => Resolve(path);
         public T GetNodeOrNull<T>(NodePath path) where T : class => Resolve(path) as T;
 
         // ---- lifetime ----

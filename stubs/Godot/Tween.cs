@@ -11,7 +11,6 @@ namespace Godot
         public enum TransitionType { Linear = 0, Sine = 1, Quint = 2, Quart = 3, Quad = 4, Expo = 5, Elastic = 6, Cubic = 7, Circ = 8, Bounce = 9, Back = 10, Spring = 11 }
         public enum EaseType { In = 0, Out = 1, InOut = 2, OutIn = 3 }
         public new class SignalName : RefCounted.SignalName { public static readonly StringName Finished = "finished", LoopFinished = "loop_finished"; }
-        public event Action Finished { add => Connect(SignalName.Finished, Callable.From(value)); remove => Disconnect(SignalName.Finished, Callable.From(value)); }
 
         private readonly Node _bound;
         private readonly List<List<Tweener>> _steps = new();
@@ -101,7 +100,6 @@ namespace Godot
 
     public abstract partial class Tweener : RefCounted
     {
-        public new class SignalName : RefCounted.SignalName { public static readonly StringName Finished = "finished"; }
         protected double Elapsed;
         internal virtual void Start() => Elapsed = 0;
         /// <summary>Adds the frame's time; returns the time left over past this tweener's end (negative while it runs).</summary>
