@@ -96,7 +96,7 @@ namespace Godot
             string[] => new Variant(o, Type.PackedStringArray),
             Vector2[] => new Variant(o, Type.PackedVector2Array),
             Color[] => new Variant(o, Type.PackedColorArray),
-            GodotObject[] ga2 => new Variant(new Collections.Array(ga2.Select(g => FromObject(g))), Type.Array),
+            GodotObject[] objects => new Variant(new Collections.Array(objects.Select(g => FromObject(g))), Type.Array),
             _ => throw new ArgumentException($"Type {o.GetType()} can't be held by a Variant"),
         };
 

@@ -22,7 +22,7 @@ namespace Godot
         internal Vector2 ParentOrigin()
         {
             for (var n = GetParent(); n != null && n is not CanvasLayer; n = n.GetParent())
-                if (n is Node2D n2) return n2.GlobalPosition; else if (n is Control c) return c.GlobalPosition;
+                if (n is Node2D node2D) return node2D.GlobalPosition; else if (n is Control c) return c.GlobalPosition;
             return Vector2.Zero;
         }
     }
