@@ -160,7 +160,7 @@ namespace Godot
         internal override double Advance(double delta)
         {
             Elapsed += delta;
-            if (!_done) { _done = true; var c = _callback; EngineHost.Guard(() => c.Call()); }
+            if (!_done) { _done = true; EngineHost.Guard(() => _callback.Call()); }
             return Elapsed;
         }
     }
