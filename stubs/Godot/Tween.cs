@@ -1,4 +1,4 @@
-// Stands in for the Godot engine's Tween: property, callback and interval steps, sequential or parallel,
+// Stands in for the Godot engine's Tween: property and callback steps, sequential or parallel,
 // loops, easing, driven by the scene tree's frame step and stopped by pause through the node it is bound to.
 using System;
 using System.Collections.Generic;
