@@ -340,11 +340,11 @@ public partial class GameManager : Node
 	/// </summary>
 	private static int ToTileNumber(int position)
 	{
-		int i = position % TileSize;
+		int remainder = position % TileSize;
 		if (position > 0)
-			position -= i;
-		else if (i != 0)
-			position -= i + TileSize;
+			position -= remainder;
+		else if (remainder != 0)
+			position -= remainder + TileSize;
 		return position / TileSize;
 	}
 

@@ -51,8 +51,6 @@ public partial class LevelManager : Node2D
     ///</summary>
     public override void _Ready()
     {
-		var children = GetChildren(); //! Do not delete or dotnet build fail
-
 		// Initialize all manager and camera
 		_mobManager = GetNodeOrNull<MobManager>("MobManager") ?? throw new NullReferenceException("MobManager not found");
 		_waveManager = GetNodeOrNull<WaveManager>("WaveManager") ?? throw new NullReferenceException("WaveManager not found");
